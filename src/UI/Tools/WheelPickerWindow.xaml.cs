@@ -1,0 +1,4 @@
+using System.Windows;
+using TaldeBex.ViewModels;
+
+namespace TaldeBex.UI.Tools;
