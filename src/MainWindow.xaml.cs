@@ -16,6 +16,7 @@ using TaldeBex.Models;
 using TaldeBex.Services;
 using TaldeBex.UI;
 using TaldeBex.UI.Tools;
+using LicenseManager = TaldeBex.Services.LicenseManager;
 
 namespace TaldeBex;
 
@@ -732,7 +733,7 @@ public partial class MainWindow : Window
         {
             if (await TryOpenHubActionAsync(dialog.FileNames, card)) return;
 
-            _ = await ConversionManager.Instance.ExecuteSliceAsync(dialog.FileNames, card.Slice);
+            await ConversionManager.Instance.ExecuteSliceAsync(dialog.FileNames, card.Slice);
         }
     }
 
@@ -1419,7 +1420,7 @@ public partial class MainWindow : Window
 
         if (target is not null && files is not null)
         {
-            _ = await ConversionManager.Instance.ExecuteSliceAsync(files, target);
+            await ConversionManager.Instance.ExecuteSliceAsync(files, target);
         }
     }
 
@@ -1443,7 +1444,7 @@ public partial class MainWindow : Window
 
         if (files is not null)
         {
-            _ = await ConversionManager.Instance.ExecuteSliceAsync(files, slice);
+            await ConversionManager.Instance.ExecuteSliceAsync(files, slice);
         }
     }
 

@@ -16,5 +16,6 @@ public enum FileCategory
     Video,
     Subtitle,
     Archive,
-    Generic
+    Generic,
+    Unknown
 }

@@ -57,7 +57,7 @@ namespace TaldeBex.Services
         /// Each point is normalized the same way as NormX/NormY, so a stroke stays in place when
         /// the page is rendered at a different size.
         /// </summary>
-        public List<(double X, double Y)> PointsNorm { get; init; } = new();
+        public List<(double nx, double ny)> PointsNorm { get; init; } = new();
         public byte[]? ImageBytes { get; set; }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace TaldeBex.Services
                 FillHexColor = FillHexColor,
                 Opacity = Opacity,
                 StrokeWidthPt = StrokeWidthPt,
-                PointsNorm = new List<(double X, double Y)>(PointsNorm),
+                PointsNorm = new List<(double nx, double ny)>(PointsNorm),
                 ImageBytes = ImageBytes
             };
     }

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.IO;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text;

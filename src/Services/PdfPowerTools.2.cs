@@ -642,7 +642,7 @@ public static partial class PdfPowerTools
                 int pageCount = await PdfRenderHelper.GetPageCountAsync(sourcePath);
                 for (uint i = 0; i < (uint)pageCount; i++)
                 {
-                    byte[] pngBytes = await PdfRenderHelper.RenderPageToPngBytesAsync(sourcePath, i, maxSide: 2200);
+                    byte[] pngBytes = await PdfRenderHelper.RenderPageToPngBytesAsync(sourcePath, i, targetWidth: 2200);
                     using var bmp = SkiaSharp.SKBitmap.Decode(pngBytes)
                         ?? throw new InvalidOperationException($"Falha ao rasterizar página {i + 1} para PDF/A.");
 
@@ -820,7 +820,7 @@ public static partial class PdfPowerTools
             {
                 // Flattening rasterizes each page at up to 1800 pixels, so annotations, links and
                 // selectable text are gone from the output.
-                byte[] pngBytes = await PdfRenderHelper.RenderPageToPngBytesAsync(sourcePath, (uint)i, maxSide: 1800);
+                byte[] pngBytes = await PdfRenderHelper.RenderPageToPngBytesAsync(sourcePath, (uint)i, targetWidth: 1800);
                 var newPage = flatDoc.AddPage();
                 // The image is drawn at the original page's visual size so the flattened page
                 // keeps its dimensions.

@@ -21,7 +21,6 @@ using WpfColor = System.Windows.Media.Color;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfPoint = System.Windows.Point;
 using WpfCursors = System.Windows.Input.Cursors;
-using PdfSharp.Filters;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.Security;
 using TaldeBex.Editor;
@@ -624,5 +623,20 @@ namespace TaldeBex.Services
 
             SaveDocumentSafe(document, sourcePath, outputPath);
         }
+    }
+}
+
+namespace TaldeBex.Editor
+{
+    /// <summary>
+    /// Regras de agrupamento de palavras OCR em linhas visuais de tabela.
+    /// </summary>
+    internal static class StructuredTableText
+    {
+        /// <summary>
+        /// True quando os centros verticais ficam a menos de uma fração das alturas (mesma linha visual).
+        /// </summary>
+        public static bool IsSameVisualLine(double centerY, double height, double otherCenterY, double otherHeight)
+            => Math.Abs(centerY - otherCenterY) <= Math.Min(height, otherHeight) * 0.5;
     }
 }

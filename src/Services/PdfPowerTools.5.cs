@@ -422,7 +422,7 @@ public static partial class PdfPowerTools
     }
 
     /// <summary>Dimensões da página após considerar a rotação (largura/altura "visuais").</summary>
-    private static (double width, double height) GetVisualPageSize(PdfPage page)
+    private static (double Width, double Height) GetVisualPageSize(PdfPage page)
     {
         double w = page.Width.Point, h = page.Height.Point;
         // Brings any Rotate value into 0..359, including negative values. For example, -90 becomes

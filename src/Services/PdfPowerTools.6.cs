@@ -79,7 +79,7 @@ namespace TaldeBex.Services
         /// </summary>
         private static ConversionResult SuccessResult(
             string sourcePath, string outputPath, long origSize,
-            Stopwatch sw, string message, int batchCount = 1) =>
+            Stopwatch sw, string message, int outputPages = 1) =>
             new()
             {
                 Success = true,
@@ -88,7 +88,7 @@ namespace TaldeBex.Services
                 OriginalSizeBytes = origSize,
                 OutputSizeBytes = GetFileSizeSafe(outputPath),
                 Duration = sw.Elapsed,
-                BatchCount = batchCount,
+                BatchCount = outputPages,
                 Message = message
             };
 

@@ -175,7 +175,7 @@ public static partial class PdfPowerTools
             sec.PermitFormsFill = false;
             // The security settings above take effect together with the V5 (AES-256) handler
             // chosen here when the document is saved.
-            document.SecurityHandler.SetEncryptionToV5(aesEncryption: true);
+            document.SecurityHandler.SetEncryptionToV5(encryptMetadata: true);
             int pages = document.PageCount;
             SaveModernDocumentSafe(document, sourcePath, outputPath);
             sw.Stop();

@@ -1603,7 +1603,7 @@ namespace TaldeBex.Services.Converters
         private static LayoutTable ParseDocxTable(Table t, MainDocumentPart mainPart, StyleCache cache)
         {
             var table = new LayoutTable();
-            var pTable = t.TableProperties;
+            var pTable = t.GetFirstChild<TableProperties>();
             var borders = pTable?.TableBorders;
 
             var tabTopBorder = ParseTableBorderOrNull(borders?.TopBorder, cache);
@@ -1625,7 +1625,7 @@ namespace TaldeBex.Services.Converters
                 if (TryParseTwips(defMar.TableCellRightMargin?.Width?.Value.ToString(), out double m4)) tabPadR = m4;
             }
 
-            var grid = t.TableGrid;
+            var grid = t.GetFirstChild<TableGrid>();
             var gridCols = grid?.Elements<GridColumn>().ToList();
             if (gridCols != null && gridCols.Count > 0)
             {

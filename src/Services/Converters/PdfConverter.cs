@@ -9,7 +9,7 @@ using PdfSharp.Pdf.IO;
 using PdfSharp.Drawing;
 using SkiaSharp;
 using System.Linq;
-using static TaldeBex.Services.Converters.PdfRenderHelper;
+using static TaldeBex.Services.PdfRenderHelper;
 using TaldeBex.Models;
 
 namespace TaldeBex.Services.Converters
@@ -66,7 +66,7 @@ namespace TaldeBex.Services.Converters
                 if (targetExt == ".pptx")
                 {
                     var outPptx = ImageConverter.GetUniqueFilePath(dir, baseName, ".pptx", settings.OverwriteExisting);
-                    var pagePngs = await RenderAllPagesToPngBuffersAsync(sourcePath, targetMaxDim: 1600u);
+                    var pagePngs = await RenderAllPagesToPngBuffersAsync(sourcePath, targetWidth: 1600u);
                     await Task.Run(() => PresentationConverter.BuildPptxFromSlidePngs(pagePngs, outPptx));
                     sw.Stop();
                     return new ConversionResult
@@ -179,7 +179,7 @@ namespace TaldeBex.Services.Converters
         {
             try
             {
-                var pages = PdfTableEngine.ExtractAll(sourcePath, detectTables: true, pageLimit: 500);
+                var pages = PdfTableEngine.ExtractAll(sourcePath, removeDuplicateGlyphs: true, maxPages: 500);
                 if (pages.Count == 0)
                     return false;
 
@@ -200,7 +200,7 @@ namespace TaldeBex.Services.Converters
                 // for all pages. The single-page flag is set only when the document has exactly
                 // one page.
                 var sample = pages.Take(40).ToList();
-                var template = PdfTableEngine.DetectTemplate(sample, null, singlePageInput: pages.Count == 1);
+                var template = PdfTableEngine.DetectTemplate(sample, null, autoBand: pages.Count == 1);
                 var grids = PdfTableEngine.BuildAllGrids(pages, template);
                 if (grids.Count == 0)
                     return false;
@@ -360,7 +360,7 @@ namespace TaldeBex.Services.Converters
                 {
                     // Each page is rendered with its longest side capped at 1240 pixels. This caps
                     // the pixel count before the JPEG compression tries to fit the page budget.
-                    var rendered = await PdfRenderHelper.RenderPageToPngBytesAsync(sourcePath, i, targetMaxDim: 1240);
+                    var rendered = await PdfRenderHelper.RenderPageToPngBytesAsync(sourcePath, i, targetWidth: 1240);
                     using var skBmp = SKBitmap.Decode(rendered);
                     var imgBytes = ImageConverter.CompressImageSmart(skBmp, ".jpg", perPageBudget, rasterQuality).Item1;
                     var page = rebuilt.AddPage();
@@ -511,7 +511,7 @@ namespace TaldeBex.Services.Converters
                 case "autosplitpdf":
                 {
                     var outFiles = await PdfPowerTools.AutoSplitPdfByBlankOrQrAsync(
-                        sourcePath, dir, removeBlankPages: true, useQrCodes: true);
+                        sourcePath, dir, splitOnBlank: true, splitOnQr: true);
                     sw.Stop();
                     var outSize = outFiles.Where(File.Exists).Sum(f => new FileInfo(f).Length);
                     var firstOut = outFiles.FirstOrDefault() ?? string.Empty;
@@ -554,7 +554,7 @@ namespace TaldeBex.Services.Converters
                     var generatedPassword = PdfPowerTools.GenerateRandomPassword(16);
                     var result = await Task.Run(() => PdfPowerTools.ProtectPdf(
                         sourcePath, outPath, generatedPassword,
-                        null, allowPrinting: true, allowCopy: false));
+                        null, allowPrint: true, allowCopy: false));
                     if (result.Success)
                         result.Message += $" — senha gerada: {generatedPassword} (guarde-a; ela não é salva em lugar nenhum)";
                     return result;
@@ -577,8 +577,8 @@ namespace TaldeBex.Services.Converters
                     // page width.
                     return await Task.Run(() => PdfPowerTools.SignPdf(
                         sourcePath, outPath, stampPng,
-                        pageIndex: 0, xFraction: 0.66, yFraction: 0.84, widthFraction: 0.26,
-                        reason: "Rubrica visual aplicada via Órbita Docs"));
+                        pageIndex: 0, normX: 0.66, normY: 0.84, normWidth: 0.26,
+                        signerCaption: "Rubrica visual aplicada via Órbita Docs"));
                 }
 
                 default:

@@ -28,6 +28,20 @@ public sealed class RichParagraph : RichBlock
     public System.Collections.Generic.List<RichSpan> Spans { get; } = new();
 }
 
+public sealed class RichSpan
+{
+    public string Text { get; set; } = "";
+    public bool Bold { get; set; }
+    public bool Italic { get; set; }
+    public bool Underline { get; set; }
+    public bool Strike { get; set; }
+    public bool IsCode { get; set; }
+    public string? FontFamily { get; set; }
+    public double? FontSizePt { get; set; }
+    public string? HexColor { get; set; }                  // "#RRGGBB", null = default
+    public string? BgHexColor { get; set; }                // "#RRGGBB", null = none
+}
+
 public sealed class RichTableCell
 {
     public System.Collections.Generic.List<RichParagraph> Paragraphs { get; } = new();

@@ -392,10 +392,10 @@ public sealed class MediaTrimWindow : Window
             var loaded = await Task.Run(() =>
             {
                 var all = MediaConverter.ComputeWaveformPeaks(pcm, 240);
-                var left = MediaConverter.ComputeWaveformPeaks(pcm, 200, channel: 0);
+                var left = MediaConverter.ComputeWaveformPeaks(pcm, 200, channelIndex: 0);
                 // A mono source has no second channel, so the right view reuses channel 0 and both
                 // channel views show the same peaks.
-                var right = MediaConverter.ComputeWaveformPeaks(pcm, 200, channel: pcm.Channels > 1 ? 1 : 0);
+                var right = MediaConverter.ComputeWaveformPeaks(pcm, 200, channelIndex: pcm.Channels > 1 ? 1 : 0);
                 return (all, left, right);
             }).ConfigureAwait(true);
 
