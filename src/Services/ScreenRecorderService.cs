@@ -394,7 +394,7 @@ namespace TaldeBex.Services
             }
         }
 
-        private static void CopyBitmapToOpaqueBgraBuffer(Bitmap gdiBmp, byte[] buffer)
+        internal static void CopyBitmapToOpaqueBgraBuffer(Bitmap gdiBmp, byte[] buffer)
         {
             var w = gdiBmp.Width;
             var h = gdiBmp.Height;
