@@ -668,6 +668,7 @@ public static partial class PdfPowerTools
 
                 int pageCount = doc.PageCount;
                 SaveDocumentSafe(doc, sourcePath, outputPath);
+                StampPdfAIdentification(outputPath, pdfaPart, pdfaLevel);
                 sw.Stop();
 
                 string suffix = usedRasterFallback ? " (reconstrução HD)" : string.Empty;

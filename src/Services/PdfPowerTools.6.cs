@@ -118,7 +118,7 @@ namespace TaldeBex.Services
         private enum DiffKind { Context, Added, Removed, SectionHeader }
 
         /// <summary>Local Windows.Media.Ocr: PNG bytes + pixel size + lines.</summary>
-        private static async Task<(byte[] PngBytes, int Width, int Height, List<OcrLineData> Lines, string FullText)> RunOcrRawAsync(byte[] pngBytes, Windows.Media.Ocr.OcrEngine engine)
+        private static async Task<(byte[] PngBytes, int Width, int Height, List<OcrLineData> Lines, string FullText)> RecognizePngAsync(Windows.Media.Ocr.OcrEngine engine, byte[] pngBytes)
         {
             using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
             // Writing leaves the stream position at the end, so the seek back to zero is required;
