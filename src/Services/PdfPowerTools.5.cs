@@ -66,7 +66,7 @@ public static partial class PdfPowerTools
 
     // ---------------- PII redaction ----------------
 
-    private static void ApplyRedactionRectToBitmap(SKBitmap bmp, SKCanvas canvas, PdfRedactionRect r)
+    internal static void ApplyRedactionRectToBitmap(SKBitmap bmp, SKCanvas canvas, PdfRedactionRect r)
     {
         // Normalized coordinates are scaled to pixels with the origin floored and clamped inside
         // the bitmap. Width and height are rounded up and clamped to at least 1 pixel and to the

@@ -617,6 +617,85 @@ public class ImageConverter : IFileConverter
         return output;
     }
 
+    // ─── Image Studio: corte, ajustes de cor e anotações (sempre numa cópia BGRA nova) ──
+
+    /// <summary>Recorta a área pedida, limitada à imagem.</summary>
+    public static SKBitmap CropBitmap(SKBitmap source, SKRectI area)
+    {
+        area = SKRectI.Intersect(area, new SKRectI(0, 0, source.Width, source.Height));
+        if (area.Width < 1 || area.Height < 1) throw new ArgumentException("A área de corte está fora da imagem.");
+        var output = new SKBitmap(area.Width, area.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
+        using var canvas = new SKCanvas(output);
+        canvas.Clear(SKColors.Transparent);
+        canvas.DrawBitmap(source, -area.Left, -area.Top);
+        return output;
+    }
+
+    /// <summary>Brilho (-1..1, somado a cada canal), contraste e saturação (fatores, 1 = sem mudança).</summary>
+    public static SKBitmap AdjustColors(SKBitmap source, float brightness, float contrast, float saturation)
+    {
+        // Saturação mistura cada canal com a luminância (mesmos pesos do P&B); o contraste escala em
+        // torno do cinza médio 0,5 e o brilho desloca. Skia usa a translação na escala 0..1.
+        float[] luma = { 0.21f, 0.72f, 0.07f };
+        var m = new float[20];
+        for (int row = 0; row < 3; row++)
+        {
+            for (int col = 0; col < 3; col++)
+                m[row * 5 + col] = contrast * ((1 - saturation) * luma[col] + (row == col ? saturation : 0));
+            m[row * 5 + 4] = 0.5f * (1 - contrast) + brightness;
+        }
+        m[18] = 1;
+        using var paint = new SKPaint { ColorFilter = SKColorFilter.CreateColorMatrix(m) };
+        return DrawOnCopy(source, null, paint);
+    }
+
+    /// <summary>Seta de from até to, com ponta triangular cheia proporcional à espessura.</summary>
+    public static SKBitmap DrawArrow(SKBitmap source, SKPoint from, SKPoint to, SKColor color, float strokeWidth) =>
+        DrawOnCopy(source, canvas =>
+        {
+            float dx = to.X - from.X, dy = to.Y - from.Y, len = MathF.Sqrt(dx * dx + dy * dy);
+            if (len < 1) return;
+            float ux = dx / len, uy = dy / len, head = Math.Min(len, strokeWidth * 4 + 8);
+            float bx = to.X - ux * head, by = to.Y - uy * head, half = head * 0.55f;
+            using var paint = new SKPaint { Color = color, IsAntialias = true, StrokeWidth = strokeWidth, StrokeCap = SKStrokeCap.Round };
+            // A haste termina na base da ponta, para a ponta ficar aguda mesmo com traço grosso.
+            canvas.DrawLine(from.X, from.Y, bx, by, paint);
+            using var builder = new SKPathBuilder();
+            builder.AddPoly(new[] { to, new SKPoint(bx - uy * half, by + ux * half), new SKPoint(bx + uy * half, by - ux * half) }, true);
+            using var path = builder.Detach();
+            paint.Style = SKPaintStyle.Fill;
+            canvas.DrawPath(path, paint);
+        });
+
+    /// <summary>Contorno de retângulo (só o traço; o interior fica visível).</summary>
+    public static SKBitmap DrawRectangle(SKBitmap source, SKRect rect, SKColor color, float strokeWidth) =>
+        DrawOnCopy(source, canvas =>
+        {
+            using var paint = new SKPaint { Color = color, IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = strokeWidth };
+            canvas.DrawRect(rect, paint);
+        });
+
+    /// <summary>Uma linha de texto com o canto superior esquerdo em topLeft.</summary>
+    public static SKBitmap DrawText(SKBitmap source, string text, SKPoint topLeft, SKColor color, float fontSize) =>
+        DrawOnCopy(source, canvas =>
+        {
+            using var font = new SKFont(SKTypeface.FromFamilyName("Segoe UI", SKFontStyle.Bold), fontSize);
+            using var paint = new SKPaint { Color = color, IsAntialias = true };
+            // DrawText posiciona pela linha de base: desce o ascent (negativo) a partir do topo.
+            canvas.DrawText(text, topLeft.X, topLeft.Y - font.Metrics.Ascent, SKTextAlign.Left, font, paint);
+        });
+
+    /// <summary>Copia source para um BGRA novo (com paint opcional) e desenha por cima.</summary>
+    internal static SKBitmap DrawOnCopy(SKBitmap source, Action<SKCanvas>? draw, SKPaint? paint = null)
+    {
+        var output = new SKBitmap(source.Width, source.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
+        using var canvas = new SKCanvas(output);
+        canvas.Clear(SKColors.Transparent);
+        canvas.DrawBitmap(source, 0, 0, paint);
+        draw?.Invoke(canvas);
+        return output;
+    }
+
     // ─── Smart Remove-Background v4.5.0 — Edge-connected flood-fill + soft alpha feather ────
     //
     // Algoritmo:
