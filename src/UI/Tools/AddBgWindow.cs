@@ -117,7 +117,8 @@ public sealed class AddBgWindow : Window
         }
         _startBox.TextChanged += (_, _) => UpdatePreview();
         _endBox.TextChanged += (_, _) => UpdatePreview();
-        _solidCheck.Click += (_, _) => UpdatePreview();
+        _solidCheck.Checked += (_, _) => UpdatePreview();
+        _solidCheck.Unchecked += (_, _) => UpdatePreview();
         _aspectCombo.SelectionChanged += (_, _) => UpdatePreview();
 
         var root = new DockPanel { Margin = new Thickness(20) };
