@@ -290,7 +290,7 @@ public class OfficeDocConverter : IFileConverter
     }
 
     /// <summary>Emite Markdown a partir do modelo rico — preserva cabeçalhos, tabelas, listas, negrito/itálico/código.</summary>
-    private static string RenderRichDocumentToMarkdown(RichDocument doc)
+    internal static string RenderRichDocumentToMarkdown(RichDocument doc)
     {
         var sb = new StringBuilder();
         foreach (var block in doc.Blocks)
