@@ -41,7 +41,6 @@ public class PresentationConverter : IFileConverter
                     throw new NotSupportedException($"Formato de origem {ext} (PowerPoint binário) não é suportado. Salve a apresentação como .pptx.");
 
                 string outputPath;
-                int count = 1;
                 if (targetSlice.Type == SliceType.Tool)
                 {
                     string toolId = targetSlice.Id.ToLowerInvariant();
@@ -83,7 +82,7 @@ public class PresentationConverter : IFileConverter
                     switch (targetExt)
                     {
                         case ".pdf":
-                            count = RenderSlidesToPdf(sourcePath, outputPath, baseName);
+                            RenderSlidesToPdf(sourcePath, outputPath, baseName);
                             break;
                         case ".docx":
                             RichMarkupParser.WriteRichDocx(ReadAsRichDocument(sourcePath, baseName), outputPath);
@@ -104,7 +103,7 @@ public class PresentationConverter : IFileConverter
                 {
                     Success = true, SourcePath = sourcePath, OutputPath = outputPath,
                     OriginalSizeBytes = originalSize, OutputSizeBytes = new FileInfo(outputPath).Length,
-                    Duration = sw.Elapsed, BatchCount = count,
+                    Duration = sw.Elapsed,
                     Message = $"Apresentação processada: {Path.GetFileName(outputPath)}"
                 };
             });
@@ -343,24 +342,19 @@ public class PresentationConverter : IFileConverter
     }
 
     /// <summary>PDF vetorial (texto selecionável), uma página do tamanho do slide por slide.</summary>
-    private static int RenderSlidesToPdf(string pptxPath, string outputPath, string title)
+    private static void RenderSlidesToPdf(string pptxPath, string outputPath, string title)
     {
         using var pres = PresentationDocument.Open(pptxPath, false);
         var presPart = pres.PresentationPart!;
         var (w, h) = SlideSizePt(presPart);
-        int pages = 0;
-        using (var stream = File.Create(outputPath))
-        using (var pdf = SKDocument.CreatePdf(stream, new SKDocumentPdfMetadata { Title = title, Creator = "Órbita Docs" }))
+        using var stream = File.Create(outputPath);
+        using var pdf = SKDocument.CreatePdf(stream, new SKDocumentPdfMetadata { Title = title, Creator = "Órbita Docs" });
+        foreach (var slide in SlideParts(presPart))
         {
-            foreach (var slide in SlideParts(presPart))
-            {
-                DrawSlide(pdf.BeginPage(w, h), slide);
-                pdf.EndPage();
-                pages++;
-            }
-            pdf.Close();
+            DrawSlide(pdf.BeginPage(w, h), slide);
+            pdf.EndPage();
         }
-        return pages;
+        pdf.Close();
     }
 
     /// <summary>Uma imagem por slide, com 1800 px de largura como as outras renderizações de documento.</summary>
