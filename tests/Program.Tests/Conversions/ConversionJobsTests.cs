@@ -1,0 +1,192 @@
+using System.Formats.Tar;
+using System.IO.Compression;
+using ClosedXML.Excel;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using TaldeBex.Models;
+using TaldeBex.Services;
+using TaldeBex.Services.Converters;
+using UglyToad.PdfPig;
+
+namespace TaldeBex.Tests.Conversions;
+
+/// <summary>
+/// One job each, through ConversionManager.ConvertAsync with the slice FileClassifier builds, as the
+/// wheel runs it.
+/// </summary>
+public class ConversionJobsTests
+{
+    private static readonly UserSettings Quiet = new() { PlaySoundOnComplete = false, ShowToastOnComplete = false };
+    private readonly string _dir = Directory.CreateTempSubdirectory("jobs").FullName;
+
+    internal static async Task<ConversionResult> RunAsync(string path, string sliceId, bool toolMode = false)
+    {
+        var slice = FileClassifier.GetSlices(path, toolMode).Single(s => s.Id == sliceId);
+        var result = await ConversionManager.Instance.ConvertAsync(path, slice, Quiet);
+        Assert.True(result.Success, result.ErrorMessage + " " + result.Message);
+        Assert.True(File.Exists(result.OutputPath) || Directory.Exists(result.OutputPath), result.OutputPath);
+        return result;
+    }
+
+    private string Write(string name, string text)
+    {
+        var path = Path.Combine(_dir, name);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    private static string PdfText(string path)
+    {
+        using var pdf = PdfDocument.Open(path);
+        return string.Join(" ", pdf.GetPages().Select(p => p.Text));
+    }
+
+    [Fact]
+    public async Task Markdown_ToPdf_KeepsTheText()
+    {
+        var md = Write("notes.md", "# Relatorio\n\nPrimeiro paragrafo com **negrito**.\n\n- item um\n");
+        var result = await RunAsync(md, "pdf");
+        var text = PdfText(result.OutputPath);
+        Assert.Contains("Relatorio", text);
+        Assert.Contains("negrito", text);
+    }
+
+    [Fact]
+    public async Task Docx_ToPdf_KeepsTheText()
+    {
+        var docx = Path.Combine(_dir, "letter.docx");
+        using (var doc = WordprocessingDocument.Create(docx, WordprocessingDocumentType.Document))
+        {
+            doc.AddMainDocumentPart().Document = new Document(new Body(
+                new Paragraph(new Run(new Text("Carta de teste"))),
+                new Paragraph(new Run(new RunProperties(new Bold()), new Text("Segunda linha")))));
+        }
+        var result = await RunAsync(docx, "pdf");
+        Assert.Contains("Carta de teste", PdfText(result.OutputPath));
+    }
+
+    [Fact]
+    public async Task Html_ToDocx_KeepsHeadingAndParagraph()
+    {
+        var html = Write("page.html", "<html><body><h1>Titulo</h1><p>Corpo do texto</p></body></html>");
+        var result = await RunAsync(html, "docx");
+        using var doc = WordprocessingDocument.Open(result.OutputPath, false);
+        var body = doc.MainDocumentPart!.Document.Body!.InnerText;
+        Assert.Contains("Titulo", body);
+        Assert.Contains("Corpo do texto", body);
+    }
+
+    [Fact]
+    public async Task Csv_ToXlsx_PutsCellsInPlace()
+    {
+        var csv = Write("data.csv", "nome,idade\nAna,31\nBruno,42\n");
+        var result = await RunAsync(csv, "xlsx");
+        using var wb = new XLWorkbook(result.OutputPath);
+        var ws = wb.Worksheets.First();
+        Assert.Equal("nome", ws.Cell(1, 1).GetString());
+        Assert.Equal("Bruno", ws.Cell(3, 1).GetString());
+        Assert.Equal("42", ws.Cell(3, 2).GetString());
+    }
+
+    [Fact]
+    public async Task Xlsx_ToPdf_ShowsTheCells()
+    {
+        var xlsx = Path.Combine(_dir, "sheet.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("Vendas");
+            ws.Cell(1, 1).Value = "Produto";
+            ws.Cell(2, 1).Value = "Cadeira";
+            ws.Cell(2, 2).Value = 150;
+            wb.SaveAs(xlsx);
+        }
+        var result = await RunAsync(xlsx, "pdf");
+        var text = PdfText(result.OutputPath);
+        Assert.Contains("Cadeira", text);
+        Assert.Contains("150", text);
+    }
+
+    [Fact]
+    public async Task CleanCsv_DropsEmptyAndDuplicateRows()
+    {
+        var csv = Write("dirty.csv", "a,b\n1,2\n,\n1 , 2\n3,4\n");
+        var result = await RunAsync(csv, "cleancsv", toolMode: true);
+        var lines = File.ReadAllLines(result.OutputPath).Where(l => l.Length > 0).ToArray();
+        Assert.Equal(new[] { "a,b", "1,2", "3,4" }, lines.Select(l => l.TrimStart('\uFEFF')).ToArray());
+    }
+
+    [Fact]
+    public async Task Epub_MadeFromMarkdown_ToTxtAndPdf()
+    {
+        var md = Write("book.md", "# Capitulo Um\n\nEra uma vez um conversor.\n");
+        var epub = (await RunAsync(md, "epub")).OutputPath;
+
+        var txt = await RunAsync(epub, "txt");
+        Assert.Contains("Era uma vez um conversor.", File.ReadAllText(txt.OutputPath));
+        var pdf = await RunAsync(epub, "pdf");
+        Assert.Contains("conversor", PdfText(pdf.OutputPath));
+    }
+
+    [Fact]
+    public async Task Srt_ToVtt_RewritesTimings()
+    {
+        var srt = Write("film.srt", "1\n00:00:01,500 --> 00:00:03,000\nOla mundo\n\n");
+        var result = await RunAsync(srt, "vtt");
+        var vtt = File.ReadAllText(result.OutputPath);
+        Assert.StartsWith("WEBVTT", vtt);
+        Assert.Contains("00:00:01.500 --> 00:00:03.000", vtt);
+        Assert.Contains("Ola mundo", vtt);
+    }
+
+    [Fact]
+    public async Task Zip_ExtractAndRepackAsTarGz()
+    {
+        var zip = Path.Combine(_dir, "bundle.zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        using (var w = new StreamWriter(archive.CreateEntry("docs/readme.txt").Open()))
+            w.Write("conteudo");
+
+        var extracted = await RunAsync(zip, "extract", toolMode: true);
+        var readme = Directory.GetFiles(extracted.OutputPath, "readme.txt", SearchOption.AllDirectories).Single();
+        Assert.Equal("conteudo", File.ReadAllText(readme));
+
+        var tgz = await RunAsync(zip, "tgz");
+        using var reader = new TarReader(new GZipStream(File.OpenRead(tgz.OutputPath), CompressionMode.Decompress));
+        var names = new List<string>();
+        while (reader.GetNextEntry() is { } entry) names.Add(entry.Name);
+        Assert.Contains(names, n => n.EndsWith("readme.txt"));
+    }
+
+    private string WriteTone(short peak)
+    {
+        // Two seconds of mono 8 kHz square wave at the given peak.
+        var samples = Enumerable.Range(0, 16000).Select(i => (short)(i % 40 < 20 ? peak : -peak)).ToArray();
+        var path = Path.Combine(_dir, "tone.wav");
+        MediaConverter.WriteWav16(new MediaConverter.PcmWave { Samples = samples, SampleRate = 8000, Channels = 1 }, path);
+        return path;
+    }
+
+    [Fact]
+    public async Task Wav_Normalize_RaisesPeakToMinusOneDb()
+    {
+        var result = await RunAsync(WriteTone(4000), "normalize", toolMode: true);
+        var peak = MediaConverter.ReadWav16(result.OutputPath).Samples.Max(s => Math.Abs((int)s));
+        Assert.InRange(peak, (int)(32767 * 0.88), (int)(32767 * 0.90));
+    }
+
+    [Fact]
+    public async Task Wav_Trim_KeepsTheFirstHalf()
+    {
+        var result = await RunAsync(WriteTone(8000), "trim", toolMode: true);
+        Assert.Equal(1.0, MediaConverter.ReadWav16(result.OutputPath).DurationSeconds, 2);
+    }
+
+    [Fact]
+    public async Task Wav_ToAiff_KeepsTheSamples()
+    {
+        var wav = WriteTone(1234);
+        var result = await RunAsync(wav, "aiff");
+        Assert.Equal(MediaConverter.ReadWav16(wav).Samples, MediaConverter.ReadAiff16(result.OutputPath).Samples);
+    }
+}
