@@ -34,10 +34,10 @@ public sealed class PdfEditorWindow : Window
         ("Retângulo", Kind.Rect), ("Elipse", Kind.Ellipse), ("Seta", Kind.Arrow), ("Linha", Kind.Line),
         ("Apagar", Kind.Whiteout), ("Imagem", Kind.Image)
     };
-    private static T Freeze<T>(T f) where T : Freezable { f.Freeze(); return f; }
-    private static readonly Brush AccentBrush = Freeze(new SolidColorBrush(Color.FromRgb(0x02, 0x84, 0xC7)));
+    internal static T Freeze<T>(T f) where T : Freezable { f.Freeze(); return f; }
+    internal static readonly Brush AccentBrush = Freeze(new SolidColorBrush(Color.FromRgb(0x02, 0x84, 0xC7)));
     private static readonly Brush AccentSoftBrush = Freeze(new SolidColorBrush(Color.FromArgb(0x28, 0x02, 0x84, 0xC7)));
-    private static readonly Brush DangerBrush = Freeze(new SolidColorBrush(Color.FromRgb(0xEF, 0x44, 0x44)));
+    internal static readonly Brush DangerBrush = Freeze(new SolidColorBrush(Color.FromRgb(0xEF, 0x44, 0x44)));
     // Página em branco A4 (proporção 595 × 842) em escala reduzida: só serve de fundo.
     private static readonly BitmapSource BlankPage = Freeze(BitmapSource.Create(119, 168, 96, 96, PixelFormats.Gray8, null, Enumerable.Repeat((byte)255, 119 * 168).ToArray(), 119));
 
@@ -457,14 +457,14 @@ public sealed class PdfEditorWindow : Window
         double.TryParse(box.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) && v > 0
             ? Math.Min(v, 200) : fallback;
 
-    private static Button Btn(string text, RoutedEventHandler onClick)
+    internal static Button Btn(string text, RoutedEventHandler onClick)
     {
         var b = ToolWindowShared.CreateSecondaryButton(text, onClick, new Thickness(11, 6, 11, 6));
         b.Margin = new Thickness(0, 0, 6, 0);
         return b;
     }
 
-    private static Border Card(UIElement child, double padding) => new()
+    internal static Border Card(UIElement child, double padding) => new()
     {
         Background = ToolWindowShared.CardBg, BorderBrush = ToolWindowShared.BorderSubtle, BorderThickness = new Thickness(1),
         CornerRadius = new CornerRadius(14), Padding = new Thickness(padding), Child = child

@@ -27,11 +27,12 @@ namespace TaldeBex.UI.Tools;
 /// </summary>
 public sealed class PdfTableStudioWindow : Window
 {
-    private static T Freeze<T>(T f) where T : Freezable { f.Freeze(); return f; }
-    private static readonly Brush AccentBrush = Freeze(new SolidColorBrush(Color.FromRgb(0x02, 0x84, 0xC7)));
+    // Freeze, AccentBrush, DangerBrush, Btn e Card vêm do editor de PDF (mesmo visual).
+    private static T Freeze<T>(T f) where T : Freezable => PdfEditorWindow.Freeze(f);
+    private static readonly Brush AccentBrush = PdfEditorWindow.AccentBrush;
     private static readonly Brush TokenBrush = Freeze(new SolidColorBrush(Color.FromArgb(0x30, 0x02, 0x84, 0xC7)));
     private static readonly Brush CrossedBrush = Freeze(new SolidColorBrush(Color.FromArgb(0x70, 0xEF, 0x44, 0x44)));
-    private static readonly Brush DangerBrush = Freeze(new SolidColorBrush(Color.FromRgb(0xEF, 0x44, 0x44)));
+    private static readonly Brush DangerBrush = PdfEditorWindow.DangerBrush;
     private static readonly string[] ColumnTypeLabels = { "Automático", "Texto", "Pular" }; // ordem de TableColumnType
 
     private readonly string _pdfPath;
@@ -380,18 +381,9 @@ public sealed class PdfTableStudioWindow : Window
         return cb;
     }
 
-    private static Button Btn(string text, RoutedEventHandler onClick)
-    {
-        var b = ToolWindowShared.CreateSecondaryButton(text, onClick, new Thickness(11, 6, 11, 6));
-        b.Margin = new Thickness(0, 0, 6, 0);
-        return b;
-    }
+    private static Button Btn(string text, RoutedEventHandler onClick) => PdfEditorWindow.Btn(text, onClick);
 
-    private static Border Card(UIElement child, double padding) => new()
-    {
-        Background = ToolWindowShared.CardBg, BorderBrush = ToolWindowShared.BorderSubtle, BorderThickness = new Thickness(1),
-        CornerRadius = new CornerRadius(14), Padding = new Thickness(padding), Child = child
-    };
+    private static Border Card(UIElement child, double padding) => PdfEditorWindow.Card(child, padding);
 
     private void SetStatus(string text, bool isError = false)
     {

@@ -189,4 +189,15 @@ public class ConversionJobsTests
         var result = await RunAsync(wav, "aiff");
         Assert.Equal(MediaConverter.ReadWav16(wav).Samples, MediaConverter.ReadAiff16(result.OutputPath).Samples);
     }
+
+    [Fact]
+    public async Task UnknownExtension_FailsWithTheConvertersOwnMessage()
+    {
+        var odd = Write("data.xyz", "???");
+        var pdfSlice = FileClassifier.GetSlices(Write("any.md", ""), false).Single(s => s.Id == "pdf");
+        var result = await ConversionManager.Instance.ConvertAsync(odd, pdfSlice, Quiet);
+        Assert.False(result.Success);
+        Assert.Contains("não suportada", result.ErrorMessage);
+        Assert.False(File.Exists(Path.Combine(_dir, "data.pdf")));
+    }
 }
