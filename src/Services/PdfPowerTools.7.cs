@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using SkiaSharp;
@@ -36,16 +38,33 @@ public static partial class PdfPowerTools
     }
 
     /// <summary>
-    /// Escreve no XMP do ficheiro salvo a parte e o nível pedidos ("1"/"2", "A"/"B"). Troca-se um
-    /// caractere por outro, por isso o comprimento do stream e a tabela xref não mudam.
+    /// Escreve no XMP do ficheiro salvo a parte e o nível pedidos ("1"/"2", "A"/"B"). O pacote
+    /// mantém o tamanho, para a tabela xref continuar certa: a troca é de um caractere por outro, e
+    /// os valores que o PDFsharp deixa por escapar (um título "Contas &amp; notas" torna o XML
+    /// inválido) são escapados no lugar da indentação, com espaços de enchimento no fim do pacote.
     /// </summary>
     private static void StampPdfAIdentification(string path, string part, string level)
     {
-        var latin1 = System.Text.Encoding.Latin1;
-        string raw = latin1.GetString(File.ReadAllBytes(path))
+        byte[] bytes = File.ReadAllBytes(path);
+        string raw = System.Text.Encoding.Latin1.GetString(bytes);
+        // O XMP do catálogo é o último pacote: o PDFsharp cria-o depois dos outros objectos.
+        int start = raw.LastIndexOf("<?xpacket begin", StringComparison.Ordinal);
+        int end = start < 0 ? -1 : raw.IndexOf("<?xpacket end", start, StringComparison.Ordinal);
+        if (end < 0) return;
+
+        string xmp = System.Text.Encoding.UTF8.GetString(bytes, start, end - start)
             .Replace("<pdfaid:part>1</pdfaid:part>", $"<pdfaid:part>{part}</pdfaid:part>")
             .Replace("<pdfaid:conformance>A</pdfaid:conformance>", $"<pdfaid:conformance>{level}</pdfaid:conformance>");
-        File.WriteAllBytes(path, latin1.GetBytes(raw));
+        const string tags = "rdf:li|pdf:Producer|pdf:Keywords|xmp:CreatorTool";
+        string escaped = Regex.Replace(xmp, $@"(?<=<(?:{tags})(?: [^>]*)?>).*?(?=</(?:{tags})>)",
+            m => System.Security.SecurityElement.Escape(m.Value) ?? "");
+        byte[] tidy = System.Text.Encoding.UTF8.GetBytes(Regex.Replace(escaped, @"\n[ \t]+", "\n"));
+        byte[] packet = tidy.Length <= end - start
+            ? tidy.Concat(Enumerable.Repeat((byte)' ', end - start - tidy.Length)).ToArray()
+            : System.Text.Encoding.UTF8.GetBytes(xmp);
+        if (packet.Length != end - start) return;
+        packet.CopyTo(bytes, start);
+        File.WriteAllBytes(path, bytes);
     }
 
     // ---------------------------------------------------------------

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Xml.Linq;
 using PdfSharp.Pdf.IO;
 using TaldeBex.Services;
 
@@ -82,18 +83,24 @@ public class PdfPowerToolsTests
     public async Task ConvertToPdfA_WritesAskedPartAndLevelWithSrgbIntentAndId()
     {
         using var f = new PdfFiles();
-        var r = await PdfPowerTools.ConvertToPdfAAsync(f.Make("relatorio.pdf", false, "um"), f.At("a.pdf"), "2B");
+        var r = await PdfPowerTools.ConvertToPdfAAsync(f.Make("Contas & notas.pdf", false, "um"), f.At("a.pdf"), "2B");
         Assert.True(r.Success, r.Message);
-        string raw = Encoding.Latin1.GetString(File.ReadAllBytes(f.At("a.pdf")));
-        Assert.Contains("<pdfaid:part>2</pdfaid:part>", raw);
-        Assert.Contains("<pdfaid:conformance>B</pdfaid:conformance>", raw);
+        byte[] bytes = File.ReadAllBytes(f.At("a.pdf"));
+        string raw = Encoding.Latin1.GetString(bytes);
         Assert.Contains("/S/GTS_PDFA1", raw);
         Assert.Contains("/DestOutputProfile", raw);
         Assert.Contains("/ID[", raw);
-        Assert.Contains(">relatorio</rdf:li>", raw);
-        // The stamp keeps every offset: the file still opens and reads.
+
+        // The XMP is well-formed even with "&" in the title taken from the file name.
+        int start = raw.LastIndexOf("<x:xmpmeta"), end = raw.IndexOf("</x:xmpmeta>", start) + 12;
+        var xmp = XDocument.Parse(Encoding.UTF8.GetString(bytes, start, end - start));
+        XNamespace pdfaid = "http://www.aiim.org/pdfa/ns/id/", dc = "http://purl.org/dc/elements/1.1/";
+        Assert.Equal("2", xmp.Descendants(pdfaid + "part").Single().Value);
+        Assert.Equal("B", xmp.Descendants(pdfaid + "conformance").Single().Value);
+        Assert.Equal("Contas & notas", xmp.Descendants(dc + "title").Single().Value);
+        // The packet kept its size: the file still opens and reads.
         using var doc = PdfReader.Open(f.At("a.pdf"), PdfDocumentOpenMode.Import);
-        Assert.Equal("relatorio", doc.Info.Title);
+        Assert.Equal("Contas & notas", doc.Info.Title);
         Assert.Contains("um", PdfFiles.Text(f.At("a.pdf")));
     }
 
