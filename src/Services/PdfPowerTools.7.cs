@@ -10,7 +10,7 @@ using SkiaSharp;
 namespace TaldeBex.Services;
 
 /// <summary>
-/// PdfPowerTools: PDF/A, nomes de secção, ponta de seta do editor e a leitura dos renders
+/// PdfPowerTools: PDF/A, nomes de seção, ponta de seta do editor e a leitura dos renders
 /// (página em branco, réguas, gráficos soltos, negrito) da divisão automática e da reconstrução OCR.
 /// </summary>
 public static partial class PdfPowerTools
@@ -20,7 +20,7 @@ public static partial class PdfPowerTools
     // ---------------------------------------------------------------
 
     /// <summary>
-    /// Título (ou o nome do ficheiro) e datas no Info, que o PDFsharp repete no manifesto XMP com o
+    /// Título (ou o nome do arquivo) e datas no Info, que o PDFsharp repete no manifesto XMP com o
     /// produtor; SetPdfA junta o OutputIntent GTS_PDFA1 com o perfil sRGB que o PDFsharp traz como
     /// recurso; o /ID sai sempre no trailer. O XMP é regerado ao salvar e diz sempre parte 1 /
     /// nível A, por isso a parte e o nível pedidos são escritos depois por StampPdfAIdentification.
@@ -38,7 +38,7 @@ public static partial class PdfPowerTools
     }
 
     /// <summary>
-    /// Escreve no XMP do ficheiro salvo a parte e o nível pedidos ("1"/"2", "A"/"B"). O pacote
+    /// Escreve no XMP do arquivo salvo a parte e o nível pedidos ("1"/"2", "A"/"B"). O pacote
     /// mantém o tamanho, para a tabela xref continuar certa: a troca é de um caractere por outro, e
     /// os valores que o PDFsharp deixa por escapar (um título "Contas &amp; notas" torna o XML
     /// inválido) são escapados no lugar da indentação, com espaços de enchimento no fim do pacote.
@@ -47,7 +47,7 @@ public static partial class PdfPowerTools
     {
         byte[] bytes = File.ReadAllBytes(path);
         string raw = System.Text.Encoding.Latin1.GetString(bytes);
-        // O XMP do catálogo é o último pacote: o PDFsharp cria-o depois dos outros objectos.
+        // O XMP do catálogo é o último pacote: o PDFsharp cria-o depois dos outros objetos.
         int start = raw.LastIndexOf("<?xpacket begin", StringComparison.Ordinal);
         int end = start < 0 ? -1 : raw.IndexOf("<?xpacket end", start, StringComparison.Ordinal);
         if (end < 0) return;
@@ -72,7 +72,7 @@ public static partial class PdfPowerTools
     // ---------------------------------------------------------------
 
     /// <summary>
-    /// Texto (de um QR) como nome de ficheiro: sem os caracteres que o Windows recusa nem os de
+    /// Texto (de um QR) como nome de arquivo: sem os caracteres que o Windows recusa nem os de
     /// controlo, sem pontos e espaços nas pontas, até 80 caracteres. Vazio quer dizer "sem nome".
     /// </summary>
     private static string SanitizeFileNameSegment(string text)
@@ -86,8 +86,8 @@ public static partial class PdfPowerTools
     }
 
     /// <summary>
-    /// Ponta cheia em <paramref name="tip"/>, na direcção from→tip: comprimento de 4× headSize
-    /// (mínimo 6 pt), base com metade disso para cada lado. Sem fillColor, enche com a cor do traço.
+    /// Ponta preenchida em <paramref name="tip"/>, na direção from→tip: comprimento de 4× headSize
+    /// (mínimo 6 pt), base com metade disso para cada lado. Sem fillColor, preenche com a cor do traço.
     /// </summary>
     private static void DrawArrowHead(XGraphics gfx, XPoint from, XPoint tip, XColor color, XColor? fillColor,
         double strokeWidth, double headSize)
@@ -171,9 +171,9 @@ public static partial class PdfPowerTools
     }
 
     /// <summary>
-    /// Gráficos soltos (logótipos, carimbos, assinaturas, fotos): tinta ou cor fora das palavras,
+    /// Gráficos soltos (logotipos, carimbos, assinaturas, fotos): tinta ou cor fora das palavras,
     /// em células de 8 px ligadas através de falhas de até uma célula. Cada grupo de pelo menos
-    /// 24×24 px e menos de 60% da página sai em PNG, com as palavras que o cruzem tapadas de
+    /// 24×24 px e menos de 60% da página sai em PNG, com as palavras que o cruzem cobertas de
     /// branco (o texto é redesenhado à parte), e posicionado em pontos.
     /// </summary>
     private static IEnumerable<(double x, double y, double w, double h, byte[] pngBytes)> ExtractIsolatedGraphicRegions(
@@ -263,7 +263,7 @@ public static partial class PdfPowerTools
 
     /// <summary>
     /// Máscara de tinta de uma área do render, de qualquer SKColorType: mais escuro que darkBelow
-    /// ou, com colour, cor bem saturada (carimbos, logótipos). Transparente conta como papel.
+    /// ou, com colour, cor bem saturada (carimbos, logotipos). Transparente conta como papel.
     /// </summary>
     private static bool[] ReadInkMask(SKBitmap bmp, SKRectI area, int darkBelow, bool colour)
     {
