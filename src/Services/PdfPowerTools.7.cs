@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using SkiaSharp;
@@ -8,7 +10,7 @@ using SkiaSharp;
 namespace TaldeBex.Services;
 
 /// <summary>
-/// PdfPowerTools: PDF/A, nomes de secção, ponta de seta do editor e a leitura dos renders
+/// PdfPowerTools: PDF/A, nomes de seção, ponta de seta do editor e a leitura dos renders
 /// (página em branco, réguas, gráficos soltos, negrito) da divisão automática e da reconstrução OCR.
 /// </summary>
 public static partial class PdfPowerTools
@@ -18,7 +20,7 @@ public static partial class PdfPowerTools
     // ---------------------------------------------------------------
 
     /// <summary>
-    /// Título (ou o nome do ficheiro) e datas no Info, que o PDFsharp repete no manifesto XMP com o
+    /// Título (ou o nome do arquivo) e datas no Info, que o PDFsharp repete no manifesto XMP com o
     /// produtor; SetPdfA junta o OutputIntent GTS_PDFA1 com o perfil sRGB que o PDFsharp traz como
     /// recurso; o /ID sai sempre no trailer. O XMP é regerado ao salvar e diz sempre parte 1 /
     /// nível A, por isso a parte e o nível pedidos são escritos depois por StampPdfAIdentification.
@@ -36,16 +38,33 @@ public static partial class PdfPowerTools
     }
 
     /// <summary>
-    /// Escreve no XMP do ficheiro salvo a parte e o nível pedidos ("1"/"2", "A"/"B"). Troca-se um
-    /// caractere por outro, por isso o comprimento do stream e a tabela xref não mudam.
+    /// Escreve no XMP do arquivo salvo a parte e o nível pedidos ("1"/"2", "A"/"B"). O pacote
+    /// mantém o tamanho, para a tabela xref continuar certa: a troca é de um caractere por outro, e
+    /// os valores que o PDFsharp deixa por escapar (um título "Contas &amp; notas" torna o XML
+    /// inválido) são escapados no lugar da indentação, com espaços de enchimento no fim do pacote.
     /// </summary>
     private static void StampPdfAIdentification(string path, string part, string level)
     {
-        var latin1 = System.Text.Encoding.Latin1;
-        string raw = latin1.GetString(File.ReadAllBytes(path))
+        byte[] bytes = File.ReadAllBytes(path);
+        string raw = System.Text.Encoding.Latin1.GetString(bytes);
+        // O XMP do catálogo é o último pacote: o PDFsharp cria-o depois dos outros objetos.
+        int start = raw.LastIndexOf("<?xpacket begin", StringComparison.Ordinal);
+        int end = start < 0 ? -1 : raw.IndexOf("<?xpacket end", start, StringComparison.Ordinal);
+        if (end < 0) return;
+
+        string xmp = System.Text.Encoding.UTF8.GetString(bytes, start, end - start)
             .Replace("<pdfaid:part>1</pdfaid:part>", $"<pdfaid:part>{part}</pdfaid:part>")
             .Replace("<pdfaid:conformance>A</pdfaid:conformance>", $"<pdfaid:conformance>{level}</pdfaid:conformance>");
-        File.WriteAllBytes(path, latin1.GetBytes(raw));
+        const string tags = "rdf:li|pdf:Producer|pdf:Keywords|xmp:CreatorTool";
+        string escaped = Regex.Replace(xmp, $@"(?<=<(?:{tags})(?: [^>]*)?>).*?(?=</(?:{tags})>)",
+            m => System.Security.SecurityElement.Escape(m.Value) ?? "");
+        byte[] tidy = System.Text.Encoding.UTF8.GetBytes(Regex.Replace(escaped, @"\n[ \t]+", "\n"));
+        byte[] packet = tidy.Length <= end - start
+            ? tidy.Concat(Enumerable.Repeat((byte)' ', end - start - tidy.Length)).ToArray()
+            : System.Text.Encoding.UTF8.GetBytes(xmp);
+        if (packet.Length != end - start) return;
+        packet.CopyTo(bytes, start);
+        File.WriteAllBytes(path, bytes);
     }
 
     // ---------------------------------------------------------------
@@ -53,7 +72,7 @@ public static partial class PdfPowerTools
     // ---------------------------------------------------------------
 
     /// <summary>
-    /// Texto (de um QR) como nome de ficheiro: sem os caracteres que o Windows recusa nem os de
+    /// Texto (de um QR) como nome de arquivo: sem os caracteres que o Windows recusa nem os de
     /// controlo, sem pontos e espaços nas pontas, até 80 caracteres. Vazio quer dizer "sem nome".
     /// </summary>
     private static string SanitizeFileNameSegment(string text)
@@ -67,8 +86,8 @@ public static partial class PdfPowerTools
     }
 
     /// <summary>
-    /// Ponta cheia em <paramref name="tip"/>, na direcção from→tip: comprimento de 4× headSize
-    /// (mínimo 6 pt), base com metade disso para cada lado. Sem fillColor, enche com a cor do traço.
+    /// Ponta preenchida em <paramref name="tip"/>, na direção from→tip: comprimento de 4× headSize
+    /// (mínimo 6 pt), base com metade disso para cada lado. Sem fillColor, preenche com a cor do traço.
     /// </summary>
     private static void DrawArrowHead(XGraphics gfx, XPoint from, XPoint tip, XColor color, XColor? fillColor,
         double strokeWidth, double headSize)
@@ -152,9 +171,9 @@ public static partial class PdfPowerTools
     }
 
     /// <summary>
-    /// Gráficos soltos (logótipos, carimbos, assinaturas, fotos): tinta ou cor fora das palavras,
+    /// Gráficos soltos (logotipos, carimbos, assinaturas, fotos): tinta ou cor fora das palavras,
     /// em células de 8 px ligadas através de falhas de até uma célula. Cada grupo de pelo menos
-    /// 24×24 px e menos de 60% da página sai em PNG, com as palavras que o cruzem tapadas de
+    /// 24×24 px e menos de 60% da página sai em PNG, com as palavras que o cruzem cobertas de
     /// branco (o texto é redesenhado à parte), e posicionado em pontos.
     /// </summary>
     private static IEnumerable<(double x, double y, double w, double h, byte[] pngBytes)> ExtractIsolatedGraphicRegions(
@@ -244,7 +263,7 @@ public static partial class PdfPowerTools
 
     /// <summary>
     /// Máscara de tinta de uma área do render, de qualquer SKColorType: mais escuro que darkBelow
-    /// ou, com colour, cor bem saturada (carimbos, logótipos). Transparente conta como papel.
+    /// ou, com colour, cor bem saturada (carimbos, logotipos). Transparente conta como papel.
     /// </summary>
     private static bool[] ReadInkMask(SKBitmap bmp, SKRectI area, int darkBelow, bool colour)
     {
