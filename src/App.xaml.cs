@@ -271,7 +271,10 @@ namespace TaldeBex
         private bool OfferInstall()
         {
             var window = new InstallerWindow(true);
+            // The offer is the only window yet: closing it must not end the app.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             window.ShowDialog();
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
             switch (window.Outcome)
             {
                 case InstallerOutcome.Installed:

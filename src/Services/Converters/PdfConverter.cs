@@ -358,8 +358,8 @@ namespace TaldeBex.Services.Converters
 
                 for (uint i = 0; i < (uint)pageCount; i++)
                 {
-                    // Each page is rendered with its longest side capped at 1240 pixels. This caps
-                    // the pixel count before the JPEG compression tries to fit the page budget.
+                    // Each page is rendered 1240 pixels wide. This caps the pixel count
+                    // before the JPEG compression tries to fit the page budget.
                     var rendered = await PdfRenderHelper.RenderPageToPngBytesAsync(sourcePath, i, targetWidth: 1240);
                     using var skBmp = SKBitmap.Decode(rendered);
                     var imgBytes = ImageConverter.CompressImageSmart(skBmp, ".jpg", perPageBudget, rasterQuality).Item1;

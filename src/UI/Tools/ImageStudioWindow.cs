@@ -296,7 +296,10 @@ public sealed class ImageStudioWindow : Window
         switch (_mode)
         {
             case "crop":
-                Apply(img => ImageConverter.CropBitmap(img, SKRectI.Round(rect)));
+                // A drag along or outside an edge rounds to an empty area: nothing to crop.
+                var area = SKRectI.Round(rect);
+                if (area.Width < 1 || area.Height < 1) return;
+                Apply(img => ImageConverter.CropBitmap(img, area));
                 break;
             case "redact":
                 // Same pixelation as the PDF redaction, with the box given as fractions of the image.

@@ -25,7 +25,6 @@ public class InstallServiceTests
         Assert.False(InstallService.IsSetupFileName(null));
     }
 
-    [Collection("user folders")]
     public sealed class Offer : IDisposable
     {
         private readonly TempUserFolders _folders = new();

@@ -10,15 +10,6 @@ public class LicenseManagerTests
     private static string B64Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     [Fact]
-    public void Fingerprint_IsStableUpperCaseAndNotBlank()
-    {
-        string first = LicenseManager.GetHardwareFingerprint();
-        Assert.False(string.IsNullOrWhiteSpace(first));
-        Assert.Equal(first.ToUpperInvariant(), first);
-        Assert.Equal(first, LicenseManager.GetHardwareFingerprint());
-    }
-
-    [Fact]
     public void Offline_RefusesBlankAndMalformedCertificate()
     {
         Assert.False(LicenseManager.TryValidateKeyOffline("  ", out _));

@@ -3,7 +3,6 @@ using TaldeBex.Services;
 
 namespace TaldeBex.Tests.Settings;
 
-[Collection("user folders")]
 public sealed class SettingsStoreTests : IDisposable
 {
     private readonly TempUserFolders _folders = new();

@@ -24,7 +24,3 @@ public sealed class TempUserFolders : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _data);
     }
 }
-
-// As classes que mexem nas variáveis de ambiente não correm em paralelo entre si.
-[CollectionDefinition("user folders")]
-public sealed class UserFoldersCollection;

@@ -3,7 +3,6 @@ using TaldeBex.Tests.Settings;
 
 namespace TaldeBex.Tests.Update;
 
-[Collection("user folders")]
 public sealed class UpdateServiceTests : IDisposable
 {
     private readonly TempUserFolders _folders = new();
