@@ -434,7 +434,7 @@ public sealed class PdfEditorWindow : Window
     }
 
     #region Utilidades
-    private static BitmapImage Decode(byte[] bytes)
+    internal static BitmapImage Decode(byte[] bytes)
     {
         var bmp = new BitmapImage();
         using (var ms = new MemoryStream(bytes)) { bmp.BeginInit(); bmp.CacheOption = BitmapCacheOption.OnLoad; bmp.StreamSource = ms; bmp.EndInit(); }

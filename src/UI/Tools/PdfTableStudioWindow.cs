@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using TaldeBex.Models;
@@ -27,7 +26,7 @@ namespace TaldeBex.UI.Tools;
 /// </summary>
 public sealed class PdfTableStudioWindow : Window
 {
-    // Freeze, AccentBrush, DangerBrush, Btn e Card vêm do editor de PDF (mesmo visual).
+    // Freeze, AccentBrush, DangerBrush, Btn, Card e Decode vêm do editor de PDF (mesmo visual).
     private static T Freeze<T>(T f) where T : Freezable => PdfEditorWindow.Freeze(f);
     private static readonly Brush AccentBrush = PdfEditorWindow.AccentBrush;
     private static readonly Brush TokenBrush = Freeze(new SolidColorBrush(Color.FromArgb(0x30, 0x02, 0x84, 0xC7)));
@@ -179,10 +178,7 @@ public sealed class PdfTableStudioWindow : Window
         {
             var png = await PdfRenderHelper.RenderPageToPngBytesAsync(_pdfPath, (uint)(page.PageNumber - 1), 1400);
             if (page != Current) return;
-            var bmp = new BitmapImage();
-            using (var ms = new MemoryStream(png)) { bmp.BeginInit(); bmp.CacheOption = BitmapCacheOption.OnLoad; bmp.StreamSource = ms; bmp.EndInit(); }
-            bmp.Freeze();
-            _pageImage.Source = bmp;
+            _pageImage.Source = PdfEditorWindow.Decode(png);
             DrawOverlay();
         }
         catch (Exception ex) { SetStatus("Erro ao renderizar página: " + ex.Message, true); }

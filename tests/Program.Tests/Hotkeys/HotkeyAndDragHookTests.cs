@@ -6,15 +6,10 @@ namespace TaldeBex.Tests.Hotkeys;
 public class HotkeyAndDragHookTests
 {
     [Fact]
-    public void ParseHotkey_ReadsSettingsValues_AndTurnsOffForDesativado()
+    public void ParseHotkey_ReadsSettingsValues_AndRefusesDesativadoOrABareKey()
     {
         Assert.Equal((true, false, true, 'S'), HotkeyAndDragHook.ParseHotkey("Ctrl+Shift+S"));
         Assert.Null(HotkeyAndDragHook.ParseHotkey("Desativado"));
-    }
-
-    [Fact]
-    public void ParseHotkey_RejectsKeyWithoutModifier()
-    {
         Assert.Null(HotkeyAndDragHook.ParseHotkey("S"));
     }
 
