@@ -1105,6 +1105,8 @@ namespace TaldeBex.Services.Converters
         private static List<Style> GetStyleChain(string? styleId, StyleCache cache)
         {
             var chain = new List<Style>();
+            if (string.IsNullOrWhiteSpace(styleId))
+                styleId = cache.Styles.Values.FirstOrDefault(s => s.Type?.Value == StyleValues.Paragraph && s.Default?.Value == true)?.StyleId?.Value;
             if (string.IsNullOrWhiteSpace(styleId)) return chain;
 
             // The visited set and the 16-entry cap stop basedOn cycles or very long chains from
@@ -1990,9 +1992,9 @@ namespace TaldeBex.Services.Converters
             var current = new WrappedLine { IsFirstLine = true };
             var firstOffset = para.FirstLineIndentPt;
 
-            // A negative first-line indent, which is a hanging indent, widens the first line. The
-            // result is floored at 20pt.
-            double GetAvailWidth(bool first) => Math.Max(20, boxWidth - (first ? firstOffset : 0));
+            // A negative first-line indent, which is a hanging indent, widens the first line unless
+            // a list marker occupies the hanging space. The result is floored at 20pt.
+            double GetAvailWidth(bool first) => Math.Max(20, boxWidth - (first && string.IsNullOrEmpty(para.ListMarker) ? firstOffset : 0));
 
             void FinalizeLine(bool hardBreak)
             {
@@ -2314,7 +2316,9 @@ namespace TaldeBex.Services.Converters
             double weightSum = Math.Max(1, table.ColumnWeights.Sum());
             // Column widths are proportional. For weights 100 and 300 with 400pt usable width,
             // this gives 100pt and 300pt.
-            double[] colWidths = table.ColumnWeights.Select(w => usableWidth * (w / weightSum)).ToArray();
+            double[] colWidths = table.ColumnWeights.Count > 0
+                ? table.ColumnWeights.Select(w => usableWidth * (w / weightSum)).ToArray()
+                : new[] { usableWidth };
 
             var repeatingHeaderRows = new List<LayoutTableRow>();
             foreach (var row in table.Rows)
