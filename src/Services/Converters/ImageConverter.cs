@@ -206,7 +206,7 @@ public class ImageConverter : IFileConverter
         // Only the first frame is used, so multi-frame TIFF or GIF input becomes a single image.
         // OnLoad reads all pixels before the stream is disposed at the end of this method.
         var frame = WpfBitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
-        var converted = new System.Windows.Media.Imaging.FormatConvertedBitmap(frame, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+        var converted = new System.Windows.Media.Imaging.FormatConvertedBitmap(frame, System.Windows.Media.PixelFormats.Pbgra32, null, 0);
         int w = converted.PixelWidth, h = converted.PixelHeight;
         int stride = w * 4;
         // This is a tightly packed buffer: stride is width × 4 with no row padding. Example: a
@@ -251,7 +251,7 @@ public class ImageConverter : IFileConverter
         // rows stay aligned.
         var wpfBmp = WpfBitmapSource.Create(
             source.Width, source.Height, 96, 96,
-            System.Windows.Media.PixelFormats.Bgra32, null,
+            source.AlphaType == SKAlphaType.Premul ? System.Windows.Media.PixelFormats.Pbgra32 : System.Windows.Media.PixelFormats.Bgra32, null,
             source.GetPixels(),
             source.RowBytes * source.Height,
             source.RowBytes);
