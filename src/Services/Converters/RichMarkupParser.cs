@@ -231,8 +231,8 @@ public static class RichMarkupParser
                                    ct.StartsWith(">", StringComparison.Ordinal) ||
                                    IsHorizontalRule(ct) ||
                                    Regex.IsMatch(ct, @"^#{1,6}\s+") ||
-                                   Regex.IsMatch(currentLine, @"^\s*[-*+]\s+") ||
-                                   Regex.IsMatch(currentLine, @"^\s*\d+[.)]\s+") ||
+                                   Regex.IsMatch(currentLine, @"^\s*[-*+]\s+.") ||
+                                   Regex.IsMatch(currentLine, @"^\s*\d+[.)]\s+.") ||
                                    (ct.Contains('|') && i + 1 < lines.Length && IsMarkdownTableSeparator(lines[i + 1]));
 
                 if (isBlockStart) break;
@@ -778,8 +778,17 @@ public static class RichMarkupParser
                 // image block appears after it in document order.
                 if (target.Spans.Any(s => !string.IsNullOrWhiteSpace(s.Text)))
                 {
-                    doc.Blocks.Add(target);
-                    target = new RichParagraph { Align = target.Align, IndentLevel = target.IndentLevel };
+                    // The text before the image keeps the block's look and marker; the rest stays in
+                    // target, which the caller adds after the image, without a second marker.
+                    var before = new RichParagraph
+                    {
+                        HeadingLevel = target.HeadingLevel, ListMarker = target.ListMarker, IndentLevel = target.IndentLevel,
+                        IsBlockquote = target.IsBlockquote, Align = target.Align, BgHexColor = target.BgHexColor
+                    };
+                    before.Spans.AddRange(target.Spans);
+                    target.Spans.Clear();
+                    target.ListMarker = null;
+                    doc.Blocks.Add(before);
                 }
                 var imgBlock = TryBuildHtmlImage(node, baseDir);
                 if (imgBlock != null) doc.Blocks.Add(imgBlock);
@@ -1239,16 +1248,29 @@ public static class RichMarkupParser
                 else if (maxFont >= bodySz * 1.28) heading = 2;
                 else if (maxFont >= bodySz * 1.12 && simpleBold && joined.Length < 120) heading = 3;
 
+                void CutLeadingChars(int count)
+                {
+                    bool leading = true;
+                    foreach (var sp in el.Spans)
+                    {
+                        if (count <= 0) break;
+                        string t = leading ? sp.Text.TrimStart() : sp.Text;
+                        if (t.Length > 0) leading = false;
+                        int cut = Math.Min(count, t.Length);
+                        sp.Text = t[cut..];
+                        count -= cut;
+                    }
+                }
+
                 string? listMarker = null;
                 if (heading == 0)
                 {
                     if (joined.StartsWith("• ") || joined.StartsWith("- ") || joined.StartsWith("* ") || joined.StartsWith("▪ "))
                     {
                         listMarker = "•";
-                        // This assumes the bullet and its following space sit at the start of the
-                        // first span. Two characters are cut after leading whitespace, so a bullet
-                        // split across spans loses text from the first span instead.
-                        el.Spans[0].Text = el.Spans[0].Text.TrimStart()[2..];
+                        // Two characters, the bullet and its following space, are cut after leading
+                        // whitespace, even when they are split across spans.
+                        CutLeadingChars(2);
                     }
                     else
                     {
@@ -1259,7 +1281,7 @@ public static class RichMarkupParser
                             // the Markdown path, which rewrites it as "3.".
                             listMarker = numMatch.Groups[1].Value;
                             if (el.Spans[0].Text.TrimStart().StartsWith(numMatch.Groups[1].Value))
-                                el.Spans[0].Text = el.Spans[0].Text.TrimStart()[numMatch.Length..];
+                                CutLeadingChars(numMatch.Length);
                         }
                     }
                 }
