@@ -765,10 +765,10 @@ namespace TaldeBex.Services.Converters
                     // sheetIdx only advances when a name is missing, so unnamed tables are
                     // numbered Planilha1, Planilha2 in order among themselves.
                     var tab = new SpreadsheetTab { Name = table.Attribute(tableNs + "name")?.Value ?? $"Planilha{sheetIdx++}" };
-                    foreach (var row in table.Elements(tableNs + "table-row"))
+                    foreach (var row in table.Descendants(tableNs + "table-row"))
                     {
                         var rowVal = new List<string>();
-                        foreach (var cell in row.Elements(tableNs + "table-cell"))
+                        foreach (var cell in row.Elements().Where(e => e.Name == tableNs + "table-cell" || e.Name == tableNs + "covered-table-cell"))
                         {
                             // Repeated cells are capped at 50, because ODS files often pad rows
                             // with one cell repeated up to the last column; without the cap one
