@@ -255,6 +255,10 @@ public class SubtitleAndArchiveConverter : IFileConverter
             {
                 SafeArchiveExtractor.ExtractTarFile(archivePath, tempExtractDir);
             }
+            else if (lower.EndsWith(".gz"))
+            {
+                SafeArchiveExtractor.DecompressGzipFile(archivePath, Path.Combine(tempExtractDir, StripArchiveExtension(archivePath)));
+            }
 
             string baseName = StripArchiveExtension(archivePath);
             string outputPath = ImageConverter.GetUniqueFilePath(dir, baseName, targetExt, settings.OverwriteExisting);
