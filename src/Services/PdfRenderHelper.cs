@@ -242,91 +242,87 @@ namespace TaldeBex.Services
         public static List<ExtractedPage> ExtractStructuredPages(string pdfPath)
         {
             var result = new List<ExtractedPage>();
-            try
+            using var doc = UglyToad.PdfPig.PdfDocument.Open(pdfPath);
+            foreach (var page in doc.GetPages())
             {
-                using var doc = UglyToad.PdfPig.PdfDocument.Open(pdfPath);
-                foreach (var page in doc.GetPages())
+                var words = page.GetWords().ToList();
+                var extracted = new ExtractedPage { PageNumber = page.Number };
+
+                // With no positioned words, the whole trimmed page text becomes one line and
+                // one single-cell row; a blank page still adds an empty entry so page numbers
+                // stay complete.
+                if (words.Count == 0)
                 {
-                    var words = page.GetWords().ToList();
-                    var extracted = new ExtractedPage { PageNumber = page.Number };
-
-                    // With no positioned words, the whole trimmed page text becomes one line and
-                    // one single-cell row; a blank page still adds an empty entry so page numbers
-                    // stay complete.
-                    if (words.Count == 0)
+                    if (!string.IsNullOrWhiteSpace(page.Text))
                     {
-                        if (!string.IsNullOrWhiteSpace(page.Text))
-                        {
-                            extracted.Lines.Add(page.Text.Trim());
-                            extracted.Rows.Add(new List<string> { page.Text.Trim() });
-                        }
-                        result.Add(extracted);
-                        continue;
+                        extracted.Lines.Add(page.Text.Trim());
+                        extracted.Rows.Add(new List<string> { page.Text.Trim() });
                     }
-
-                    // ── Group into rows ──
-                    var byBottomDesc = words.OrderByDescending(w => w.BoundingBox.Bottom).ToList();
-                    var rowGroups = new List<List<UglyToad.PdfPig.Content.Word>>();
-                    foreach (var w in byBottomDesc)
-                    {
-                        double wBottom = w.BoundingBox.Bottom;
-                        // A word joins the first row whose first word's bottom is within 4.5pt of
-                        // its own; rows are compared to that first word only, so a slowly drifting
-                        // baseline starts a new row rather than chaining. Words come top-down
-                        // because PDF y grows upward, so row order is reading order.
-                        var grp = rowGroups.FirstOrDefault(g => Math.Abs(g[0].BoundingBox.Bottom - wBottom) <= 4.5);
-                        if (grp != null) grp.Add(w);
-                        else rowGroups.Add(new List<UglyToad.PdfPig.Content.Word> { w });
-                    }
-
-                    var rowSegments = new List<List<RowSegment>>(rowGroups.Count);
-                    foreach (var rg in rowGroups)
-                    {
-                        var ordered = rg.OrderBy(w => w.BoundingBox.Left).ToList();
-                        extracted.Lines.Add(string.Join(" ", ordered.Select(w => w.Text)));
-                        rowSegments.Add(BuildRowSegments(ordered));
-                    }
-
-                    // Column anchors come only from rows that split into several segments.
-                    var anchors = ClusterColumnAnchors(rowSegments.Where(r => r.Count >= 2).SelectMany(r => r.Select(s => s.Left)));
-
-                    // Anchors are pooled from every multi-segment row on the page; fewer than 2
-                    // means no column structure, and more than 24 is treated as scattered text
-                    // rather than a grid, so rows fall back to their raw segments.
-                    if (anchors.Count >= 2 && anchors.Count <= 24)
-                    {
-                        foreach (var segs in rowSegments)
-                        {
-                            // A single wide segment is running text, not a table row.
-                            if (segs.Count == 1 && segs[0].Right - segs[0].Left > page.Width * 0.45)
-                            {
-                                extracted.Rows.Add(new List<string> { segs[0].Text });
-                                continue;
-                            }
-
-                            var cells = Enumerable.Repeat(string.Empty, anchors.Count).ToList();
-                            foreach (var seg in segs)
-                            {
-                                int nearest = FindNearestAnchor(seg.Left, anchors);
-                                // Several segments nearest the same anchor share one cell, joined
-                                // with a space in left-to-right order, so no text is dropped when
-                                // a row has more segments than columns.
-                                cells[nearest] = string.IsNullOrEmpty(cells[nearest]) ? seg.Text : cells[nearest] + " " + seg.Text;
-                            }
-                            while (cells.Count > 1 && string.IsNullOrEmpty(cells[^1])) cells.RemoveAt(cells.Count - 1);
-                            extracted.Rows.Add(cells);
-                        }
-                    }
-                    else
-                    {
-                        foreach (var segs in rowSegments)
-                            extracted.Rows.Add(segs.Select(s => s.Text).ToList());
-                    }
-
                     result.Add(extracted);
+                    continue;
                 }
+
+                // ── Group into rows ──
+                var byBottomDesc = words.OrderByDescending(w => w.BoundingBox.Bottom).ToList();
+                var rowGroups = new List<List<UglyToad.PdfPig.Content.Word>>();
+                foreach (var w in byBottomDesc)
+                {
+                    double wBottom = w.BoundingBox.Bottom;
+                    // A word joins the first row whose first word's bottom is within 4.5pt of
+                    // its own; rows are compared to that first word only, so a slowly drifting
+                    // baseline starts a new row rather than chaining. Words come top-down
+                    // because PDF y grows upward, so row order is reading order.
+                    var grp = rowGroups.FirstOrDefault(g => Math.Abs(g[0].BoundingBox.Bottom - wBottom) <= 4.5);
+                    if (grp != null) grp.Add(w);
+                    else rowGroups.Add(new List<UglyToad.PdfPig.Content.Word> { w });
+                }
+
+                var rowSegments = new List<List<RowSegment>>(rowGroups.Count);
+                foreach (var rg in rowGroups)
+                {
+                    var ordered = rg.OrderBy(w => w.BoundingBox.Left).ToList();
+                    extracted.Lines.Add(string.Join(" ", ordered.Select(w => w.Text)));
+                    rowSegments.Add(BuildRowSegments(ordered));
+                }
+
+                // Column anchors come only from rows that split into several segments.
+                var anchors = ClusterColumnAnchors(rowSegments.Where(r => r.Count >= 2).SelectMany(r => r.Select(s => s.Left)));
+
+                // Anchors are pooled from every multi-segment row on the page; fewer than 2
+                // means no column structure, and more than 24 is treated as scattered text
+                // rather than a grid, so rows fall back to their raw segments.
+                if (anchors.Count >= 2 && anchors.Count <= 24)
+                {
+                    foreach (var segs in rowSegments)
+                    {
+                        // A single wide segment is running text, not a table row.
+                        if (segs.Count == 1 && segs[0].Right - segs[0].Left > page.Width * 0.45)
+                        {
+                            extracted.Rows.Add(new List<string> { segs[0].Text });
+                            continue;
+                        }
+
+                        var cells = Enumerable.Repeat(string.Empty, anchors.Count).ToList();
+                        foreach (var seg in segs)
+                        {
+                            int nearest = FindNearestAnchor(seg.Left, anchors);
+                            // Several segments nearest the same anchor share one cell, joined
+                            // with a space in left-to-right order, so no text is dropped when
+                            // a row has more segments than columns.
+                            cells[nearest] = string.IsNullOrEmpty(cells[nearest]) ? seg.Text : cells[nearest] + " " + seg.Text;
+                        }
+                        while (cells.Count > 1 && string.IsNullOrEmpty(cells[^1])) cells.RemoveAt(cells.Count - 1);
+                        extracted.Rows.Add(cells);
+                    }
+                }
+                else
+                {
+                    foreach (var segs in rowSegments)
+                        extracted.Rows.Add(segs.Select(s => s.Text).ToList());
+                }
+
+                result.Add(extracted);
             }
-            catch { }
             return result;
         }
 
@@ -379,197 +375,193 @@ namespace TaldeBex.Services
         public static List<RichPdfPage> ExtractRichPages(string pdfPath, bool ocrFallbackIfEmpty = true)
         {
             var result = new List<RichPdfPage>();
-            try
+            using var doc = UglyToad.PdfPig.PdfDocument.Open(pdfPath);
+            foreach (var page in doc.GetPages())
             {
-                using var doc = UglyToad.PdfPig.PdfDocument.Open(pdfPath);
-                foreach (var page in doc.GetPages())
+                var rich = new RichPdfPage
                 {
-                    var rich = new RichPdfPage
+                    PageNumber = page.Number,
+                    WidthPt = page.Width,
+                    HeightPt = page.Height,
+                    BodyMedianFontSize = 11.0
+                };
+
+                // ── Embedded images (logos, charts, scan backgrounds, …) ──
+                var images = ExtractPageImages(page);
+
+                var words = page.GetWords().ToList();
+
+                if (words.Count == 0)
+                {
+                    // No words found: fall back to the raw page text, else to OCR.
+                    if (!string.IsNullOrWhiteSpace(page.Text))
                     {
-                        PageNumber = page.Number,
-                        WidthPt = page.Width,
-                        HeightPt = page.Height,
-                        BodyMedianFontSize = 11.0
-                    };
-
-                    // ── Embedded images (logos, charts, scan backgrounds, …) ──
-                    var images = ExtractPageImages(page);
-
-                    var words = page.GetWords().ToList();
-
-                    if (words.Count == 0)
-                    {
-                        // No words found: fall back to the raw page text, else to OCR.
-                        if (!string.IsNullOrWhiteSpace(page.Text))
+                        // One element per non-empty text line, stacked from the top margin.
+                        double oy = 40.0;
+                        foreach (var l in page.Text.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            // One element per non-empty text line, stacked from the top margin.
+                            var t = l.Trim();
+                            if (t.Length == 0) continue;
+                            var el = new RichPdfElement { TopPt = oy, LeftPt = 40, RightPt = page.Width - 40 };
+                            el.Spans.Add(new RichPdfSpan { Text = t, FontSize = 11.0 });
+                            rich.Elements.Add(el);
+                            oy += 15;
+                        }
+                    }
+                    else if (ocrFallbackIfEmpty)
+                    {
+                        // PdfPig page numbers start at 1 while Windows.Data.Pdf indexes from
+                        // 0.
+                        var ocrLines = TryOcrPdfPage(pdfPath, (uint)(page.Number - 1));
+                        if (ocrLines.Count > 0)
+                        {
+                            // A single image covering most of the page is the scan itself;
+                            // the OCR text replaces it. Other images are kept.
+                            double pageArea = Math.Max(1.0, page.Width * page.Height);
+                            // Only a single image covering at least 80% of the page area is
+                            // taken to be the scan; with two or more images all are kept
+                            // alongside the OCR text.
+                            if (images.Count == 1 && images[0].ImageWidthPt * images[0].ImageHeightPt >= pageArea * 0.8)
+                                images.Clear();
+
                             double oy = 40.0;
-                            foreach (var l in page.Text.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries))
+                            foreach (var l in ocrLines)
                             {
-                                var t = l.Trim();
-                                if (t.Length == 0) continue;
                                 var el = new RichPdfElement { TopPt = oy, LeftPt = 40, RightPt = page.Width - 40 };
-                                el.Spans.Add(new RichPdfSpan { Text = t, FontSize = 11.0 });
+                                el.Spans.Add(new RichPdfSpan { Text = l, FontSize = 11.0 });
                                 rich.Elements.Add(el);
                                 oy += 15;
                             }
                         }
-                        else if (ocrFallbackIfEmpty)
-                        {
-                            // PdfPig page numbers start at 1 while Windows.Data.Pdf indexes from
-                            // 0.
-                            var ocrLines = TryOcrPdfPage(pdfPath, (uint)(page.Number - 1));
-                            if (ocrLines.Count > 0)
-                            {
-                                // A single image covering most of the page is the scan itself;
-                                // the OCR text replaces it. Other images are kept.
-                                double pageArea = Math.Max(1.0, page.Width * page.Height);
-                                // Only a single image covering at least 80% of the page area is
-                                // taken to be the scan; with two or more images all are kept
-                                // alongside the OCR text.
-                                if (images.Count == 1 && images[0].ImageWidthPt * images[0].ImageHeightPt >= pageArea * 0.8)
-                                    images.Clear();
-
-                                double oy = 40.0;
-                                foreach (var l in ocrLines)
-                                {
-                                    var el = new RichPdfElement { TopPt = oy, LeftPt = 40, RightPt = page.Width - 40 };
-                                    el.Spans.Add(new RichPdfSpan { Text = l, FontSize = 11.0 });
-                                    rich.Elements.Add(el);
-                                    oy += 15;
-                                }
-                            }
-                        }
-                        // Remaining extracted images still go in, in reading order.
-                        rich.Elements.AddRange(images);
-                        // Sort is not stable, so elements with equal TopPt may change order.
-                        rich.Elements.Sort((a, b) => a.TopPt.CompareTo(b.TopPt));
-                        result.Add(rich);
-                        continue;
                     }
-
-                    // ── Body font-size stats ──
-                    var sizes = new List<double>();
-                    foreach (var w in words)
-                        foreach (var ltr in w.Letters)
-                        {
-                            // PointSize accounts for the text matrix; when it is 0 the raw font
-                            // size is used instead.
-                            double s2 = ltr.PointSize > 0 ? ltr.PointSize : ltr.FontSize;
-                            if (s2 > 1.0 && s2 < 120.0) sizes.Add(s2);
-                        }
-                    if (sizes.Count > 0)
-                    {
-                        sizes.Sort();
-                        // Upper median: with 4 sizes the index is 2, the third smallest. Sizes at
-                        // or below 1pt or at or above 120pt are ignored as degenerate; if none
-                        // remain, the 11pt default stays.
-                        rich.BodyMedianFontSize = sizes[sizes.Count / 2];
-                    }
-
-                    // ── Group into rows ──
-                    var byBottomDesc = words.OrderByDescending(w => w.BoundingBox.Bottom).ToList();
-                    var rowGroups = new List<List<UglyToad.PdfPig.Content.Word>>();
-                    foreach (var w in byBottomDesc)
-                    {
-                        double wBottom = w.BoundingBox.Bottom;
-                        // Same 4.5pt row test as the structured extractor: comparison is against
-                        // each group's first word, and groups are created in descending-bottom
-                        // order, so rowMeta runs top of page to bottom.
-                        var grp = rowGroups.FirstOrDefault(g => Math.Abs(g[0].BoundingBox.Bottom - wBottom) <= 4.5);
-                        if (grp != null) grp.Add(w);
-                        else rowGroups.Add(new List<UglyToad.PdfPig.Content.Word> { w });
-                    }
-
-                    var rowMeta = new List<(List<UglyToad.PdfPig.Content.Word> ordered, List<RowSegment> segs, double top, double left, double right)>(rowGroups.Count);
-
-                    foreach (var rg in rowGroups)
-                    {
-                        var ordered = rg.OrderBy(w => w.BoundingBox.Left).ToList();
-                        var segs = BuildRowSegments(ordered);
-
-                        double top = ordered.Max(w => w.BoundingBox.Top);
-                        // PdfPig y runs bottom-up; page height minus the highest word top gives a
-                        // top-down offset, clamped at 0 for text that sits above the page box.
-                        double topPt = Math.Max(0.0, page.Height - top);
-                        double left = ordered[0].BoundingBox.Left;
-                        double right = ordered.Max(w => w.BoundingBox.Right);
-                        rowMeta.Add((ordered, segs, topPt, left, right));
-                    }
-
-                    int i = 0;
-                    while (i < rowMeta.Count)
-                    {
-                        // A table needs at least two consecutive rows that each split into two or
-                        // more segments; a single multi-segment row falls through to the paragraph
-                        // lane below.
-                        if (rowMeta[i].segs.Count >= 2)
-                        {
-                            var tableRowStart = i;
-                            var j = i + 1;
-                            while (j < rowMeta.Count && rowMeta[j].segs.Count >= 2) j++;
-                            int tableRowCount = j - tableRowStart;
-
-                            if (tableRowCount >= 2)
-                            {
-                                var meta = rowMeta.GetRange(tableRowStart, tableRowCount);
-                                var allPositions = meta.SelectMany(r => r.segs.Select(s => s.Left));
-                                var anchors = ClusterColumnAnchors(allPositions);
-
-                                // Unlike the structured extractor, anchors here come only from
-                                // this run of rows, and trailing empty cells are kept so every
-                                // grid row has anchors.Count cells.
-                                if (anchors.Count >= 2 && anchors.Count <= 24)
-                                {
-                                    var gridRows = new List<List<string>>(tableRowCount);
-                                    foreach (var (_, segs, _, _, _) in meta)
-                                    {
-                                        var cells = Enumerable.Repeat(string.Empty, anchors.Count).ToList();
-                                        foreach (var seg in segs)
-                                        {
-                                            int nearest = FindNearestAnchor(seg.Left, anchors);
-                                            cells[nearest] = string.IsNullOrEmpty(cells[nearest]) ? seg.Text : cells[nearest] + " " + seg.Text;
-                                        }
-                                        gridRows.Add(cells);
-                                    }
-
-                                    var tableEl = new RichPdfElement
-                                    {
-                                        TopPt = meta[0].top,
-                                        LeftPt = meta.Min(r => r.left),
-                                        RightPt = meta.Max(r => r.right),
-                                        IsTable = true,
-                                        TableRows = gridRows
-                                    };
-                                    rich.Elements.Add(tableEl);
-                                    // Skipping to j consumes the whole run; if the anchor test
-                                    // fails, i is not advanced here and the first row of the run
-                                    // is emitted as a paragraph, then the next row is re-examined
-                                    // as a possible table start.
-                                    i = j;
-                                    continue;
-                                }
-                            }
-                        }
-
-                        // ── Paragraph lane: one text element per visual row ──
-                        var (ordered, _, top, left, right) = rowMeta[i];
-                        var para = new RichPdfElement { TopPt = top, LeftPt = left, RightPt = right };
-                        BuildSpansForLine(ordered, rich.BodyMedianFontSize, para.Spans);
-                        if (para.Spans.Count > 0) rich.Elements.Add(para);
-                        i++;
-                    }
-
-                    // Merge in the extracted images for this page and sort everything back to reading order.
+                    // Remaining extracted images still go in, in reading order.
                     rich.Elements.AddRange(images);
-                    // Images carry their own top-down TopPt, so one sort interleaves them with
-                    // text rows; equal tops may swap because List.Sort is not stable.
+                    // Sort is not stable, so elements with equal TopPt may change order.
                     rich.Elements.Sort((a, b) => a.TopPt.CompareTo(b.TopPt));
-
                     result.Add(rich);
+                    continue;
                 }
+
+                // ── Body font-size stats ──
+                var sizes = new List<double>();
+                foreach (var w in words)
+                    foreach (var ltr in w.Letters)
+                    {
+                        // PointSize accounts for the text matrix; when it is 0 the raw font
+                        // size is used instead.
+                        double s2 = ltr.PointSize > 0 ? ltr.PointSize : ltr.FontSize;
+                        if (s2 > 1.0 && s2 < 120.0) sizes.Add(s2);
+                    }
+                if (sizes.Count > 0)
+                {
+                    sizes.Sort();
+                    // Upper median: with 4 sizes the index is 2, the third smallest. Sizes at
+                    // or below 1pt or at or above 120pt are ignored as degenerate; if none
+                    // remain, the 11pt default stays.
+                    rich.BodyMedianFontSize = sizes[sizes.Count / 2];
+                }
+
+                // ── Group into rows ──
+                var byBottomDesc = words.OrderByDescending(w => w.BoundingBox.Bottom).ToList();
+                var rowGroups = new List<List<UglyToad.PdfPig.Content.Word>>();
+                foreach (var w in byBottomDesc)
+                {
+                    double wBottom = w.BoundingBox.Bottom;
+                    // Same 4.5pt row test as the structured extractor: comparison is against
+                    // each group's first word, and groups are created in descending-bottom
+                    // order, so rowMeta runs top of page to bottom.
+                    var grp = rowGroups.FirstOrDefault(g => Math.Abs(g[0].BoundingBox.Bottom - wBottom) <= 4.5);
+                    if (grp != null) grp.Add(w);
+                    else rowGroups.Add(new List<UglyToad.PdfPig.Content.Word> { w });
+                }
+
+                var rowMeta = new List<(List<UglyToad.PdfPig.Content.Word> ordered, List<RowSegment> segs, double top, double left, double right)>(rowGroups.Count);
+
+                foreach (var rg in rowGroups)
+                {
+                    var ordered = rg.OrderBy(w => w.BoundingBox.Left).ToList();
+                    var segs = BuildRowSegments(ordered);
+
+                    double top = ordered.Max(w => w.BoundingBox.Top);
+                    // PdfPig y runs bottom-up; page height minus the highest word top gives a
+                    // top-down offset, clamped at 0 for text that sits above the page box.
+                    double topPt = Math.Max(0.0, page.Height - top);
+                    double left = ordered[0].BoundingBox.Left;
+                    double right = ordered.Max(w => w.BoundingBox.Right);
+                    rowMeta.Add((ordered, segs, topPt, left, right));
+                }
+
+                int i = 0;
+                while (i < rowMeta.Count)
+                {
+                    // A table needs at least two consecutive rows that each split into two or
+                    // more segments; a single multi-segment row falls through to the paragraph
+                    // lane below.
+                    if (rowMeta[i].segs.Count >= 2)
+                    {
+                        var tableRowStart = i;
+                        var j = i + 1;
+                        while (j < rowMeta.Count && rowMeta[j].segs.Count >= 2) j++;
+                        int tableRowCount = j - tableRowStart;
+
+                        if (tableRowCount >= 2)
+                        {
+                            var meta = rowMeta.GetRange(tableRowStart, tableRowCount);
+                            var allPositions = meta.SelectMany(r => r.segs.Select(s => s.Left));
+                            var anchors = ClusterColumnAnchors(allPositions);
+
+                            // Unlike the structured extractor, anchors here come only from
+                            // this run of rows, and trailing empty cells are kept so every
+                            // grid row has anchors.Count cells.
+                            if (anchors.Count >= 2 && anchors.Count <= 24)
+                            {
+                                var gridRows = new List<List<string>>(tableRowCount);
+                                foreach (var (_, segs, _, _, _) in meta)
+                                {
+                                    var cells = Enumerable.Repeat(string.Empty, anchors.Count).ToList();
+                                    foreach (var seg in segs)
+                                    {
+                                        int nearest = FindNearestAnchor(seg.Left, anchors);
+                                        cells[nearest] = string.IsNullOrEmpty(cells[nearest]) ? seg.Text : cells[nearest] + " " + seg.Text;
+                                    }
+                                    gridRows.Add(cells);
+                                }
+
+                                var tableEl = new RichPdfElement
+                                {
+                                    TopPt = meta[0].top,
+                                    LeftPt = meta.Min(r => r.left),
+                                    RightPt = meta.Max(r => r.right),
+                                    IsTable = true,
+                                    TableRows = gridRows
+                                };
+                                rich.Elements.Add(tableEl);
+                                // Skipping to j consumes the whole run; if the anchor test
+                                // fails, i is not advanced here and the first row of the run
+                                // is emitted as a paragraph, then the next row is re-examined
+                                // as a possible table start.
+                                i = j;
+                                continue;
+                            }
+                        }
+                    }
+
+                    // ── Paragraph lane: one text element per visual row ──
+                    var (ordered, _, top, left, right) = rowMeta[i];
+                    var para = new RichPdfElement { TopPt = top, LeftPt = left, RightPt = right };
+                    BuildSpansForLine(ordered, rich.BodyMedianFontSize, para.Spans);
+                    if (para.Spans.Count > 0) rich.Elements.Add(para);
+                    i++;
+                }
+
+                // Merge in the extracted images for this page and sort everything back to reading order.
+                rich.Elements.AddRange(images);
+                // Images carry their own top-down TopPt, so one sort interleaves them with
+                // text rows; equal tops may swap because List.Sort is not stable.
+                rich.Elements.Sort((a, b) => a.TopPt.CompareTo(b.TopPt));
+
+                result.Add(rich);
             }
-            catch { }
             return result;
         }
 
