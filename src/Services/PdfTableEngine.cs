@@ -834,7 +834,7 @@ public static class PdfTableEngine
                 grouped = true;
                 if (!Regex.IsMatch(s, @"^\d{1,3}(\.\d{3})+$")) return false; // milhar com "."
             }
-            else if (s.Length - lastDot - 1 == 3 && lastDot >= 1 && lastDot <= 3 && locale == NumberLocale.Brazil)
+            else if (s.Length - lastDot - 1 == 3 && lastDot >= 1 && lastDot <= 3 && s[..lastDot] != "0" && locale == NumberLocale.Brazil)
                 grouped = true; // "1.234": em PT é milhar
             else
                 decimalSep = '.'; // "0.768", ".7", "1.5"
