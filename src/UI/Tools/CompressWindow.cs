@@ -233,42 +233,53 @@ public sealed class CompressWindow : Window
 
         foreach (var file in _files)
         {
-            string outDir = ImageConverter.ResolveOutputDir(file, settings);
-            string baseName = Path.GetFileNameWithoutExtension(file);
+            try
+            {
+                string outDir = ImageConverter.ResolveOutputDir(file, settings);
+                string baseName = Path.GetFileNameWithoutExtension(file);
 
-            if (Path.GetExtension(file).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
-            {
-                string outPath = ImageConverter.GetUniqueFilePath(outDir, baseName + "_compressed", ".pdf", settings.OverwriteExisting);
-                // PDFs are compressed by the async converter directly. Images are instead moved
-                // onto a worker thread with Task.Run.
-                ConversionResult res = await TaldeBex.Services.Converters.PdfConverter.CompressPdfAsync(file, outPath, targetBytes, manualQ);
-                ConversionManager.Instance.ReportExternalResult(res);
-            }
-            else
-            {
-                // Decoding, compression and writing run off the UI thread. Every result built here
-                // reports success; an exception propagates out of the await.
-                ConversionResult res = await Task.Run(() =>
+                if (Path.GetExtension(file).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
                 {
-                    var sw = System.Diagnostics.Stopwatch.StartNew();
-                    long orig = new FileInfo(file).Length;
-                    using var srcBmp = ImageConverter.DecodeAnyImage(file);
-
-                    var (compressed, fmt, usedQ, dw, dh) = ImageConverter.CompressImageSmart(srcBmp, Path.GetExtension(file), targetBytes, manualQ);
-                    // The output extension comes from the format the compressor chose, which can
-                    // differ from the source extension.
-                    string outPath = ImageConverter.GetUniqueFilePath(outDir, baseName + "_compressed", fmt, settings.OverwriteExisting);
-                    File.WriteAllBytes(outPath, compressed);
-                    sw.Stop();
-                    return new ConversionResult
+                    string outPath = ImageConverter.GetUniqueFilePath(outDir, baseName + "_compressed", ".pdf", settings.OverwriteExisting);
+                    // PDFs are compressed by the async converter directly. Images are instead moved
+                    // onto a worker thread with Task.Run.
+                    ConversionResult res = await TaldeBex.Services.Converters.PdfConverter.CompressPdfAsync(file, outPath, targetBytes, manualQ);
+                    ConversionManager.Instance.ReportExternalResult(res);
+                }
+                else
+                {
+                    // Decoding, compression and writing run off the UI thread. Every result built here
+                    // reports success; an exception propagates out of the await.
+                    ConversionResult res = await Task.Run(() =>
                     {
-                        Success = true, SourcePath = file, OutputPath = outPath,
-                        OriginalSizeBytes = orig, OutputSizeBytes = compressed.Length,
-                        Duration = sw.Elapsed,
-                        Message = $"Comprimido ({ConversionResult.FormatBytes(compressed.Length)}, Q{usedQ}): {Path.GetFileName(outPath)}",
-                    };
+                        var sw = System.Diagnostics.Stopwatch.StartNew();
+                        long orig = new FileInfo(file).Length;
+                        using var srcBmp = ImageConverter.DecodeAnyImage(file);
+
+                        var (compressed, fmt, usedQ, dw, dh) = ImageConverter.CompressImageSmart(srcBmp, Path.GetExtension(file), targetBytes, manualQ);
+                        // The output extension comes from the format the compressor chose, which can
+                        // differ from the source extension.
+                        string outPath = ImageConverter.GetUniqueFilePath(outDir, baseName + "_compressed", fmt, settings.OverwriteExisting);
+                        File.WriteAllBytes(outPath, compressed);
+                        sw.Stop();
+                        return new ConversionResult
+                        {
+                            Success = true, SourcePath = file, OutputPath = outPath,
+                            OriginalSizeBytes = orig, OutputSizeBytes = compressed.Length,
+                            Duration = sw.Elapsed,
+                            Message = $"Comprimido ({ConversionResult.FormatBytes(compressed.Length)}, Q{usedQ}): {Path.GetFileName(outPath)}",
+                        };
+                    });
+                    ConversionManager.Instance.ReportExternalResult(res);
+                }
+            }
+            catch (Exception ex)
+            {
+                ConversionManager.Instance.ReportExternalResult(new ConversionResult
+                {
+                    Success = false, SourcePath = file,
+                    Message = $"Falha ao comprimir {Path.GetFileName(file)}: {ex.Message}",
                 });
-                ConversionManager.Instance.ReportExternalResult(res);
             }
         }
 
