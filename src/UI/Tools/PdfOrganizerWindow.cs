@@ -309,9 +309,16 @@ public sealed class PdfOrganizerWindow : Window
             {
                 int count;
                 // Only the page count is read here. The file is reopened later for thumbnails and
-                // for saving.
-                using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(file, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
-                    count = doc.PageCount;
+                // for saving. A PDF that cannot be opened adds no card.
+                try
+                {
+                    using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(file, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+                        count = doc.PageCount;
+                }
+                catch
+                {
+                    continue;
+                }
 
                 for (var i = 0; i < count; i++)
                 {
@@ -446,8 +453,8 @@ public sealed class PdfOrganizerWindow : Window
     {
         if (_pages.Count == 0) return;
 
-        // The window is disabled during the save and is not re-enabled in this handler. It closes
-        // when the save finishes.
+        // The window is disabled during the save. It closes when the save finishes, and is
+        // re-enabled if the save fails.
         IsEnabled = false;
 
         // The save runs on a copy of the list, so it works from the order at the moment of the
@@ -465,19 +472,28 @@ public sealed class PdfOrganizerWindow : Window
 
         var sw = Stopwatch.StartNew();
 
-        await Task.Run(() =>
+        try
         {
-            using var outDoc = new PdfDocument();
-            foreach (var entry in snapshot)
+            await Task.Run(() =>
             {
-                AppendEntryToDocument(outDoc, entry);
-            }
+                using var outDoc = new PdfDocument();
+                foreach (var entry in snapshot)
+                {
+                    AppendEntryToDocument(outDoc, entry);
+                }
 
-            // Content streams are compressed only for the combined save. The per-page export does
-            // not set this.
-            outDoc.Options.CompressContentStreams = true;
-            outDoc.Save(outPath);
-        });
+                // Content streams are compressed only for the combined save. The per-page export does
+                // not set this.
+                outDoc.Options.CompressContentStreams = true;
+                outDoc.Save(outPath);
+            });
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"Não foi possível salvar o PDF: {ex.Message}", "Órbita Docs", MessageBoxButton.OK, MessageBoxImage.Error);
+            IsEnabled = true;
+            return;
+        }
 
         sw.Stop();
 
@@ -511,26 +527,35 @@ public sealed class PdfOrganizerWindow : Window
         var firstOut = string.Empty;
         var totalBytes = 0L;
 
-        await Task.Run(() =>
+        try
         {
-            for (var i = 0; i < snapshot.Count; i++)
+            await Task.Run(() =>
             {
-                using var singleDoc = new PdfDocument();
-                AppendEntryToDocument(singleDoc, snapshot[i]);
+                for (var i = 0; i < snapshot.Count; i++)
+                {
+                    using var singleDoc = new PdfDocument();
+                    AppendEntryToDocument(singleDoc, snapshot[i]);
 
-                // Output files are numbered from 1 in the current card order, so _page_1 is the
-                // first card, not source page 1.
-                var outPath = ImageConverter.GetUniqueFilePath(
-                    outDir, $"{baseName}_page_{i + 1}", ".pdf", settings.OverwriteExisting);
+                    // Output files are numbered from 1 in the current card order, so _page_1 is the
+                    // first card, not source page 1.
+                    var outPath = ImageConverter.GetUniqueFilePath(
+                        outDir, $"{baseName}_page_{i + 1}", ".pdf", settings.OverwriteExisting);
 
-                singleDoc.Save(outPath);
+                    singleDoc.Save(outPath);
 
-                // Only the first file is reported as the output path. The size reported is the
-                // total across all files.
-                if (i == 0) firstOut = outPath;
-                totalBytes += new FileInfo(outPath).Length;
-            }
-        });
+                    // Only the first file is reported as the output path. The size reported is the
+                    // total across all files.
+                    if (i == 0) firstOut = outPath;
+                    totalBytes += new FileInfo(outPath).Length;
+                }
+            });
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"Não foi possível exportar as páginas: {ex.Message}", "Órbita Docs", MessageBoxButton.OK, MessageBoxImage.Error);
+            IsEnabled = true;
+            return;
+        }
 
         sw.Stop();
 
