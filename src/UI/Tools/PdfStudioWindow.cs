@@ -685,7 +685,10 @@ namespace TaldeBex.UI.Tools
             _pageLabel.Text = $"Pág {_currentPageIndex + 1} / {_pageCount}";
             try
             {
-                byte[] png = await PdfRenderHelper.RenderPageToPngBytesAsync(_currentFile, (uint)_currentPageIndex, 1200);
+                string file = _currentFile; int page = _currentPageIndex;
+                byte[] png = await PdfRenderHelper.RenderPageToPngBytesAsync(file, (uint)page, 1200);
+                // A newer page or file request supersedes this render, so its result is dropped.
+                if (file != _currentFile || page != _currentPageIndex) return;
                 var bmp = new BitmapImage();
                 // OnLoad reads the whole stream before EndInit returns, so disposing the
                 // MemoryStream afterwards is allowed. Freeze makes the bitmap shareable and
@@ -823,8 +826,8 @@ namespace TaldeBex.UI.Tools
             double maxHeight = _overlayCanvas.Height - y0;
             // The width is capped at the space left to the canvas edge, so the box never extends
             // past the page preview. The minimum is 1 px.
-            double rw = Math.Clamp(Math.Abs(pos.X - _redactDragStart.X), 1, maxWidth);
-            double rh = Math.Clamp(Math.Abs(pos.Y - _redactDragStart.Y), 1, maxHeight);
+            double rw = Math.Clamp(Math.Max(pos.X, _redactDragStart.X) - x0, 1, maxWidth);
+            double rh = Math.Clamp(Math.Max(pos.Y, _redactDragStart.Y) - y0, 1, maxHeight);
             Canvas.SetLeft(_liveRedactRect, x0); Canvas.SetTop(_liveRedactRect, y0);
             _liveRedactRect.Width = rw; _liveRedactRect.Height = rh;
         }
