@@ -257,68 +257,81 @@ namespace TaldeBex.UI.Tools
             // The edited values are copied into a plain dictionary before this point because
             // TextBox.Text may only be read on the UI thread; the worker thread reads only the
             // snapshot.
-            await Task.Run(() =>
+            try
             {
-                if (_category == FileCategory.Pdf)
+                await Task.Run(() =>
                 {
-                    // Modify mode is needed here because Import mode, used for display, does not
-                    // allow saving. Save(outPath) writes the copy and leaves the source file
-                    // unchanged.
-                    using var doc = PdfReader.Open(_primaryPath, PdfDocumentOpenMode.Modify);
-                    // A field missing from the dictionary becomes an empty string rather than
-                    // keeping the file's old value. Only keys added by AddEditableRow for this
-                    // category are present.
-                    doc.Info.Title = values.GetValueOrDefault("Title", "");
-                    doc.Info.Author = values.GetValueOrDefault("Author", "");
-                    doc.Info.Subject = values.GetValueOrDefault("Subject", "");
-                    doc.Info.Keywords = values.GetValueOrDefault("Keywords", "");
-                    doc.Info.Creator = values.GetValueOrDefault("Creator", "");
-                    doc.Save(outPath);
-                }
-                else if (_category == FileCategory.Document && ext.Equals(".docx", StringComparison.OrdinalIgnoreCase))
-                {
-                    // The Word branch copies first and then opens the copy for writing, so the
-                    // source file is never opened writable. If the file is not .docx, no branch
-                    // runs, outPath is never created, and the FileInfo call below throws.
-                    File.Copy(_primaryPath, outPath, overwrite: true);
-                    using var doc = WordprocessingDocument.Open(outPath, true);
-                    var props = doc.PackageProperties;
-                    props.Title = values.GetValueOrDefault("Title", "");
-                    props.Creator = values.GetValueOrDefault("Creator", "");
-                    props.LastModifiedBy = values.GetValueOrDefault("LastModifiedBy", "");
-                    props.Subject = values.GetValueOrDefault("Subject", "");
-                    props.Keywords = values.GetValueOrDefault("Keywords", "");
-                    props.Category = values.GetValueOrDefault("Category", "");
-                    doc.Save();
-                }
-                else if (_category == FileCategory.Spreadsheet && ext.Equals(".xlsx", StringComparison.OrdinalIgnoreCase))
-                {
-                    // ClosedXML loads the workbook and SaveAs writes it to outPath, so the source
-                    // .xlsx stays unchanged. Any sheet content is rewritten by the library, not
-                    // copied byte for byte.
-                    using var workbook = new XLWorkbook(_primaryPath);
-                    var props = workbook.Properties;
-                    props.Title = values.GetValueOrDefault("Title", "");
-                    props.Author = values.GetValueOrDefault("Author", "");
-                    props.Company = values.GetValueOrDefault("Company", "");
-                    props.Subject = values.GetValueOrDefault("Subject", "");
-                    props.Keywords = values.GetValueOrDefault("Keywords", "");
-                    props.Comments = values.GetValueOrDefault("Comments", "");
-                    workbook.SaveAs(outPath);
-                }
-            });
+                    if (_category == FileCategory.Pdf)
+                    {
+                        // Modify mode is needed here because Import mode, used for display, does not
+                        // allow saving. Save(outPath) writes the copy and leaves the source file
+                        // unchanged.
+                        using var doc = PdfReader.Open(_primaryPath, PdfDocumentOpenMode.Modify);
+                        // A field missing from the dictionary becomes an empty string rather than
+                        // keeping the file's old value. Only keys added by AddEditableRow for this
+                        // category are present.
+                        doc.Info.Title = values.GetValueOrDefault("Title", "");
+                        doc.Info.Author = values.GetValueOrDefault("Author", "");
+                        doc.Info.Subject = values.GetValueOrDefault("Subject", "");
+                        doc.Info.Keywords = values.GetValueOrDefault("Keywords", "");
+                        doc.Info.Creator = values.GetValueOrDefault("Creator", "");
+                        doc.Save(outPath);
+                    }
+                    else if (_category == FileCategory.Document && ext.Equals(".docx", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // The Word branch copies first and then opens the copy for writing, so the
+                        // source file is never opened writable. If the file is not .docx, no branch
+                        // runs, outPath is never created, and the FileInfo call below throws.
+                        File.Copy(_primaryPath, outPath, overwrite: true);
+                        using var doc = WordprocessingDocument.Open(outPath, true);
+                        var props = doc.PackageProperties;
+                        props.Title = values.GetValueOrDefault("Title", "");
+                        props.Creator = values.GetValueOrDefault("Creator", "");
+                        props.LastModifiedBy = values.GetValueOrDefault("LastModifiedBy", "");
+                        props.Subject = values.GetValueOrDefault("Subject", "");
+                        props.Keywords = values.GetValueOrDefault("Keywords", "");
+                        props.Category = values.GetValueOrDefault("Category", "");
+                        doc.Save();
+                    }
+                    else if (_category == FileCategory.Spreadsheet && ext.Equals(".xlsx", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // ClosedXML loads the workbook and SaveAs writes it to outPath, so the source
+                        // .xlsx stays unchanged. Any sheet content is rewritten by the library, not
+                        // copied byte for byte.
+                        using var workbook = new XLWorkbook(_primaryPath);
+                        var props = workbook.Properties;
+                        props.Title = values.GetValueOrDefault("Title", "");
+                        props.Author = values.GetValueOrDefault("Author", "");
+                        props.Company = values.GetValueOrDefault("Company", "");
+                        props.Subject = values.GetValueOrDefault("Subject", "");
+                        props.Keywords = values.GetValueOrDefault("Keywords", "");
+                        props.Comments = values.GetValueOrDefault("Comments", "");
+                        workbook.SaveAs(outPath);
+                    }
+                });
 
-            sw.Stop();
-            ConversionManager.Instance.ReportExternalResult(new ConversionResult
+                sw.Stop();
+                ConversionManager.Instance.ReportExternalResult(new ConversionResult
+                {
+                    Success = true,
+                    SourcePath = _primaryPath,
+                    OutputPath = outPath,
+                    OriginalSizeBytes = orig,
+                    OutputSizeBytes = new FileInfo(outPath).Length,
+                    Duration = sw.Elapsed,
+                    Message = "Metadados salvos: " + Path.GetFileName(outPath)
+                });
+            }
+            catch (Exception ex)
             {
-                Success = true,
-                SourcePath = _primaryPath,
-                OutputPath = outPath,
-                OriginalSizeBytes = orig,
-                OutputSizeBytes = new FileInfo(outPath).Length,
-                Duration = sw.Elapsed,
-                Message = "Metadados salvos: " + Path.GetFileName(outPath)
-            });
+                ConversionManager.Instance.ReportExternalResult(new ConversionResult
+                {
+                    Success = false,
+                    SourcePath = _primaryPath,
+                    ErrorMessage = ex.Message,
+                    Message = "Erro: " + ex.Message
+                });
+            }
             Close();
         }
     }
