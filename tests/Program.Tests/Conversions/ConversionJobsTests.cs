@@ -50,6 +50,11 @@ public class ConversionJobsTests
         var text = PdfText(result.OutputPath);
         Assert.Contains("Relatorio", text);
         Assert.Contains("negrito", text);
+
+        // A dash with nothing after it is plain text, not a list item that never ends the paragraph.
+        var emptyItem = Write("empty-item.md", "Antes\n- \nDepois\n");
+        var done = await Task.Run(() => RunAsync(emptyItem, "pdf")).WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Contains("Depois", PdfText(done.OutputPath));
     }
 
     [Fact]
@@ -75,6 +80,13 @@ public class ConversionJobsTests
         var body = doc.MainDocumentPart!.Document.Body!.InnerText;
         Assert.Contains("Titulo", body);
         Assert.Contains("Corpo do texto", body);
+
+        // Text on both sides of an inline image is kept, each part once.
+        var withImage = Write("image.html", "<p>antes <span><img src=\"nada.png\"></span> depois</p>");
+        using var imageDoc = WordprocessingDocument.Open((await RunAsync(withImage, "docx")).OutputPath, false);
+        var imageBody = imageDoc.MainDocumentPart!.Document.Body!.InnerText;
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(imageBody, "antes"));
+        Assert.Contains("depois", imageBody);
     }
 
     [Fact]
@@ -87,6 +99,22 @@ public class ConversionJobsTests
         Assert.Equal("nome", ws.Cell(1, 1).GetString());
         Assert.Equal("Bruno", ws.Cell(3, 1).GetString());
         Assert.Equal("42", ws.Cell(3, 2).GetString());
+    }
+
+    [Fact]
+    public async Task Ods_ToCsv_KeepsColumnsAfterAMergedCell()
+    {
+        var ods = Path.Combine(_dir, "merged.ods");
+        using (var archive = ZipFile.Open(ods, ZipArchiveMode.Create))
+        using (var w = new StreamWriter(archive.CreateEntry("content.xml").Open()))
+            w.Write("<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" " +
+                    "xmlns:table=\"urn:oasis:names:tc:opendocument:xmlns:table:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\">" +
+                    "<office:body><office:spreadsheet><table:table table:name=\"Dados\"><table:table-row>" +
+                    "<table:table-cell table:number-columns-spanned=\"2\"><text:p>Juntas</text:p></table:table-cell>" +
+                    "<table:covered-table-cell/><table:table-cell><text:p>C</text:p></table:table-cell>" +
+                    "</table:table-row></table:table></office:spreadsheet></office:body></office:document-content>");
+        var result = await RunAsync(ods, "csv");
+        Assert.Equal("Juntas,,C", File.ReadAllLines(result.OutputPath)[0].TrimStart('\uFEFF'));
     }
 
     [Fact]
@@ -156,6 +184,15 @@ public class ConversionJobsTests
         var names = new List<string>();
         while (reader.GetNextEntry() is { } entry) names.Add(entry.Name);
         Assert.Contains(names, n => n.EndsWith("readme.txt"));
+
+        // A plain .gz holds one file, which the new archive carries.
+        var gz = Path.Combine(_dir, "notas.txt.gz");
+        using (var w = new StreamWriter(new GZipStream(File.Create(gz), CompressionLevel.Optimal)))
+            w.Write("conteudo gz");
+        using var tar = new TarReader(File.OpenRead((await RunAsync(gz, "tar")).OutputPath));
+        var notes = tar.GetNextEntry()!;
+        Assert.Equal("notas.txt", notes.Name);
+        Assert.Equal("conteudo gz", new StreamReader(notes.DataStream!).ReadToEnd());
     }
 
     private string WriteTone(short peak)

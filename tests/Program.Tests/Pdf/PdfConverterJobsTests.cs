@@ -1,7 +1,10 @@
+using DocumentFormat.OpenXml.Packaging;
+using PdfSharp.Drawing;
 using PdfSharp.Pdf.IO;
 using TaldeBex.Models;
 using TaldeBex.Services;
 using TaldeBex.Services.Converters;
+using TaldeBex.Tests.Conversions;
 
 namespace TaldeBex.Tests.Pdf;
 
@@ -17,6 +20,36 @@ public class PdfConverterJobsTests
         var r = PdfConverter.MergePdfFiles(new[] { f.Make("a.pdf", false, "um", "dois"), f.Make("b.pdf", false, "tres") }, Quiet);
         Assert.True(r.Success, r.Message);
         Assert.Equal(new[] { "um", "dois", "tres" }, PdfFiles.Text(r.OutputPath).Split('\n'));
+    }
+
+    [Fact]
+    public async Task ToDocx_BulletInASpanOfItsOwn_KeepsTheItemText()
+    {
+        using var f = new PdfFiles();
+        using (var doc = new PdfSharp.Pdf.PdfDocument())
+        {
+            using (var gfx = XGraphics.FromPdfPage(doc.AddPage()))
+            {
+                // A bullet in another colour is a span of its own.
+                var font = new XFont("Arial", 11);
+                gfx.DrawString("•", font, XBrushes.Red, 60, 100);
+                gfx.DrawString("Primeiro item", font, XBrushes.Black, 72, 100);
+            }
+            doc.Save(f.At("lista.pdf"));
+        }
+        var r = await ConversionJobsTests.RunAsync(f.At("lista.pdf"), "docx");
+        using var word = WordprocessingDocument.Open(r.OutputPath, false);
+        Assert.Contains("Primeiro item", word.MainDocumentPart!.Document.Body!.InnerText);
+    }
+
+    [Fact]
+    public async Task ToTxt_UnreadablePdf_Fails()
+    {
+        using var f = new PdfFiles();
+        File.WriteAllText(f.At("quebrado.pdf"), "%PDF-1.4 isto nao e um PDF");
+        var slice = FileClassifier.GetSlices(f.At("quebrado.pdf"), false).Single(s => s.Id == "txt");
+        var r = await ConversionManager.Instance.ConvertAsync(f.At("quebrado.pdf"), slice, Quiet);
+        Assert.False(r.Success, r.Message);
     }
 
     [Fact]

@@ -59,6 +59,9 @@ public class PdfTableEngineTests
         Assert.Equal(0.75d, ws.Cell(4, 3).GetDouble());
         // zero à esquerda fica texto
         Assert.Equal("0123", ws.Cell(7, 2).GetString());
+        // "0.768" é decimal também em pt-BR, não milhar
+        Assert.True(PdfTableEngine.TryParseNumber("0.768", NumberLocale.Auto, false, out var value, out _));
+        Assert.Equal(0.768d, value);
     }
 
     [Fact]
