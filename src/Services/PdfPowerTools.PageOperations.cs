@@ -48,13 +48,13 @@ public static partial class PdfPowerTools
         }
 
         // Apply a per-channel max filter (radius 2) to remove tiny text
-        using var smallGray = new SkiaSharp.SKBitmap(smallW, smallH, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Opaque);
+        using var smallBackground = new SkiaSharp.SKBitmap(smallW, smallH, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Opaque);
 
         var denoisedSpan = denoised.GetPixelSpan();
-        var smallGraySpan = smallGray.GetPixelSpan();
+        var smallBackgroundSpan = smallBackground.GetPixelSpan();
 
         int denRb = denoised.RowBytes;
-        int sgRb = smallGray.RowBytes;
+        int sgRb = smallBackground.RowBytes;
 
         // Each output pixel takes the brightest value of each channel in a 5x5 window, clamped at
         // the map edges. Dark ink narrower than the window disappears, leaving the paper tone. At
@@ -69,42 +69,39 @@ public static partial class PdfPowerTools
                 int x0 = Math.Max(0, x - 2);
                 int x1 = Math.Min(smallW - 1, x + 2);
                 
-                byte maxR = 0;
-                byte maxG = 0;
-                byte maxB = 0;
+                byte maxBlue = 0;
+                byte maxGreen = 0;
+                byte maxRed = 0;
                 for (int ny = y0; ny <= y1; ny++)
                 {
                     int rowOff = ny * denRb;
                     for (int nx = x0; nx <= x1; nx++)
                     {
                         int pIdx = rowOff + nx * 4;
-                        // The names r, g and b are read at offsets 0, 1 and 2, which in Bgra8888
-                        // hold blue, green and red. The max filter and the division below treat
-                        // each channel the same way, so the order only matters for the luminance
-                        // weights.
-                        byte r = denoisedSpan[pIdx];
-                        byte g = denoisedSpan[pIdx + 1];
-                        byte b = denoisedSpan[pIdx + 2];
-                        if (r > maxR) maxR = r;
-                        if (g > maxG) maxG = g;
-                        if (b > maxB) maxB = b;
+                        // Bgra8888 holds blue, green and red at offsets 0, 1 and 2.
+                        byte blue = denoisedSpan[pIdx];
+                        byte green = denoisedSpan[pIdx + 1];
+                        byte red = denoisedSpan[pIdx + 2];
+                        if (blue > maxBlue) maxBlue = blue;
+                        if (green > maxGreen) maxGreen = green;
+                        if (red > maxRed) maxRed = red;
                     }
                 }
 
                 int outIdx = y * sgRb + x * 4;
-                smallGraySpan[outIdx] = maxR;
-                smallGraySpan[outIdx + 1] = maxG;
-                smallGraySpan[outIdx + 2] = maxB;
+                smallBackgroundSpan[outIdx] = maxBlue;
+                smallBackgroundSpan[outIdx + 1] = maxGreen;
+                smallBackgroundSpan[outIdx + 2] = maxRed;
                 // The alpha channel is forced to opaque so the blur and upscale do not mix
                 // transparency into the background estimate.
-                smallGraySpan[outIdx + 3] = 255;
+                smallBackgroundSpan[outIdx + 3] = 255;
             }
         }
 
         // Upscale compact background map with a very large Gaussian blur sigma (10f)
         using var background = new SkiaSharp.SKBitmap(width, height, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Opaque);
         using (var canvas = new SkiaSharp.SKCanvas(background))
-        using (var srcImg = SkiaSharp.SKImage.FromBitmap(smallGray))
+        using (var srcImg = SkiaSharp.SKImage.FromBitmap(smallBackground))
         using (var paint = new SkiaSharp.SKPaint { ImageFilter = SkiaSharp.SKImageFilter.CreateBlur(10f, 10f) })
         {
             // Drawing stretches the map back to full size. The blur with sigma 10 is applied in
@@ -136,26 +133,25 @@ public static partial class PdfPowerTools
                 int bgPIdx = bgRowOff + x * 4;
                 int enhPIdx = enhRowOff + x * 4;
 
-                int w_r = workSpan[wPIdx];
-                int w_g = workSpan[wPIdx + 1];
-                int w_b = workSpan[wPIdx + 2];
+                int workBlue = workSpan[wPIdx];
+                int workGreen = workSpan[wPIdx + 1];
+                int workRed = workSpan[wPIdx + 2];
 
                 // Background level with a floor to avoid dividing by very dark values
-                int b_r = Math.Max(48, (int)bgSpan[bgPIdx]);
-                int b_g = Math.Max(48, (int)bgSpan[bgPIdx + 1]);
-                int b_b = Math.Max(48, (int)bgSpan[bgPIdx + 2]);
+                int bgBlue = Math.Max(48, (int)bgSpan[bgPIdx]);
+                int bgGreen = Math.Max(48, (int)bgSpan[bgPIdx + 1]);
+                int bgRed = Math.Max(48, (int)bgSpan[bgPIdx + 2]);
 
                 // Dividing by the local background flattens uneven lighting: a pixel equal to its
                 // background maps to 255. For example, w=120 over b=160 gives 120*255/160 = 191.
                 // Values brighter than their background are capped at 255.
-                int lumR = Math.Min(255, (w_r * 255) / b_r);
-                int lumG = Math.Min(255, (w_g * 255) / b_g);
-                int lumB = Math.Min(255, (w_b * 255) / b_b);
-                // The weights 77/150/29 over 256 are the usual 0.30/0.59/0.11 luminance weights.
-                // They are applied to B, G and R in that order because the variables named lumR
-                // and lumB actually hold blue and red. For example, all three channels at 200 give
+                int lumBlue = Math.Min(255, (workBlue * 255) / bgBlue);
+                int lumGreen = Math.Min(255, (workGreen * 255) / bgGreen);
+                int lumRed = Math.Min(255, (workRed * 255) / bgRed);
+                // The weights 77/150/29 over 256 are the usual 0.30/0.59/0.11 luminance weights for
+                // red, green and blue. For example, all three channels at 200 give
                 // (200*256)>>8 = 200.
-                int lum = (lumB * 77 + lumG * 150 + lumR * 29) >> 8;
+                int lum = (lumRed * 77 + lumGreen * 150 + lumBlue * 29) >> 8;
 
                 // The thresholds 145 and 216 split pixels into three bands: at or above 216 the
                 // pixel becomes pure white paper, at or below 145 it is kept as ink, and values
@@ -169,9 +165,9 @@ public static partial class PdfPowerTools
                 else if (lum <= 145)
                 {
                     // Deep shadows/ink remain dark, retaining 82% of the normalized value
-                    enhSpan[enhPIdx] = (byte)Math.Clamp((lumR * 82) / 100, 0, 255);
-                    enhSpan[enhPIdx + 1] = (byte)Math.Clamp((lumG * 82) / 100, 0, 255);
-                    enhSpan[enhPIdx + 2] = (byte)Math.Clamp((lumB * 82) / 100, 0, 255);
+                    enhSpan[enhPIdx] = (byte)Math.Clamp((lumBlue * 82) / 100, 0, 255);
+                    enhSpan[enhPIdx + 1] = (byte)Math.Clamp((lumGreen * 82) / 100, 0, 255);
+                    enhSpan[enhPIdx + 2] = (byte)Math.Clamp((lumRed * 82) / 100, 0, 255);
                 }
                 else
                 {
@@ -184,9 +180,9 @@ public static partial class PdfPowerTools
                     // The midtones/paper background are whitened progressively, while
                     // ink is retained (82% + up to 36% shift towards white)
                     double darkPreserve = 0.82 + (factor * 0.36);
-                    enhSpan[enhPIdx] = (byte)Math.Clamp((int)Math.Round(lumR * darkPreserve + factor * (255.0 - lumR * darkPreserve)), 0, 255);
-                    enhSpan[enhPIdx + 1] = (byte)Math.Clamp((int)Math.Round(lumG * darkPreserve + factor * (255.0 - lumG * darkPreserve)), 0, 255);
-                    enhSpan[enhPIdx + 2] = (byte)Math.Clamp((int)Math.Round(lumB * darkPreserve + factor * (255.0 - lumB * darkPreserve)), 0, 255);
+                    enhSpan[enhPIdx] = (byte)Math.Clamp((int)Math.Round(lumBlue * darkPreserve + factor * (255.0 - lumBlue * darkPreserve)), 0, 255);
+                    enhSpan[enhPIdx + 1] = (byte)Math.Clamp((int)Math.Round(lumGreen * darkPreserve + factor * (255.0 - lumGreen * darkPreserve)), 0, 255);
+                    enhSpan[enhPIdx + 2] = (byte)Math.Clamp((int)Math.Round(lumRed * darkPreserve + factor * (255.0 - lumRed * darkPreserve)), 0, 255);
                 }
 
                 enhSpan[enhPIdx + 3] = 255;
