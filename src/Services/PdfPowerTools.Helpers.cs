@@ -18,7 +18,7 @@ public static partial class PdfPowerTools
     // ---------------- DOCX ----------------
 
     private static void WriteOcrDocx(
-        List<(byte[] bytes, int w, int h, List<OcrLineData> lines, string lang)> pageResults,
+        List<(byte[] bytes, int w, int h, List<OcrLineData> lines, string fullText)> pageResults,
         string outputPath, string title)
     {
         // The file is written when doc is disposed at the end of the method. Create replaces an

@@ -210,8 +210,8 @@ public static partial class PdfPowerTools
             results.Add(new PdfRenderHelper.ExtractedPage
             {
                 PageNumber = (int)i + 1,
-                Lines = ocrData.Item4.Select(l => l.Text).ToList(),
-                Rows = ocrData.Item4.Select(l => new List<string> { l.Text }).ToList()
+                Lines = ocrData.Lines.Select(l => l.Text).ToList(),
+                Rows = ocrData.Lines.Select(l => new List<string> { l.Text }).ToList()
             });
         }
 

@@ -266,7 +266,7 @@ namespace TaldeBex.Services
 
                         using var image = SkiaSharp.SKImage.FromBitmap(workBitmap);
                         using var encoded = image.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
-                        var (pngBytes, _, _, recognizedForScaled, err) = await RecognizePngAsync(engine, encoded.ToArray());
+                        var (_, _, _, recognizedForScaled, _) = await RecognizePngAsync(engine, encoded.ToArray());
                         double invScale = (double)bitmap.Width / Math.Max(1, workBitmap.Width);
 
                         // OCR ran on the resized bitmap, so word boxes are mapped back to source
@@ -383,7 +383,7 @@ namespace TaldeBex.Services
                 int WidthPx,
                 int HeightPx,
                 List<OcrLineData> Lines,
-                string Status)> pageResults,
+                string FullText)> pageResults,
             string outputPath)
         {
             using var source = PdfReader.Open(
@@ -429,7 +429,7 @@ namespace TaldeBex.Services
                 int WidthPx,
                 int HeightPx,
                 List<OcrLineData> Lines,
-                string Status)> pageResults,
+                string FullText)> pageResults,
             string outputPath)
         {
             using var source = PdfReader.Open(

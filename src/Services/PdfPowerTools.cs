@@ -352,8 +352,8 @@ public static partial class PdfPowerTools
             using var outDoc = new PdfDocument();
             CopyBasicInfo(srcDoc, outDoc);
 
-            // Redacted pages are rasterized with a maximum edge of 2000 px.
-            const uint rasterMaxPx = 2000;
+            // Redacted pages are rasterized 2000 px wide.
+            const uint rasterWidthPx = 2000;
             for (int i = 0; i < srcDoc.PageCount; i++)
             {
                 // Rect groups are keyed by PageIndex; a group whose index is outside
@@ -365,7 +365,7 @@ public static partial class PdfPowerTools
                     outDoc.AddPage(srcDoc.Pages[i]);
                     continue;
                 }
-                var pngBytes = await PdfRenderHelper.RenderPageToPngBytesAsync(sourcePath, (uint)i, rasterMaxPx);
+                var pngBytes = await PdfRenderHelper.RenderPageToPngBytesAsync(sourcePath, (uint)i, rasterWidthPx);
                 // Redaction is painted onto the rendered pixels rather than drawn as a PDF shape,
                 // so no text or vector data under a rect survives into the output page.
                 using (var skBmp = SkiaSharp.SKBitmap.Decode(pngBytes)
@@ -379,10 +379,9 @@ public static partial class PdfPowerTools
                     }
                     using var snapshot = SkiaSharp.SKImage.FromBitmap(skBmp);
                     using var data = snapshot.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
-                    // The bitmap is encoded as PNG at quality 100, so the redacted page is
-                    // lossless even though the variable is named jpegBytes; the rects burned into
-                    // the pixels are all that remains of the covered content.
-                    byte[] jpegBytes = data.ToArray();
+                    // The bitmap is encoded as PNG, so the redacted page is lossless; the rects
+                    // burned into the pixels are all that remains of the covered content.
+                    byte[] redactedPngBytes = data.ToArray();
 
                     var pdfPage = outDoc.AddPage();
                     // The replacement page takes the source page's visual size so the raster fills
@@ -392,7 +391,7 @@ public static partial class PdfPowerTools
                     pdfPage.Width  = XUnit.FromPoint(visualWidth);
                     pdfPage.Height = XUnit.FromPoint(visualHeight);
                     using var gfx = XGraphics.FromPdfPage(pdfPage);
-                    using var embedded = XImage.FromStream(new MemoryStream(jpegBytes));
+                    using var embedded = XImage.FromStream(new MemoryStream(redactedPngBytes));
                     gfx.DrawImage(embedded, 0, 0, visualWidth, visualHeight);
                 }
             }
@@ -452,13 +451,13 @@ public static partial class PdfPowerTools
 
             // Block 1: Extract recognized lines for each page
             var pageResults = new List<(byte[] pngBytes, int width, int height, List<OcrLineData> lines, string fullText)>(pageCount);
-            // PDF output renders at up to 2200 px because the image becomes the visible page;
+            // PDF output renders 2200 px wide because the image becomes the visible page;
             // text-only formats use 1800 px, which costs less to run through OCR.
-            uint renderMaxPx = (uint)(ext == ".pdf" ? 2200 : 1800);
+            uint renderWidthPx = (uint)(ext == ".pdf" ? 2200 : 1800);
             for (uint pageIndex = 0; pageIndex < (uint)pageCount; pageIndex++)
             {
                 var pngBytes = await PdfRenderHelper.RenderPageToPngBytesAsync(
-                    sourcePath, pageIndex, renderMaxPx);
+                    sourcePath, pageIndex, renderWidthPx);
                 
                 // Pre-process for clean-scan mode if target is PDF
                 if (ext == ".pdf" && mode == PdfOcrMode.CleanScanSelectable)
@@ -479,8 +478,7 @@ public static partial class PdfPowerTools
 
                 // The image bytes returned by recognition are kept for the later writers, not the
                 // render passed in.
-                var (bytes2, w, h, lines, fulltext) = await RecognizePngAsync(engine, pngBytes);
-                pageResults.Add((bytes2, w, h, lines, fulltext));
+                pageResults.Add(await RecognizePngAsync(engine, pngBytes));
             }
 
             // Block 2: Write to output in requested format
