@@ -470,7 +470,7 @@ namespace TaldeBex.Services
             }
             // The stream's total duration is the last frame's start time plus one nominal frame
             // step, so the last frame gets shown.
-            var lastNormalizedFrameDuration = normalized[normalized.Length - 1] + defaultStep;
+            var streamDuration = normalized[normalized.Length - 1] + defaultStep;
 
             var videoProps = VideoEncodingProperties.CreateUncompressed(MediaEncodingSubtypes.Bgra8, (uint)w, (uint)h);
             videoProps.FrameRate.Numerator = (uint)fpsClamped;
@@ -482,13 +482,13 @@ namespace TaldeBex.Services
             var mediaStreamSource = new MediaStreamSource(streamDescriptor);
             mediaStreamSource.CanSeek = false;
             mediaStreamSource.BufferTime = TimeSpan.Zero;
-            mediaStreamSource.Duration = lastNormalizedFrameDuration;
+            mediaStreamSource.Duration = streamDuration;
 
             var fullOutputPath = Path.GetFullPath(outputPath);
             Directory.CreateDirectory(Path.GetDirectoryName(fullOutputPath)!);
             // The output file is created empty first because StorageFile.GetFileFromPathAsync only
             // opens a file that already exists.
-            using (var precreate = File.Create(fullOutputPath)) { /* garante arquivo antes do StorageFile */ }
+            using (File.Create(fullOutputPath)) { /* garante arquivo antes do StorageFile */ }
 
             // Estado compartilhado entre callbacks (Starting/SampleRequested) e o código principal.
             // Mantemos o FileStream dentro de um using para garantir fechamento ao sair do método.
@@ -762,7 +762,7 @@ namespace TaldeBex.Services
             // This flag records whether a Graphic Control Extension was already written for the
             // frame about to start. It stops a second extension from being inserted in front of
             // the same image descriptor.
-            var prevGceFps12EnforcedDelay = false;
+            var controlExtensionWritten = false;
 
             while (pos < src.Length)
             {
@@ -806,7 +806,7 @@ namespace TaldeBex.Services
                         block[4] = (byte)(delay & 0xFF);
                         block[5] = (byte)((delay >> 8) & 0xFF);
                         ms.Write(block, 0, block.Length);
-                        prevGceFps12EnforcedDelay = true;
+                        controlExtensionWritten = true;
                     }
                     else
                     {
@@ -820,7 +820,7 @@ namespace TaldeBex.Services
                     // If the encoder wrote no control extension for this frame, a minimal one is
                     // inserted so the frame still gets its delay. Its packed byte 0x04 requests
                     // the "do not dispose" method.
-                    if (!prevGceFps12EnforcedDelay)
+                    if (!controlExtensionWritten)
                     {
                         var delay = frameIndex < delaysCs.Count ? delaysCs[frameIndex] : (ushort)4;
                         ms.Write(new byte[]
@@ -829,21 +829,20 @@ namespace TaldeBex.Services
                             (byte)(delay & 0xFF), (byte)((delay >> 8) & 0xFF), 0x00, 0x00
                         });
                     }
-                    prevGceFps12EnforcedDelay = false;
+                    controlExtensionWritten = false;
                     frameIndex++;
 
                     // A truncated image descriptor ends the copy. The trailer is then not written
                     // either.
                     if (pos + 10 > src.Length) break;
                     var imgStart = pos;
-                    // Byte 9 of the image descriptor is its packed field, not a width. Its top bit
-                    // marks a local colour table, sized by the same 3 * 2^(n+1) rule as the global
-                    // one.
-                    var width = src[pos + 9];
+                    // Byte 9 of the image descriptor is its packed field. Its top bit marks a local
+                    // colour table, sized by the same 3 * 2^(n+1) rule as the global one.
+                    var packedField = src[pos + 9];
                     pos += 10;
-                    if ((width & 0x80) != 0)
+                    if ((packedField & 0x80) != 0)
                     {
-                        var lctSize = 3 * (1 << ((width & 0x07) + 1));
+                        var lctSize = 3 * (1 << ((packedField & 0x07) + 1));
                         pos = Math.Min(src.Length, pos + lctSize);
                     }
                     if (pos < src.Length)

@@ -381,10 +381,10 @@ namespace TaldeBex.Services.Converters
             switch (toolId.ToLowerInvariant())
             {
                 case "compress":
-                    string out1 = ImageConverter.GetUniqueFilePath(dir, baseName + "_compressed", ".m4a", settings.OverwriteExisting);
-                    await TranscodeMediaFileAsync(sourcePath, out1, ".m4a", VideoEncodingQuality.Vga, AudioEncodingQuality.Low);
+                    string outCompressed = ImageConverter.GetUniqueFilePath(dir, baseName + "_compressed", ".m4a", settings.OverwriteExisting);
+                    await TranscodeMediaFileAsync(sourcePath, outCompressed, ".m4a", VideoEncodingQuality.Vga, AudioEncodingQuality.Low);
                     sw.Stop();
-                    return BuildResult(sourcePath, out1, origSize, sw, "Áudio comprimido: " + Path.GetFileName(out1));
+                    return BuildResult(sourcePath, outCompressed, origSize, sw, "Áudio comprimido: " + Path.GetFileName(outCompressed));
 
                 case "normalize":
                     var pcmNorm = await DecodeAudioToPcmAsync(sourcePath);
@@ -476,10 +476,10 @@ namespace TaldeBex.Services.Converters
                     return BuildResult(sourcePath, outMute, origSize, sw, "Áudio removido do vídeo: " + Path.GetFileName(outMute));
 
                 case "compress":
-                    string out2 = ImageConverter.GetUniqueFilePath(dir, baseName + "_compressed", ".mp4", settings.OverwriteExisting);
-                    await TranscodeMediaFileAsync(sourcePath, out2, ".mp4", VideoEncodingQuality.Vga, AudioEncodingQuality.Medium);
+                    string outCompressed = ImageConverter.GetUniqueFilePath(dir, baseName + "_compressed", ".mp4", settings.OverwriteExisting);
+                    await TranscodeMediaFileAsync(sourcePath, outCompressed, ".mp4", VideoEncodingQuality.Vga, AudioEncodingQuality.Medium);
                     sw.Stop();
-                    return BuildResult(sourcePath, out2, origSize, sw, "Vídeo comprimido: " + Path.GetFileName(out2));
+                    return BuildResult(sourcePath, outCompressed, origSize, sw, "Vídeo comprimido: " + Path.GetFileName(outCompressed));
 
                 case "snapshot":
                     string outSnap = ImageConverter.GetUniqueFilePath(dir, baseName + "_snapshot", ".png", settings.OverwriteExisting);
@@ -510,28 +510,28 @@ namespace TaldeBex.Services.Converters
                     double mid = dur / 2.0;
                     if (mid < 0.5) mid = 0.5; // Minimum split
 
-                    string out3 = ImageConverter.GetUniqueFilePath(dir, baseName + "_part1", ".mp4", settings.OverwriteExisting);
-                    string out4 = ImageConverter.GetUniqueFilePath(dir, baseName + "_part2", ".mp4", settings.OverwriteExisting);
+                    string outPart1 = ImageConverter.GetUniqueFilePath(dir, baseName + "_part1", ".mp4", settings.OverwriteExisting);
+                    string outPart2 = ImageConverter.GetUniqueFilePath(dir, baseName + "_part2", ".mp4", settings.OverwriteExisting);
 
-                    await TranscodeMediaFileAsync(sourcePath, out3, ".mp4", VideoEncodingQuality.HD720p, AudioEncodingQuality.High, TimeSpan.Zero, TimeSpan.FromSeconds(mid));
+                    await TranscodeMediaFileAsync(sourcePath, outPart1, ".mp4", VideoEncodingQuality.HD720p, AudioEncodingQuality.High, TimeSpan.Zero, TimeSpan.FromSeconds(mid));
                     // The second part runs from mid to the full duration. Its end is passed as the
                     // trim stop time, which drops nothing when it equals the clip length.
-                    await TranscodeMediaFileAsync(sourcePath, out4, ".mp4", VideoEncodingQuality.HD720p, AudioEncodingQuality.High, TimeSpan.FromSeconds(mid), TimeSpan.FromSeconds(dur));
+                    await TranscodeMediaFileAsync(sourcePath, outPart2, ".mp4", VideoEncodingQuality.HD720p, AudioEncodingQuality.High, TimeSpan.FromSeconds(mid), TimeSpan.FromSeconds(dur));
 
                     sw.Stop();
-                    var splitResult = BuildResult(sourcePath, out3, origSize, sw, "Vídeo dividido em 2 partes!");
+                    var splitResult = BuildResult(sourcePath, outPart1, origSize, sw, "Vídeo dividido em 2 partes!");
                     splitResult.BatchCount = 2;
                     // Output size is reported for both parts together, though OutputPath names
                     // only the first.
-                    splitResult.OutputSizeBytes = new FileInfo(out3).Length + new FileInfo(out4).Length;
+                    splitResult.OutputSizeBytes = new FileInfo(outPart1).Length + new FileInfo(outPart2).Length;
                     return splitResult;
 
                 case "trim":
                     double originalDur = await GetMediaDurationSecondsAsync(sourcePath);
-                    string outTrim2 = ImageConverter.GetUniqueFilePath(dir, baseName + "_trimmed", ".mp4", settings.OverwriteExisting);
-                    await TranscodeMediaFileAsync(sourcePath, outTrim2, ".mp4", VideoEncodingQuality.HD720p, AudioEncodingQuality.High, TimeSpan.Zero, TimeSpan.FromSeconds(Math.Max(0.5, originalDur * 0.5)));
+                    string outTrim = ImageConverter.GetUniqueFilePath(dir, baseName + "_trimmed", ".mp4", settings.OverwriteExisting);
+                    await TranscodeMediaFileAsync(sourcePath, outTrim, ".mp4", VideoEncodingQuality.HD720p, AudioEncodingQuality.High, TimeSpan.Zero, TimeSpan.FromSeconds(Math.Max(0.5, originalDur * 0.5)));
                     sw.Stop();
-                    return BuildResult(sourcePath, outTrim2, origSize, sw, "Vídeo cortado: " + Path.GetFileName(outTrim2));
+                    return BuildResult(sourcePath, outTrim, origSize, sw, "Vídeo cortado: " + Path.GetFileName(outTrim));
 
                 case "rotate":
                     string outRot = ImageConverter.GetUniqueFilePath(dir, baseName + "_rotated", ".mp4", settings.OverwriteExisting);
@@ -1028,8 +1028,8 @@ namespace TaldeBex.Services.Converters
 
             for (int i = startFrame; i < endFrame; i++)
             {
-                double su = (double)(i - startFrame) / pcm.SampleRate;
-                short val = (short)(Math.Sin(2.0 * Math.PI * freqHz * su) * amp);
+                double toneTimeSec = (double)(i - startFrame) / pcm.SampleRate;
+                short val = (short)(Math.Sin(2.0 * Math.PI * freqHz * toneTimeSec) * amp);
                 for (int c = 0; c < pcm.Channels; c++)
                     pcm.Samples[i * pcm.Channels + c] = val;
             }
@@ -1075,10 +1075,10 @@ namespace TaldeBex.Services.Converters
             short[] resampled = new short[outFrames * channels];
             for (int i = 0; i < outFrames; i++)
             {
-                double src_i = i * factor;
-                int i0 = Math.Min(inFrames - 1, (int)src_i);
+                double srcPos = i * factor;
+                int i0 = Math.Min(inFrames - 1, (int)srcPos);
                 int i1 = Math.Min(inFrames - 1, i0 + 1);
-                double t = src_i - i0;
+                double t = srcPos - i0;
                 for (int c = 0; c < channels; c++)
                 {
                     short a = src.Samples[i0 * channels + c];
@@ -1108,7 +1108,7 @@ namespace TaldeBex.Services.Converters
             double totalDuration = (double)frames / wave.SampleRate;
             // The dB value is clamped to −90 to −3, then turned into a linear amplitude. Example:
             // −42 dB gives 32767 × 10^-2.1, which is about 260.
-            int threshold = Math.Max(1, (int)Math.Round(32767 * Math.Pow(10, Math.Clamp(thresholdDb, -90, -3) / 20.0)));
+            int threshold = Math.Max(1, (int)Math.Round(short.MaxValue * Math.Pow(10, Math.Clamp(thresholdDb, -90, -3) / 20.0)));
 
             int firstIndex = -1;
             for (int i = 0; i < frames; i++)
@@ -1117,7 +1117,7 @@ namespace TaldeBex.Services.Converters
                 for (int c = 0; c < channels; c++)
                 {
                     short s = wave.Samples[frameBase + c];
-                    int abs = s == short.MinValue ? 32767 : Math.Abs((int)s);
+                    int abs = s == short.MinValue ? short.MaxValue : Math.Abs((int)s);
                     if (abs >= threshold)
                     {
                         firstIndex = i;
@@ -1139,7 +1139,7 @@ namespace TaldeBex.Services.Converters
                 for (int c = 0; c < channels; c++)
                 {
                     short s = wave.Samples[frameBase + c];
-                    int abs = s == short.MinValue ? 32767 : Math.Abs((int)s);
+                    int abs = s == short.MinValue ? short.MaxValue : Math.Abs((int)s);
                     if (abs >= threshold)
                     {
                         lastIndex = i;
@@ -1152,11 +1152,11 @@ namespace TaldeBex.Services.Converters
 
             int pad = (int)(wave.SampleRate * 0.015);
             int extra = (int)(wave.SampleRate * 0.025);
-            int bleepStartFrame = Math.Max(0, firstIndex - pad);
-            int bleepEndFrame = Math.Min(frames, lastIndex + 1 + extra);
+            int paddedStartFrame = Math.Max(0, firstIndex - pad);
+            int paddedEndFrame = Math.Min(frames, lastIndex + 1 + extra);
 
-            double start = (double)bleepStartFrame / wave.SampleRate;
-            double end = (double)bleepEndFrame / wave.SampleRate;
+            double start = (double)paddedStartFrame / wave.SampleRate;
+            double end = (double)paddedEndFrame / wave.SampleRate;
             if (end <= start)
                 end = Math.Min(totalDuration, start + Math.Min(0.1, totalDuration));
 
@@ -1297,7 +1297,7 @@ namespace TaldeBex.Services.Converters
                     if (selectedChannel >= 0)
                     {
                         short s = wave.Samples[frameBase + selectedChannel];
-                        int abs = s == short.MinValue ? 32767 : Math.Abs((int)s);
+                        int abs = s == short.MinValue ? short.MaxValue : Math.Abs((int)s);
                         if (abs > peak)
                             peak = abs;
                         continue;
@@ -1306,7 +1306,7 @@ namespace TaldeBex.Services.Converters
                     for (int c = 0; c < channels; c++)
                     {
                         short s = wave.Samples[frameBase + c];
-                        int abs = s == short.MinValue ? 32767 : Math.Abs((int)s);
+                        int abs = s == short.MinValue ? short.MaxValue : Math.Abs((int)s);
                         if (abs > peak)
                             peak = abs;
                     }
@@ -1447,9 +1447,8 @@ namespace TaldeBex.Services.Converters
             float maxHeight = 145;
             int bars = 180;
             float barWidth = (right - left) / bars;
-            // This is the bar's drawn width, about 62 % of its slot, which leaves gaps between
-            // bars.
-            float radius = Math.Max(2, barWidth * 0.62f);
+            // The bar's drawn width is about 62 % of its slot, which leaves gaps between bars.
+            float barDrawWidth = Math.Max(2, barWidth * 0.62f);
             int hop = Math.Max(1, pcm.Samples.Length / bars);
 
             for (int i = 0; i < bars; i++)
@@ -1459,7 +1458,7 @@ namespace TaldeBex.Services.Converters
                 int peak = 0;
                 for (int s = start; s < end; s++)
                 {
-                    int abs = pcm.Samples[s] == short.MinValue ? 32767 : Math.Abs((int)pcm.Samples[s]);
+                    int abs = pcm.Samples[s] == short.MinValue ? short.MaxValue : Math.Abs((int)pcm.Samples[s]);
                     if (abs > peak)
                         peak = abs;
                 }
@@ -1468,9 +1467,9 @@ namespace TaldeBex.Services.Converters
                 float barHeight = normalized * maxHeight;
                 float x = left + i * barWidth;
                 canvas.DrawRoundRect(
-                    new SkiaSharp.SKRect(x, centerY - barHeight, x + radius, centerY + barHeight),
-                    radius * 0.5f,
-                    radius * 0.5f,
+                    new SkiaSharp.SKRect(x, centerY - barHeight, x + barDrawWidth, centerY + barHeight),
+                    barDrawWidth * 0.5f,
+                    barDrawWidth * 0.5f,
                     barPaint);
             }
 
