@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SkiaSharp;
-using SystemIcons = System.Drawing.Icon;
 
 namespace TaldeBex.UI;
 
@@ -286,7 +285,7 @@ public static class BrandAssets
 
     // ── GDI tray icon ─────────────────────────────────────────
 
-    public static SystemIcons CreateGdiTrayIcon()
+    public static Icon CreateGdiTrayIcon()
     {
         // Render at 32×32 first (good fidelity for tray), then convert to Icon
         using var bmp = RenderLogoBitmap(32);
@@ -322,7 +321,7 @@ public static class BrandAssets
         var hIcon = gdiBitmap.GetHicon();
         try
         {
-            return (SystemIcons)SystemIcons.FromHandle(hIcon).Clone();
+            return (Icon)Icon.FromHandle(hIcon).Clone();
         }
         finally
         {

@@ -6,7 +6,7 @@ using PdfSharp;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using SkiaSharp;
-using SvgSkiaLib = Svg.Skia.SKSvg;
+using Svg.Skia;
 using TaldeBex.Models;
 using WpfBitmapDecoder = System.Windows.Media.Imaging.BitmapDecoder;
 using WpfBitmapFrame = System.Windows.Media.Imaging.BitmapFrame;
@@ -164,7 +164,7 @@ public class ImageConverter : IFileConverter
         // de alta resolução para preservar qualidade do preview e da saída de conversão.
         if (ext == ".svg")
         {
-            using var skSvg = new SvgSkiaLib();
+            using var skSvg = new SKSvg();
             var pic = skSvg.Load(sourcePath);
             // If Svg.Skia returns no picture, decoding falls through to Skia and then WIC on the
             // same file, and those decoders get the raw SVG bytes.

@@ -8,7 +8,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using TaldeBex.Models;
 using TaldeBex.Services;
-using WMedia = System.Windows.Media.Brushes;
+using WpfBrushes = System.Windows.Media.Brushes;
 
 namespace TaldeBex.UI.Tools;
 
@@ -300,7 +300,7 @@ public sealed class ScreenRecorderWindow : Window
         _stopSaveBtn.Padding = new Thickness(12, 6, 12, 6);
         _stopSaveBtn.Margin = new Thickness(0, 0, 6, 0);
 
-        _cancelHudBtn = ToolWindowShared.CreateStyledButton("✕", CreateFrozenBrush(System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26)), WMedia.White, (_, _) => CancelActiveRecordingOrCountdown(), new Thickness(10, 6, 10, 6));
+        _cancelHudBtn = ToolWindowShared.CreateStyledButton("✕", CreateFrozenBrush(System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26)), WpfBrushes.White, (_, _) => CancelActiveRecordingOrCountdown(), new Thickness(10, 6, 10, 6));
         _cancelHudBtn.FontSize = 12;
         _cancelHudBtn.ToolTip = "Cancelar gravação";
 
@@ -771,7 +771,7 @@ public sealed class ScreenRecorderWindow : Window
     {
         var bar = new Border
         {
-            Background   = WMedia.White,
+            Background   = WpfBrushes.White,
             BorderBrush  = ToolWindowShared.BorderSubtle,
             BorderThickness = new Thickness(0, 0, 0, 1),
             CornerRadius = new CornerRadius(14, 14, 0, 0),
@@ -826,15 +826,15 @@ public sealed class ScreenRecorderWindow : Window
         var minHoverBg = CreateFrozenBrush(System.Windows.Media.Color.FromRgb(0xE2, 0xE8, 0xF0));
         var closeHoverBg = CreateFrozenBrush(System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26));
 
-        var minBtn = ToolWindowShared.CreateStyledButton("—", WMedia.Transparent, chromeIconColor, (_, _) => WindowState = WindowState.Minimized, new Thickness(9, 4, 9, 4));
+        var minBtn = ToolWindowShared.CreateStyledButton("—", WpfBrushes.Transparent, chromeIconColor, (_, _) => WindowState = WindowState.Minimized, new Thickness(9, 4, 9, 4));
         minBtn.FontSize = 11;
         minBtn.MouseEnter += (_, _) => { minBtn.Background = minHoverBg; minBtn.Foreground = ToolWindowShared.TextPrimary; };
-        minBtn.MouseLeave += (_, _) => { minBtn.Background = WMedia.Transparent; minBtn.Foreground = chromeIconColor; };
+        minBtn.MouseLeave += (_, _) => { minBtn.Background = WpfBrushes.Transparent; minBtn.Foreground = chromeIconColor; };
 
-        var closeBtn = ToolWindowShared.CreateStyledButton("✕", WMedia.Transparent, chromeIconColor, (_, _) => Close(), new Thickness(9, 4, 9, 4));
+        var closeBtn = ToolWindowShared.CreateStyledButton("✕", WpfBrushes.Transparent, chromeIconColor, (_, _) => Close(), new Thickness(9, 4, 9, 4));
         closeBtn.FontSize = 11.5;
-        closeBtn.MouseEnter += (_, _) => { closeBtn.Background = closeHoverBg; closeBtn.Foreground = WMedia.White; };
-        closeBtn.MouseLeave += (_, _) => { closeBtn.Background = WMedia.Transparent; closeBtn.Foreground = chromeIconColor; };
+        closeBtn.MouseEnter += (_, _) => { closeBtn.Background = closeHoverBg; closeBtn.Foreground = WpfBrushes.White; };
+        closeBtn.MouseLeave += (_, _) => { closeBtn.Background = WpfBrushes.Transparent; closeBtn.Foreground = chromeIconColor; };
 
         chromeStack.Children.Add(minBtn);
         chromeStack.Children.Add(closeBtn);
@@ -874,7 +874,7 @@ public sealed class ScreenRecorderWindow : Window
     {
         var btn = ToolWindowShared.CreateStyledButton(label,
             isSelected ? ToolWindowShared.AccentGradientBrush : ToolWindowShared.SecondaryBtnBg,
-            isSelected ? WMedia.White : ToolWindowShared.TextPrimary,
+            isSelected ? WpfBrushes.White : ToolWindowShared.TextPrimary,
             onClick,
             new Thickness(8, 7, 8, 7));
         btn.FontSize = 12;
@@ -884,7 +884,7 @@ public sealed class ScreenRecorderWindow : Window
     private static void UpdateSegmentVisual(Button btn, bool isSelected)
     {
         btn.Background = isSelected ? ToolWindowShared.AccentGradientBrush : ToolWindowShared.SecondaryBtnBg;
-        btn.Foreground = isSelected ? WMedia.White : ToolWindowShared.TextPrimary;
+        btn.Foreground = isSelected ? WpfBrushes.White : ToolWindowShared.TextPrimary;
     }
 
     private static CheckBox CreateOptionCheck(string label, bool isChecked)
