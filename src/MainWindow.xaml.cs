@@ -163,7 +163,7 @@ public partial class MainWindow : Window
     private readonly List<ToolCatalogItem> _catalog = new();
     private string _activeHubCategory = "Todas";
 
-    // P3 - Estado da customização de Órbitas
+    // Estado da customização de Órbitas
     private bool _customToolMode;
     private bool _loadingSettings;
 
@@ -934,7 +934,7 @@ public partial class MainWindow : Window
     }
 
     // ====================================================================
-    // CUSTOMIZADOR VISUAL DE ÓRBITAS (P3)
+    // CUSTOMIZADOR VISUAL DE ÓRBITAS
     // ====================================================================
 
     public sealed record CustomCatalogItemVm(
@@ -981,10 +981,9 @@ public partial class MainWindow : Window
                 FontSize = 11.5
             };
 
-            FileCategory captured = category;
             button.Click += (_, _) =>
             {
-                _customCategory = captured;
+                _customCategory = category;
                 RefreshCustomizerView();
             };
 
@@ -997,7 +996,6 @@ public partial class MainWindow : Window
 
         foreach (string filter in CustomKindFilters)
         {
-            string captured = filter;
             var button = new Button
             {
                 Content = filter,
@@ -1008,7 +1006,7 @@ public partial class MainWindow : Window
 
             button.Click += (_, _) =>
             {
-                _activeCustomKindFilter = captured;
+                _activeCustomKindFilter = filter;
                 RefreshCustomizerView();
             };
 
@@ -1328,7 +1326,7 @@ public partial class MainWindow : Window
     }
 
     // ====================================================================
-    // DROP ZONE & INTERAÇÃO LOCAL SOB O MOUSE (P0 & P2)
+    // DROP ZONE & INTERAÇÃO LOCAL SOB O MOUSE
     // ====================================================================
 
     private static bool IsToolModifierDown()

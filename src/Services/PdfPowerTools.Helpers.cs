@@ -29,7 +29,7 @@ public static partial class PdfPowerTools
         var body = mainPart.Document.AppendChild(new Body());
 
         // Title paragraph
-        var titlePara = body.AppendChild(new Paragraph(
+        body.AppendChild(new Paragraph(
             new Run(
                 new RunProperties(new Bold(), new FontSize { Val = "32" }),
                 new Text(title)

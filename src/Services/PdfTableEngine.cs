@@ -904,12 +904,12 @@ public static class PdfTableEngine
             {
                 // In single-sheet mode grids are appended one after another on one sheet, and r
                 // carries on from the previous grid's last row.
-                ws = current ??= (IXLWorksheet)workbook.AddWorksheet("Tabela");
+                ws = current ??= workbook.AddWorksheet("Tabela");
                 r = currentRow;
             }
             else
             {
-                ws = (IXLWorksheet)workbook.AddWorksheet("Página " + grid.PageNumber);
+                ws = workbook.AddWorksheet("Página " + grid.PageNumber);
                 r = 0;
             }
             for (int ri = 0; ri < grid.Rows.Count; ri++)
@@ -951,7 +951,7 @@ public static class PdfTableEngine
         {
             try
             {
-                int last = ((IXLWorksheet)ws).LastRowUsed()?.RowNumber() ?? 0;
+                int last = ws.LastRowUsed()?.RowNumber() ?? 0;
                 // Auto-fit looks at up to 300 rows and keeps widths between 8 and 60, so very
                 // large sheets do not spend long on layout.
                 if (last > 0) ws.Columns().AdjustToContents(1, Math.Min(last, 300), 8, 60);

@@ -410,7 +410,6 @@ namespace TaldeBex.Services.Converters
                 }
                 else
                 {
-                    first = items[0];
                     if (first.ValueKind == JsonValueKind.Array)
                     {
                         // Arrays of arrays produce rows of differing lengths, with no header row;
@@ -1133,9 +1132,7 @@ namespace TaldeBex.Services.Converters
 
         private ConversionResult ExecuteSheetTool(string sourcePath, string toolId, string dir, string baseName, string ext, long originalSize, System.Diagnostics.Stopwatch sw, UserSettings settings)
         {
-            string tool = toolId.ToLowerInvariant();
-
-            switch (tool)
+            switch (toolId.ToLowerInvariant())
             {
                 case "cleancsv":
                 {

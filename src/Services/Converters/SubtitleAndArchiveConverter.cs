@@ -56,8 +56,7 @@ public class SubtitleAndArchiveConverter : IFileConverter
 
                 if (cat == FileCategory.Archive)
                 {
-                    string ext = targetSlice.TargetExtension.ToLowerInvariant();
-                    return RepackArchive(sourcePath, ext, dir, originalSize, sw, settings);
+                    return RepackArchive(sourcePath, targetSlice.TargetExtension.ToLowerInvariant(), dir, originalSize, sw, settings);
                 }
 
                 if (cat == FileCategory.Subtitle)

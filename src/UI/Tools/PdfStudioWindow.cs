@@ -935,7 +935,7 @@ namespace TaldeBex.UI.Tools
             int bmpW = 720;
             // The bitmap is always 720 px wide, and its height follows the pad's aspect ratio with
             // a minimum of 180. Example: a 420×155 pad gives 720 × 155 / 420 ≈ 266 px.
-            int bmpH = Math.Max(180, (int)Math.Round(720.0 * (padH / padW)));
+            int bmpH = Math.Max(180, (int)Math.Round(bmpW * (padH / padW)));
             // This scales pad coordinates to bitmap pixels. For the 420×155 example, sX ≈ 1.714
             // and sY ≈ 1.716.
             float sX = (float)(bmpW / padW);

@@ -34,8 +34,9 @@ namespace TaldeBex.UI.Tools
     public sealed class ScreenCaptureOverlayWindow : Window
     {
         /// <summary>
-        /// Must equal 2 * half + 1 in UpdateMagnifier (half = 8 gives 17). The buffer size, the
-        /// bitmap size and the WritePixels stride are all derived from this value.
+        /// An odd size, so UpdateMagnifier samples the same number of pixels on each side of the
+        /// cursor. The buffer size, the bitmap size and the WritePixels stride are all derived from
+        /// this value.
         /// </summary>
         private const int MagnifierSampleSpan = 17; // 17x17 center sample
         private const int MagnifierZoom = 8;        // Expanded magnification
@@ -865,7 +866,7 @@ namespace TaldeBex.UI.Tools
             int relativeX = Math.Clamp(physPt.X - _virtualBounds.X, 0, _frozenScreen.Width - 1);
             int relativeY = Math.Clamp(physPt.Y - _virtualBounds.Y, 0, _frozenScreen.Height - 1);
 
-            int half = 8;
+            int half = MagnifierSampleSpan / 2;
             int bufferIndex = 0;
 
             for (int dy = -half; dy <= half; dy++)

@@ -479,7 +479,7 @@ public sealed class ScreenRecorderWindow : Window
 
             _uiState = RecorderUiState.Recording;
             _pauseResumeBtn.Visibility = Visibility.Visible;
-            ((ContentControl)_pauseResumeBtn).Content = "Pausar";
+            _pauseResumeBtn.Content = "Pausar";
             _stopSaveBtn.Visibility = Visibility.Visible;
             _stopSaveBtn.IsEnabled = true;
             _cancelHudBtn.IsEnabled = true;
@@ -517,14 +517,14 @@ public sealed class ScreenRecorderWindow : Window
         if (_recorder.IsPaused)
         {
             _recorder.Resume();
-            ((ContentControl)_pauseResumeBtn).Content = "Pausar";
+            _pauseResumeBtn.Content = "Pausar";
             _hudStateText.Text = "REC";
             _hudStateText.Foreground = CreateFrozenBrush(System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26));
         }
         else
         {
             _recorder.Pause();
-            ((ContentControl)_pauseResumeBtn).Content = "Retomar";
+            _pauseResumeBtn.Content = "Retomar";
             _hudStateText.Text = "PAUSA";
             _hudStateText.Foreground = CreateFrozenBrush(System.Windows.Media.Color.FromRgb(0xD9, 0x77, 0x06));
             _recDot.Opacity = 1.0;
