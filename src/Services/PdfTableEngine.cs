@@ -397,10 +397,10 @@ public static class PdfTableEngine
         // 1) acumula a ocupação horizontal das palavras de cada linha e procura
         //    os intervalos livres;
         // 2) meridianos desenhados também posicionam separadores.
-        var spaces = new List<(double a, double b)>(); // (esq., dir.) de cada palavra no eixo do template
+        var wordSpans = new List<(double a, double b)>(); // (esq., dir.) de cada palavra no eixo do template
         var rules = new List<TableRule>();
 
-        int numericRowCount = 0;
+        int columnRowCount = 0;
         double minLeft = double.MaxValue, maxRight = double.MinValue;
         var fontSizes = new List<double>();
         var rowsRaw = new List<(double shift, List<TableToken> row)>();
@@ -419,8 +419,8 @@ public static class PdfTableEngine
             // só meridianos que intersectam a banda do corpo
             foreach (var r in p.Rules)
             {
-                double shY1 = result.HeaderY ?? double.MinValue, shY2 = result.FooterY ?? double.MaxValue;
-                if (r.Y2 < shY1 || r.Y1 > shY2) continue;
+                double bandTop = result.HeaderY ?? double.MinValue, bandBottom = result.FooterY ?? double.MaxValue;
+                if (r.Y2 < bandTop || r.Y1 > bandBottom) continue;
                 rules.Add(new TableRule { X = r.X - shift, Y1 = r.Y1, Y2 = r.Y2 });
             }
         }
@@ -442,28 +442,28 @@ public static class PdfTableEngine
         // Se há linhas suficientes com dois vãos grandes (3+ palavras) — pelo
         // menos 3 e metade das linhas — só elas definem as colunas; senão,
         // todas as linhas contam.
-        var hasHardBreaks = rowsRaw.Where(r => hardBreak(r.row)).ToList();
+        var hardBreakRows = rowsRaw.Where(r => hardBreak(r.row)).ToList();
         // The switch needs at least 3 qualifying rows and at least half of all rows. Three of 10
         // rows would not be enough, and every row would count.
-        var numericRows = hasHardBreaks.Count >= 3 && hasHardBreaks.Count >= rowsRaw.Count * 0.5
-            ? hasHardBreaks
+        var columnRows = hardBreakRows.Count >= 3 && hardBreakRows.Count >= rowsRaw.Count * 0.5
+            ? hardBreakRows
             : rowsRaw;
-        foreach (var (shift, row) in numericRows)
+        foreach (var (shift, row) in columnRows)
         {
             foreach (var t in row)
             {
-                spaces.Add((t.Left - shift, t.Right - shift));
+                wordSpans.Add((t.Left - shift, t.Right - shift));
                 minLeft = Math.Min(minLeft, t.Left - shift);
                 maxRight = Math.Max(maxRight, t.Right - shift);
             }
         }
-        numericRowCount = numericRows.Count;
+        columnRowCount = columnRows.Count;
         // Below 6 rows a free interval must be empty. From 6 up, up to 4% of rows (minimum 1) may
         // overlap it, so a few stray long words do not hide a column gap. With 50 rows the limit
         // is 2.
-        int minColumnHits = numericRowCount < 6 ? 0 : Math.Max(1, (int)(numericRowCount * 0.04));
-        var events = new List<(double x, int delta)>(spaces.Count * 2);
-        foreach (var (a, b) in spaces)
+        int minColumnHits = columnRowCount < 6 ? 0 : Math.Max(1, (int)(columnRowCount * 0.04));
+        var events = new List<(double x, int delta)>(wordSpans.Count * 2);
+        foreach (var (a, b) in wordSpans)
         {
             events.Add((a, +1));
             events.Add((b, -1));
@@ -538,21 +538,21 @@ public static class PdfTableEngine
                 // A dense row must hit at least 60% of the columns, and at least 2. With 4
                 // splitters (5 columns) that is 3.
                 int denseCount = Math.Max(2, (int)Math.Ceiling(expected * 0.6));
-                var rowsP1 = pages[0].Tokens.GroupBy(t => t.RowIndex).OrderBy(g => g.Key).ToList();
+                var firstPageRows = pages[0].Tokens.GroupBy(t => t.RowIndex).OrderBy(g => g.Key).ToList();
                 int firstDenseRow = -1;
-                for (int ri = 0; ri < rowsP1.Count; ri++)
+                for (int ri = 0; ri < firstPageRows.Count; ri++)
                 {
-                    int cols = rowsP1[ri].Select(t => ColumnOf(result, (t.Left + t.Right) / 2)).Distinct().Count();
+                    int cols = firstPageRows[ri].Select(t => ColumnOf(result, (t.Left + t.Right) / 2)).Distinct().Count();
                     // If columns came only from hard-break rows, the header row must also be one.
                     // Otherwise a dense label line could end the header too early.
-                    if (cols >= denseCount && (!ReferenceEquals(numericRows, hasHardBreaks) || hardBreak(rowsP1[ri].OrderBy(t => t.Left).ToList())))
+                    if (cols >= denseCount && (!ReferenceEquals(columnRows, hardBreakRows) || hardBreak(firstPageRows[ri].OrderBy(t => t.Left).ToList())))
                     { firstDenseRow = ri; break; }
                 }
                 // firstDenseRow 0 means the table starts at the top, so no header band is set.
                 if (firstDenseRow > 0)
                 {
-                    double headerBottom = rowsP1[firstDenseRow - 1].Max(t => t.Bottom);
-                    double firstDenseTop = rowsP1[firstDenseRow].Min(t => t.Top);
+                    double headerBottom = firstPageRows[firstDenseRow - 1].Max(t => t.Bottom);
+                    double firstDenseTop = firstPageRows[firstDenseRow].Min(t => t.Top);
                     // The header line sits halfway between the last header row's bottom and the
                     // first table row's top.
                     result.HeaderY = (headerBottom + firstDenseTop) / 2;
@@ -621,8 +621,8 @@ public static class PdfTableEngine
             {
                 // c1 and c2 are the first and last separators that cut the word. A word can span
                 // several columns.
-                bool crossedL = token.Left + 0.3 < splitters[i] && splitters[i] < token.Right - 0.3;
-                if (!crossedL) continue;
+                bool crossesSplitter = token.Left + 0.3 < splitters[i] && splitters[i] < token.Right - 0.3;
+                if (!crossesSplitter) continue;
                 if (c1 < 0) c1 = i;
                 c2 = i;
             }
@@ -731,16 +731,16 @@ public static class PdfTableEngine
         {
             string s = StripDecorations(raw, true, out _, out _, out _);
             if (!NumberBodyRx.IsMatch(s)) continue;
-            int d = s.LastIndexOf('.'), c = s.LastIndexOf(',');
+            int lastDot = s.LastIndexOf('.'), lastComma = s.LastIndexOf(',');
             int dots = s.Count(ch => ch == '.'), commas = s.Count(ch => ch == ',');
             if (dots > 0 && commas > 0)
             {
                 // With both separators, the later one is taken as decimal: "1.234,56" counts as
                 // BR.
-                if (c > d) br++; else us++;
+                if (lastComma > lastDot) br++; else us++;
             }
-            else if (commas == 1 && dots == 0) { if (s.Length - c - 1 != 3) br++; } // ",768"/",7" → BR
-            else if (dots == 1 && commas == 0) { if (s.Length - d - 1 != 3) us++; } // ".768"/".7" → US
+            else if (commas == 1 && dots == 0) { if (s.Length - lastComma - 1 != 3) br++; } // ",768"/",7" → BR
+            else if (dots == 1 && commas == 0) { if (s.Length - lastDot - 1 != 3) us++; } // ".768"/".7" → US
             else if (dots > 1 && commas == 0) br++;
             else if (commas > 1 && dots == 0) us++;
         }

@@ -464,12 +464,12 @@ public class ImageConverter : IFileConverter
                 // off by the clip. Example: a 1280×640 image is scaled by 1.0 and 320 px is
                 // trimmed from each side.
                 float scale = Math.Max((float)tileSize / bitmap.Width, (float)tileSize / bitmap.Height);
-                float sw2 = bitmap.Width * scale;
-                float sh2 = bitmap.Height * scale;
-                float offsetX = px + (tileSize - sw2) * 0.5f;
-                float offsetY = py + (tileSize - sh2) * 0.5f;
+                float scaledW = bitmap.Width * scale;
+                float scaledH = bitmap.Height * scale;
+                float offsetX = px + (tileSize - scaledW) * 0.5f;
+                float offsetY = py + (tileSize - scaledH) * 0.5f;
 
-                canvas.DrawBitmap(bitmap, new SKRect(offsetX, offsetY, offsetX + sw2, offsetY + sh2), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
+                canvas.DrawBitmap(bitmap, new SKRect(offsetX, offsetY, offsetX + scaledW, offsetY + scaledH), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
                 canvas.Restore();
             }
 

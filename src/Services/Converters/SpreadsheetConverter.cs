@@ -677,16 +677,16 @@ namespace TaldeBex.Services.Converters
 
                 foreach (var row in tab.Rows)
                 {
-                    var xlRow = new XElement(tableNs + "table-row");
+                    var odsRow = new XElement(tableNs + "table-row");
                     foreach (var val in row)
                     {
                         // Every cell is written as a string with a single paragraph; numbers and
                         // the line breaks of multi-line values get no special handling.
-                        xlRow.Add(new XElement(tableNs + "table-cell",
+                        odsRow.Add(new XElement(tableNs + "table-cell",
                             new XAttribute(officeNs + "value-type", "string"),
                             new XElement(textNs + "p", val ?? string.Empty)));
                     }
-                    table.Add(xlRow);
+                    table.Add(odsRow);
                 }
                 body.Add(table);
                 sheetIdx++;
@@ -963,7 +963,7 @@ namespace TaldeBex.Services.Converters
                 // margin.
                 double usableHeight = page.Height.Point - margin - 14;
 
-                double[] colPadFactors = new double[maxCols];
+                double[] colWeights = new double[maxCols];
                 int scanRows = Math.Min(rows.Count, 100);
                 for (int c = 0; c < maxCols; c++)
                 {
@@ -978,13 +978,13 @@ namespace TaldeBex.Services.Converters
                             maxChars = Math.Max(maxChars, Math.Min(42, rows[r][c].Length));
                         }
                     }
-                    colPadFactors[c] = Math.Clamp(maxChars, 5, 38);
+                    colWeights[c] = Math.Clamp(maxChars, 5, 38);
                 }
 
-                double weightSum = Math.Max(1, colPadFactors.Sum());
+                double weightSum = Math.Max(1, colWeights.Sum());
                 // Widths are shares of the usable width, e.g. weights 10 and 30 on 786 pt give
                 // 196.5 and 589.5 pt.
-                double[] colWidths = colPadFactors.Select(w => usableWidth * (w / weightSum)).ToArray();
+                double[] colWidths = colWeights.Select(w => usableWidth * (w / weightSum)).ToArray();
                 double rowHeight = 18.5;
 
                 double topY = margin;
@@ -1100,17 +1100,17 @@ namespace TaldeBex.Services.Converters
 
                         if (hAlign == "Center")
                         {
-                            double tw2 = gc.MeasureString(text, activeFont).Width;
+                            double textWidth = gc.MeasureString(text, activeFont).Width;
                             // Centered and right-aligned text never starts closer than 3 pt to the
                             // left edge, so text wider than the cell is still left-anchored.
                             gc.DrawString(text, activeFont, textBrush,
-                                new XPoint(Math.Max(cellX + 3, cellX + (cw - tw2) * 0.5), rowY + 12.5));
+                                new XPoint(Math.Max(cellX + 3, cellX + (cw - textWidth) * 0.5), rowY + 12.5));
                         }
                         else if (alignRight)
                         {
-                            double tw2 = gc.MeasureString(text, activeFont).Width;
+                            double textWidth = gc.MeasureString(text, activeFont).Width;
                             gc.DrawString(text, activeFont, textBrush,
-                                new XPoint(Math.Max(cellX + 3, cellX + cw - tw2 - 4), rowY + 12.5));
+                                new XPoint(Math.Max(cellX + 3, cellX + cw - textWidth - 4), rowY + 12.5));
                         }
                         else
                         {
