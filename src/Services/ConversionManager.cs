@@ -128,11 +128,11 @@ namespace TaldeBex.Services
 
             if (slice.CombinesMultipleFiles)
             {
-                var mergeHud = Settings.ShowToastOnComplete && InteractiveUiEnabled
+                var combinedHud = Settings.ShowToastOnComplete && InteractiveUiEnabled
                     ? ToastNotification.ShowProgress($"Processando {files.Length} arquivo(s)...", slice.ActionDescription)
                     : null;
                 var combined = await RunCombinedJobAsync(files, slice);
-                FinalizeBatchNotification(mergeHud, combined);
+                FinalizeBatchNotification(combinedHud, combined);
                 // For combined jobs, listeners are notified after the toast, sound and reveal have
                 // finished. The toast is suppressed here because FinalizeBatchNotification already
                 // showed it.
@@ -163,7 +163,7 @@ namespace TaldeBex.Services
             // runs one worker. A value such as 32 runs only eight.
             int maxP = Math.Clamp(Settings.MaxParallelism, 1, 8);
             int completed = 0;
-            var resultsBag = new ConcurrentQueue<ConversionResult>();
+            var resultsQueue = new ConcurrentQueue<ConversionResult>();
 
             // Results arrive in completion order, so the queue order does not match the input
             // order. Each worker reports its own result with the toast suppressed, and only the
@@ -174,7 +174,7 @@ namespace TaldeBex.Services
                 async (file, _) =>
                 {
                     var r = await ConvertInternalAsync(file, slice, Settings);
-                    resultsBag.Enqueue(r);
+                    resultsQueue.Enqueue(r);
                     // Interlocked keeps the progress count exact when workers finish at the same
                     // time. For example, with 5 files, the third worker to finish reports "3 de
                     // 5", whichever file it handled.
@@ -184,9 +184,9 @@ namespace TaldeBex.Services
                 });
 
             swTotal.Stop();
-            var resultsArray = resultsBag.ToArray();
+            var resultsArray = resultsQueue.ToArray();
 
-            int success = resultsArray.Count(r => r.Success);
+            int successCount = resultsArray.Count(r => r.Success);
             // The summary's output path and error come from the last successful result in
             // completion order, not input order; when every file failed, the first queued failure
             // is used instead. First() cannot throw here because at least two files were
@@ -194,15 +194,15 @@ namespace TaldeBex.Services
             var last = resultsArray.LastOrDefault(r => r.Success) ?? resultsArray.First();
             var summary = new ConversionResult
             {
-                Success = success > 0,
+                Success = successCount > 0,
                 SourcePath = files[0],
                 OutputPath = last.OutputPath,
                 OriginalSizeBytes = resultsArray.Where(r => r.Success).Sum(r => r.OriginalSizeBytes),
                 OutputSizeBytes = resultsArray.Where(r => r.Success).Sum(r => r.OutputSizeBytes),
                 Duration = swTotal.Elapsed,
-                BatchCount = success,
+                BatchCount = successCount,
                 ErrorMessage = last.ErrorMessage,
-                Message = success == files.Length ? $"{success} arquivos processados em paralelo!" : $"{success}/{files.Length} arquivos processados"
+                Message = successCount == files.Length ? $"{successCount} arquivos processados em paralelo!" : $"{successCount}/{files.Length} arquivos processados"
             };
 
             FinalizeBatchNotification(batchHud, summary);

@@ -605,25 +605,25 @@ namespace TaldeBex.Services.Converters
         {
             var cache = new StyleCache();
 
-            var theme = mainPart.ThemePart?.Theme?.ThemeElements?.ColorScheme;
-            if (theme != null)
+            var colorScheme = mainPart.ThemePart?.Theme?.ThemeElements?.ColorScheme;
+            if (colorScheme != null)
             {
-                AddThemeColor("dark1", theme.Dark1Color);
-                AddThemeColor("text1", theme.Dark1Color);
-                AddThemeColor("light1", theme.Light1Color);
-                AddThemeColor("background1", theme.Light1Color);
-                AddThemeColor("dark2", theme.Dark2Color);
-                AddThemeColor("text2", theme.Dark2Color);
-                AddThemeColor("light2", theme.Light2Color);
-                AddThemeColor("background2", theme.Light2Color);
-                AddThemeColor("accent1", theme.Accent1Color);
-                AddThemeColor("accent2", theme.Accent2Color);
-                AddThemeColor("accent3", theme.Accent3Color);
-                AddThemeColor("accent4", theme.Accent4Color);
-                AddThemeColor("accent5", theme.Accent5Color);
-                AddThemeColor("accent6", theme.Accent6Color);
-                AddThemeColor("hyperlink", theme.Hyperlink);
-                AddThemeColor("followedHyperlink", theme.FollowedHyperlinkColor);
+                AddThemeColor("dark1", colorScheme.Dark1Color);
+                AddThemeColor("text1", colorScheme.Dark1Color);
+                AddThemeColor("light1", colorScheme.Light1Color);
+                AddThemeColor("background1", colorScheme.Light1Color);
+                AddThemeColor("dark2", colorScheme.Dark2Color);
+                AddThemeColor("text2", colorScheme.Dark2Color);
+                AddThemeColor("light2", colorScheme.Light2Color);
+                AddThemeColor("background2", colorScheme.Light2Color);
+                AddThemeColor("accent1", colorScheme.Accent1Color);
+                AddThemeColor("accent2", colorScheme.Accent2Color);
+                AddThemeColor("accent3", colorScheme.Accent3Color);
+                AddThemeColor("accent4", colorScheme.Accent4Color);
+                AddThemeColor("accent5", colorScheme.Accent5Color);
+                AddThemeColor("accent6", colorScheme.Accent6Color);
+                AddThemeColor("hyperlink", colorScheme.Hyperlink);
+                AddThemeColor("followedHyperlink", colorScheme.FollowedHyperlinkColor);
 
                 void AddThemeColor(string key, OpenXmlCompositeElement? container)
                 {
@@ -653,11 +653,11 @@ namespace TaldeBex.Services.Converters
                 }
             }
 
-            var numPart = mainPart.NumberingDefinitionsPart?.Numbering;
-            if (numPart != null)
+            var numbering = mainPart.NumberingDefinitionsPart?.Numbering;
+            if (numbering != null)
             {
                 var abstractNums = new Dictionary<int, Dictionary<int, NumberingLevelDef>>();
-                foreach (var an in numPart.Elements<AbstractNum>())
+                foreach (var an in numbering.Elements<AbstractNum>())
                 {
                     if (an.AbstractNumberId?.Value is int anId)
                     {
@@ -684,7 +684,7 @@ namespace TaldeBex.Services.Converters
                     }
                 }
 
-                foreach (var inst in numPart.Elements<NumberingInstance>())
+                foreach (var inst in numbering.Elements<NumberingInstance>())
                 {
                     int? numId = inst.NumberID?.Value;
                     int? abstractId = inst.AbstractNumId?.Val?.Value;
@@ -1487,12 +1487,12 @@ namespace TaldeBex.Services.Converters
             }
 
             double bWidth = 0.75;
-            if (border.Size?.Value is uint sizeVol && sizeVol > 0)
+            if (border.Size?.Value is uint sizeVal && sizeVal > 0)
             {
                 // Border size is in eighths of a point, so 4 becomes 0.5pt and 12 becomes 1.5pt.
                 // The result is clamped to 0.35 to 6pt so very thin or very thick values stay
                 // visible and sane.
-                bWidth = Math.Clamp(sizeVol / 8.0, 0.35, 6.0);
+                bWidth = Math.Clamp(sizeVal / 8.0, 0.35, 6.0);
             }
 
             return new LayoutBorderSpec { Color = bColor, WidthPt = bWidth };
@@ -2180,11 +2180,11 @@ namespace TaldeBex.Services.Converters
             if (line.IsFirstLine && !string.IsNullOrEmpty(para.ListMarker))
             {
                 var firstTk = line.Tokens.FirstOrDefault();
-                double lfs = firstTk?.FontSizePt ?? 10.5;
-                var lfont = fonts.Resolve("Segoe UI", lfs, true, false);
-                var lbrush = new XSolidBrush(firstTk == null ? XColor.FromArgb(30, 41, 59) : firstTk.TextColor);
+                double markerFontSize = firstTk?.FontSizePt ?? 10.5;
+                var markerFont = fonts.Resolve("Segoe UI", markerFontSize, true, false);
+                var markerBrush = new XSolidBrush(firstTk == null ? XColor.FromArgb(30, 41, 59) : firstTk.TextColor);
                 double markerY = lineTopY + Math.Max(8.5, line.MaxFontSizePt * 0.92);
-                gfx.DrawString(para.ListMarker, lfont, lbrush, new XPoint(x, markerY));
+                gfx.DrawString(para.ListMarker, markerFont, markerBrush, new XPoint(x, markerY));
                 x = boxX;
                 availWidth = boxWidth;
             }

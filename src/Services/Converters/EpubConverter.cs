@@ -222,11 +222,11 @@ public class EpubConverter : IFileConverter
     {
         using var zip = ZipFile.OpenRead(epubPath);
 
-        var (bookTitle, opfEntries) = ReadEpubSpine(zip, epubPath);
+        var (bookTitle, spinePaths) = ReadEpubSpine(zip, epubPath);
 
         var chapters = new List<(string, List<string>)>();
         int idx = 1;
-        foreach (var entryPath in opfEntries)
+        foreach (var entryPath in spinePaths)
         {
             // Entries are matched case-insensitively against the spine path. Spine items missing
             // from the archive are skipped rather than failing the conversion.
@@ -256,7 +256,7 @@ public class EpubConverter : IFileConverter
     private static RichDocument ReadEpubAsRichDocument(string epubPath, string fallbackTitle)
     {
         using var zip = ZipFile.OpenRead(epubPath);
-        var (bookTitle, opfEntries) = ReadEpubSpine(zip, epubPath);
+        var (bookTitle, spinePaths) = ReadEpubSpine(zip, epubPath);
         var title = string.IsNullOrWhiteSpace(bookTitle) ? fallbackTitle : bookTitle;
 
         var doc = new RichDocument { Title = title };
@@ -265,7 +265,7 @@ public class EpubConverter : IFileConverter
         doc.Blocks.Add(titleBlock);
 
         bool firstChapter = true;
-        foreach (var entryPath in opfEntries)
+        foreach (var entryPath in spinePaths)
         {
             var entry = zip.Entries.FirstOrDefault(e => e.FullName.Equals(entryPath, StringComparison.OrdinalIgnoreCase));
             if (entry is null) continue;
@@ -289,7 +289,7 @@ public class EpubConverter : IFileConverter
         return doc;
     }
 
-    private static (string bookTitle, List<string> opfEntries) ReadEpubSpine(ZipArchive zip, string epubPath)
+    private static (string bookTitle, List<string> spinePaths) ReadEpubSpine(ZipArchive zip, string epubPath)
     {
         // This default applies when container.xml is absent or its rootfile has no full-path.
         var opfPath = "OEBPS/content.opf";
@@ -305,7 +305,7 @@ public class EpubConverter : IFileConverter
 
         // The title falls back to the file name when there is no OPF or it has no title element.
         var bookTitle = Path.GetFileNameWithoutExtension(epubPath);
-        var opfEntries = new List<string>();
+        var spinePaths = new List<string>();
 
         var opfEntry = zip.Entries.FirstOrDefault(e => e.FullName.Equals(opfPath, StringComparison.OrdinalIgnoreCase));
         if (opfEntry is not null)
@@ -336,23 +336,23 @@ public class EpubConverter : IFileConverter
                 // are not. For example, "Text/ch%201.xhtml#p3" becomes "Text/ch 1.xhtml".
                 var decoded = Uri.UnescapeDataString(href.Split('#')[0]);
                 var full = string.IsNullOrEmpty(opfDir) ? decoded : opfDir + "/" + decoded;
-                opfEntries.Add(full);
+                spinePaths.Add(full);
             }
         }
 
         // Fallback: se não houver spine legível, usa todos os XHTML/HTML na ordem do arquivo.
-        if (opfEntries.Count == 0)
+        if (spinePaths.Count == 0)
         {
             // The fallback keeps archive order, which may differ from reading order. It also picks
             // up any HTML page, including navigation pages.
-            opfEntries.AddRange(zip.Entries
+            spinePaths.AddRange(zip.Entries
                 .Where(e => e.FullName.EndsWith(".xhtml", StringComparison.OrdinalIgnoreCase)
                          || e.FullName.EndsWith(".html", StringComparison.OrdinalIgnoreCase)
                          || e.FullName.EndsWith(".htm", StringComparison.OrdinalIgnoreCase))
                 .Select(e => e.FullName));
         }
 
-        return (bookTitle, opfEntries);
+        return (bookTitle, spinePaths);
     }
 
     private static (string title, List<string> paragraphs) ParseChapterHtml(string html, string fallbackTitle)

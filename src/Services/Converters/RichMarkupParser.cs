@@ -92,11 +92,11 @@ public static class RichMarkupParser
             }
 
             // H1–H6 Headings: # Title
-            var hm = Regex.Match(trimmed, @"^(#{1,6})\s+(.+?)\s*#*$");
-            if (hm.Success)
+            var headingMatch = Regex.Match(trimmed, @"^(#{1,6})\s+(.+?)\s*#*$");
+            if (headingMatch.Success)
             {
-                int level = hm.Groups[1].Value.Length;
-                string content = hm.Groups[2].Value.Trim();
+                int level = headingMatch.Groups[1].Value.Length;
+                string content = headingMatch.Groups[2].Value.Trim();
                 // The first H1 becomes the title only when none was given.
                 if (level == 1 && string.IsNullOrWhiteSpace(doc.Title))
                     doc.Title = StripMdFormatting(content);
@@ -187,30 +187,30 @@ public static class RichMarkupParser
             }
 
             // Unordered List: - Item, * Item, + Item
-            var lim = Regex.Match(line, @"^(\s*)[-*+]\s+(.+)$");
-            if (lim.Success)
+            var bulletMatch = Regex.Match(line, @"^(\s*)[-*+]\s+(.+)$");
+            if (bulletMatch.Success)
             {
                 // A tab counts as two spaces, and every two spaces is one level. Four leading
                 // spaces give level 2.
-                int indentLevel = lim.Groups[1].Value.Replace("\t", "  ").Length / 2;
+                int indentLevel = bulletMatch.Groups[1].Value.Replace("\t", "  ").Length / 2;
                 var rp = new RichParagraph { ListMarker = "•", IndentLevel = indentLevel };
-                ParseMarkdownInline(lim.Groups[2].Value.Trim(), rp.Spans);
+                ParseMarkdownInline(bulletMatch.Groups[2].Value.Trim(), rp.Spans);
                 doc.Blocks.Add(rp);
                 i++;
                 continue;
             }
 
             // Ordered List: 1. Item, 2. Item, 1) Item
-            var oim = Regex.Match(line, @"^(\s*)(\d+[.)])\s+(.+)$");
-            if (oim.Success)
+            var orderedMatch = Regex.Match(line, @"^(\s*)(\d+[.)])\s+(.+)$");
+            if (orderedMatch.Success)
             {
-                int indentLevel = oim.Groups[1].Value.Replace("\t", "  ").Length / 2;
-                var marker = oim.Groups[2].Value;
+                int indentLevel = orderedMatch.Groups[1].Value.Replace("\t", "  ").Length / 2;
+                var marker = orderedMatch.Groups[2].Value;
                 // "1)" is rewritten as "1." so both forms share one marker style.
                 if (marker.EndsWith(")")) marker = marker[..^1] + ".";
 
                 var rp = new RichParagraph { ListMarker = marker, IndentLevel = indentLevel };
-                ParseMarkdownInline(oim.Groups[3].Value.Trim(), rp.Spans);
+                ParseMarkdownInline(orderedMatch.Groups[3].Value.Trim(), rp.Spans);
                 doc.Blocks.Add(rp);
                 i++;
                 continue;
@@ -938,7 +938,7 @@ public static class RichMarkupParser
         string? family = parent.FontFamily;
         double? size = parent.FontSizePt;
         string? color = parent.HexColor;
-        string? brush = parent.BgHexColor;
+        string? spanBgHex = parent.BgHexColor;
 
         if (node.Attrs.TryGetValue("align", out var alignAttr)) align = ParseAlign(alignAttr);
         if (node.Attrs.TryGetValue("bgcolor", out var bgAttr)) bg = NormalizeCssColor(bgAttr);
@@ -966,7 +966,7 @@ public static class RichMarkupParser
                             bg = n;
                             // On block tags the background shades the paragraph. On inline tags it
                             // also becomes the span highlight inherited by nested text.
-                            if (!BlockHtmlTags.Contains(node.Tag)) brush = n;
+                            if (!BlockHtmlTags.Contains(node.Tag)) spanBgHex = n;
                         }
                         break;
                     }
@@ -1005,7 +1005,7 @@ public static class RichMarkupParser
         {
             Bold = bold, Italic = italic, Underline = underline, Strike = strike,
             IsCode = parent.IsCode, FontFamily = family, FontSizePt = size,
-            HexColor = color, BgHexColor = brush
+            HexColor = color, BgHexColor = spanBgHex
         };
         return (align, bg, next);
     }
@@ -1237,16 +1237,16 @@ public static class RichMarkupParser
                 // The heading size is taken from the span with the longest text, not the largest
                 // font, so a short oversized drop cap or bullet glyph cannot turn a body line into
                 // a heading.
-                double maxFont = el.Spans.OrderByDescending(s => s.Text.Length).First().FontSize;
+                double longestSpanFontSize = el.Spans.OrderByDescending(s => s.Text.Length).First().FontSize;
                 bool simpleBold = el.Spans.All(s => s.IsBold || string.IsNullOrWhiteSpace(s.Text));
 
                 int heading = 0;
                 // The thresholds are ratios of the page's median body size. At an 11 pt body, H1
                 // needs at least 17.05 pt and H2 at least 14.08 pt. H3 needs at least 12.32 pt and
                 // also an all-bold line shorter than 120 characters.
-                if (maxFont >= bodySz * 1.55) heading = 1;
-                else if (maxFont >= bodySz * 1.28) heading = 2;
-                else if (maxFont >= bodySz * 1.12 && simpleBold && joined.Length < 120) heading = 3;
+                if (longestSpanFontSize >= bodySz * 1.55) heading = 1;
+                else if (longestSpanFontSize >= bodySz * 1.28) heading = 2;
+                else if (longestSpanFontSize >= bodySz * 1.12 && simpleBold && joined.Length < 120) heading = 3;
 
                 void CutLeadingChars(int count)
                 {
@@ -1802,17 +1802,17 @@ public static class RichMarkupParser
                                 // th is chosen only for rows marked as repeating headers. Shading
                                 // alone does not make a header.
                                 string tagName = rowIsHeader ? "th" : "td";
-                                var sbParts = new List<string>();
+                                var cellParts = new List<string>();
 
                                 foreach (var ptc in cell.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>())
                                 {
                                     string innerHtml = RenderDocxParagraphInnerHtml(ptc, mainPart, styles, themeColors);
-                                    if (!string.IsNullOrWhiteSpace(innerHtml)) sbParts.Add(innerHtml);
+                                    if (!string.IsNullOrWhiteSpace(innerHtml)) cellParts.Add(innerHtml);
                                 }
 
                                 // The paragraphs of one cell are joined with br because block
                                 // elements are not emitted inside cells.
-                                sb.AppendLine($"<{tagName}{spanAttr}{bgAttr}>{string.Join("<br/>", sbParts)}</{tagName}>");
+                                sb.AppendLine($"<{tagName}{spanAttr}{bgAttr}>{string.Join("<br/>", cellParts)}</{tagName}>");
                             }
                             sb.AppendLine("</tr>");
                         }
@@ -2173,8 +2173,8 @@ public static class RichMarkupParser
         }
         else
         {
-            var themeFillVal = props?.Color?.ThemeColor?.Value;
-            if (themeFillVal.HasValue && themeColors.TryGetValue(themeFillVal.Value.ToString(), out var mapped)) resolvedFontColor = mapped;
+            var themeColorVal = props?.Color?.ThemeColor?.Value;
+            if (themeColorVal.HasValue && themeColors.TryGetValue(themeColorVal.Value.ToString(), out var mapped)) resolvedFontColor = mapped;
         }
 
         string? resolvedBg = ResolveShadingHex(props?.Shading, themeColors);
