@@ -160,23 +160,23 @@ public static class BrandAssets
         };
 
         // ── Orbital ring (eight segments, the first one accented) ──
-        var cRect = new SKRect(2.5f, 2.5f, 61.5f, 61.5f);
-        var iRect = new SKRect(15.5f, 15.5f, 48.5f, 48.5f);
+        var outerRect = new SKRect(2.5f, 2.5f, 61.5f, 61.5f);
+        var innerRect = new SKRect(15.5f, 15.5f, 48.5f, 48.5f);
 
         for (int i = 0; i < 8; i++)
         {
             // Each of the eight slots is 45° wide, starting at the top (-90°) and centred on its
             // slot (-22.5°). The 3.5° offset plus a 38° sweep leaves a 7° gap between segments.
             // For i = 0, the segment runs from -109° to -71°.
-            float sa = -90f + (i * 45f) - 22.5f + 3.5f;
+            float startAngle = -90f + (i * 45f) - 22.5f + 3.5f;
             float segSweep = 38f;
 
             using var seg = new SKPath();
             // The outer arc is drawn clockwise, and the inner arc runs back counter-clockwise over
             // the same angles. Closing the path then makes one annular wedge between the 59-unit
             // and 33-unit circles.
-            seg.ArcTo(cRect, sa, segSweep, true);
-            seg.ArcTo(iRect, sa + segSweep, -segSweep, false);
+            seg.ArcTo(outerRect, startAngle, segSweep, true);
+            seg.ArcTo(innerRect, startAngle + segSweep, -segSweep, false);
             seg.Close();
             // Only the first segment, which is centred at the top, gets the dark accent colour.
             canvas.DrawPath(seg, i == 0 ? accentPaint : fillPaint);
@@ -298,17 +298,17 @@ public static class BrandAssets
             // Both bitmaps are 32 rows of 32 premultiplied BGRA pixels, so the Skia row length
             // times 32 covers the whole source image.
             int bytes = bmp.RowBytes * 32;
-            var rgba = new byte[bytes];
-            Marshal.Copy(bmp.GetPixels(), rgba, 0, bytes);
+            var bgraPixels = new byte[bytes];
+            Marshal.Copy(bmp.GetPixels(), bgraPixels, 0, bytes);
             // Copy row by row handling stride alignment
             if (bmpData.Stride == bmp.RowBytes)
             {
-                Marshal.Copy(rgba, 0, bmpData.Scan0, bytes);
+                Marshal.Copy(bgraPixels, 0, bmpData.Scan0, bytes);
             }
             else
             {
                 for (int y = 0; y < 32; y++)
-                    Marshal.Copy(rgba, y * bmp.RowBytes,
+                    Marshal.Copy(bgraPixels, y * bmp.RowBytes,
                         IntPtr.Add(bmpData.Scan0, y * bmpData.Stride),
                         Math.Min(bmp.RowBytes, bmpData.Stride));
             }

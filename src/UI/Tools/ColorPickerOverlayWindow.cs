@@ -67,8 +67,8 @@ public sealed class ColorPickerOverlayWindow : Window
         // Outline of the centre block, the pixel whose colour is shown and copied.
         lensGrid.Children.Add(new Border { Width = Zoom + 2, Height = Zoom + 2, BorderBrush = _accent, BorderThickness = new Thickness(1.5) });
 
-        var border = CreateFrozenBrush(Color.FromRgb(203, 213, 225));
-        _swatch = new Border { Width = 34, Height = 34, CornerRadius = new CornerRadius(6), BorderBrush = border, BorderThickness = new Thickness(1), Margin = new Thickness(0, 0, 9, 0) };
+        var borderBrush = CreateFrozenBrush(Color.FromRgb(203, 213, 225));
+        _swatch = new Border { Width = 34, Height = 34, CornerRadius = new CornerRadius(6), BorderBrush = borderBrush, BorderThickness = new Thickness(1), Margin = new Thickness(0, 0, 9, 0) };
         var formats = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         for (int i = 0; i < _formatTexts.Length; i++)
         {
@@ -81,7 +81,7 @@ public sealed class ColorPickerOverlayWindow : Window
 
         _coordsText = new TextBlock { Foreground = ToolWindowShared.TextSecondary, FontFamily = new FontFamily("Consolas"), FontSize = 11, Margin = new Thickness(0, 6, 0, 0) };
         var column = new StackPanel();
-        column.Children.Add(new Border { CornerRadius = new CornerRadius(8), BorderBrush = border, BorderThickness = new Thickness(1), ClipToBounds = true, Child = lensGrid });
+        column.Children.Add(new Border { CornerRadius = new CornerRadius(8), BorderBrush = borderBrush, BorderThickness = new Thickness(1), ClipToBounds = true, Child = lensGrid });
         column.Children.Add(valuesRow);
         column.Children.Add(_coordsText);
         column.Children.Add(new TextBlock
@@ -95,7 +95,7 @@ public sealed class ColorPickerOverlayWindow : Window
         _card = new Border
         {
             Background = CreateFrozenBrush(Color.FromArgb(245, 255, 255, 255)),
-            BorderBrush = border,
+            BorderBrush = borderBrush,
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(8),

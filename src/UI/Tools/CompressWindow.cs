@@ -185,9 +185,9 @@ public sealed class CompressWindow : Window
         // A target of 5 KB or less, or text that is not a whole number, falls back to quality mode
         // even when the target radio is checked. For example, "3" or "abc" leaves targetBytes
         // null.
-        if (_useExactTarget && long.TryParse(_targetKbBox.Text.Trim(), out var tKb) && tKb > 5)
+        if (_useExactTarget && long.TryParse(_targetKbBox.Text.Trim(), out var targetKb) && targetKb > 5)
         {
-            targetBytes = tKb * 1024L;
+            targetBytes = targetKb * 1024L;
         }
 
         if (_isPdf)
@@ -223,9 +223,9 @@ public sealed class CompressWindow : Window
         long? targetBytes = null;
         // This applies the same parsing rule as UpdateEstimate, so the saved result matches the
         // estimate that was shown.
-        if (_useExactTarget && long.TryParse(_targetKbBox.Text.Trim(), out var tKb2) && tKb2 > 5)
+        if (_useExactTarget && long.TryParse(_targetKbBox.Text.Trim(), out var targetKb) && targetKb > 5)
         {
-            targetBytes = tKb2 * 1024L;
+            targetBytes = targetKb * 1024L;
         }
         int manualQ = (int)_qualitySlider.Value;
 

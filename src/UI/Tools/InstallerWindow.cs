@@ -16,7 +16,7 @@ namespace TaldeBex.UI.Tools;
 public sealed class InstallerWindow : Window
 {
     private readonly bool _offerMode;
-    private readonly CheckBox _desktopCb, _menuCb, _startCb, _launchCb;
+    private readonly CheckBox _desktopCb, _menuCb, _autostartCb, _launchCb;
     private readonly TextBlock _status;
     private readonly ProgressBar _progress;
     private readonly StackPanel _optionsPanel, _buttonRow;
@@ -115,9 +115,9 @@ public sealed class InstallerWindow : Window
 
         _desktopCb = Option("Criar atalho na Área de Trabalho", true);
         _menuCb = Option("Criar atalho no Menu Iniciar", true);
-        _startCb = Option("Iniciar o Órbita Docs junto com o Windows (fica na bandeja, pronto para arrastar arquivos)", false);
+        _autostartCb = Option("Iniciar o Órbita Docs junto com o Windows (fica na bandeja, pronto para arrastar arquivos)", false);
         _launchCb = Option("Abrir o Órbita Docs ao terminar", true);
-        foreach (var cb in new[] { _desktopCb, _menuCb, _startCb, _launchCb })
+        foreach (var cb in new[] { _desktopCb, _menuCb, _autostartCb, _launchCb })
             _optionsPanel.Children.Add(cb);
 
         root.Children.Add(_optionsPanel);
@@ -223,7 +223,7 @@ public sealed class InstallerWindow : Window
         // counts as unchecked.
         bool desktop = _desktopCb.IsChecked == true;
         bool menu = _menuCb.IsChecked == true;
-        bool start = _startCb.IsChecked == true;
+        bool startWithWindows = _autostartCb.IsChecked == true;
         bool launch = _launchCb.IsChecked == true;
 
         _optionsPanel.IsEnabled = false;
@@ -240,7 +240,7 @@ public sealed class InstallerWindow : Window
             // The installation runs off the UI thread so the window keeps repainting and the
             // progress bar keeps moving. An exception is turned into a failed result with a
             // message, so the failure path below handles it as well.
-            result = await Task.Run(() => InstallService.Install(null, desktop, menu, start));
+            result = await Task.Run(() => InstallService.Install(null, desktop, menu, startWithWindows));
         }
         catch (Exception ex)
         {

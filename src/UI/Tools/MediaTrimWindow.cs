@@ -212,10 +212,10 @@ public sealed class MediaTrimWindow : Window
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var orig = new FileInfo(_sourcePath).Length;
 
-        var sec = _videoStartSlider.Value;
+        var startSec = _videoStartSlider.Value;
         // The end is re-enforced at 0.1 s past the start here, because the handler above cannot
         // push it beyond the duration when the start is near the end.
-        var endSec = Math.Max(sec + 0.1, _videoEndSlider.Value);
+        var endSec = Math.Max(startSec + 0.1, _videoEndSlider.Value);
 
         // Any state other than MP4 being checked, including null, selects GIF.
         var useGif = !(_videoMp4Radio?.IsChecked == true);
@@ -231,7 +231,7 @@ public sealed class MediaTrimWindow : Window
                 // The output name is resolved before writing. Whether an existing file is replaced
                 // depends on settings.OverwriteExisting.
                 outPath = ImageConverter.GetUniqueFilePath(outDir, baseName + "_trimmed", ".gif", settings.OverwriteExisting);
-                await MediaConverter.ConvertVideoToAnimatedGifAsync(_sourcePath, outPath, TimeSpan.FromSeconds(sec), TimeSpan.FromSeconds(endSec));
+                await MediaConverter.ConvertVideoToAnimatedGifAsync(_sourcePath, outPath, TimeSpan.FromSeconds(startSec), TimeSpan.FromSeconds(endSec));
             }
             else
             {
@@ -240,7 +240,7 @@ public sealed class MediaTrimWindow : Window
                     _sourcePath, outPath, ".mp4",
                     Windows.Media.MediaProperties.VideoEncodingQuality.HD720p,
                     Windows.Media.MediaProperties.AudioEncodingQuality.High,
-                    TimeSpan.FromSeconds(sec), TimeSpan.FromSeconds(endSec));
+                    TimeSpan.FromSeconds(startSec), TimeSpan.FromSeconds(endSec));
             }
 
             sw.Stop();
@@ -553,20 +553,20 @@ public sealed class MediaTrimWindow : Window
         fxStrip.Child = fxGrid;
         stack.Children.Add(fxStrip);
 
-        var actionGrid = new DockPanel();
+        var actionRow = new DockPanel();
         var playStack = new StackPanel { Orientation = Orientation.Horizontal };
         var playBtn = ToolWindowShared.CreateSecondaryButton("Ouvir Trecho", OnPlayTrimPreview, new Thickness(14, 9, 14, 9));
         playBtn.Margin = new Thickness(0, 0, 8, 0);
         var stopBtn = ToolWindowShared.CreateSecondaryButton("Parar", (_, _) => StopPlayback(), new Thickness(12, 9, 12, 9));
         playStack.Children.Add(playBtn);
         playStack.Children.Add(stopBtn);
-        actionGrid.Children.Add(playStack);
+        actionRow.Children.Add(playStack);
 
         var saveBtn = ToolWindowShared.CreatePrimaryButton("Aplicar e Salvar", OnSaveTrimClicked);
         DockPanel.SetDock(saveBtn, Dock.Right);
-        actionGrid.Children.Add(saveBtn);
+        actionRow.Children.Add(saveBtn);
 
-        stack.Children.Add(actionGrid);
+        stack.Children.Add(actionRow);
 
         shell.Child = stack;
         return new TabItem { Header = "Cortar Áudio (Trim)", Content = shell };
@@ -859,7 +859,7 @@ public sealed class MediaTrimWindow : Window
 
         var stack = new StackPanel();
 
-        var headerGrid = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
+        var headerRow = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
         _bleepCountLabel = new TextBlock
         {
             Text = "Bips adicionados: 0",
@@ -868,7 +868,7 @@ public sealed class MediaTrimWindow : Window
             FontWeight = FontWeights.Bold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        headerGrid.Children.Add(_bleepCountLabel);
+        headerRow.Children.Add(_bleepCountLabel);
 
         var clearBtn = ToolWindowShared.CreateSecondaryButton("Limpar Bips", (_, _) =>
         {
@@ -878,9 +878,9 @@ public sealed class MediaTrimWindow : Window
         }, new Thickness(11, 5, 11, 5));
         clearBtn.FontSize = 12;
         DockPanel.SetDock(clearBtn, Dock.Right);
-        headerGrid.Children.Add(clearBtn);
+        headerRow.Children.Add(clearBtn);
 
-        stack.Children.Add(headerGrid);
+        stack.Children.Add(headerRow);
 
         stack.Children.Add(new TextBlock
         {
@@ -946,7 +946,7 @@ public sealed class MediaTrimWindow : Window
         chipsScroll.Content = _bleepChipsWrap;
         stack.Children.Add(chipsScroll);
 
-        var actionGrid = new DockPanel();
+        var actionRow = new DockPanel();
 
         var leftBtns = new StackPanel { Orientation = Orientation.Horizontal };
         var playOrigBtn = ToolWindowShared.CreateSecondaryButton("Ouvir Original", (_, _) =>
@@ -966,13 +966,13 @@ public sealed class MediaTrimWindow : Window
         leftBtns.Children.Add(playOrigBtn);
         leftBtns.Children.Add(playPreviewBtn);
         leftBtns.Children.Add(stopBtn);
-        actionGrid.Children.Add(leftBtns);
+        actionRow.Children.Add(leftBtns);
 
         var saveBtn = ToolWindowShared.CreatePrimaryButton("Salvar Cópia com Bips", OnSaveBleepClicked);
         DockPanel.SetDock(saveBtn, Dock.Right);
-        actionGrid.Children.Add(saveBtn);
+        actionRow.Children.Add(saveBtn);
 
-        stack.Children.Add(actionGrid);
+        stack.Children.Add(actionRow);
 
         shell.Child = stack;
         return new TabItem { Header = "Censurar (Multi-Bleep)", Content = shell };
@@ -1426,20 +1426,20 @@ public sealed class MediaTrimWindow : Window
 
         stack.Children.Add(volumesRow);
 
-        var actionGrid = new DockPanel();
+        var actionRow = new DockPanel();
         var playBtnStack = new StackPanel { Orientation = Orientation.Horizontal };
         var playBtn = ToolWindowShared.CreateSecondaryButton("Ouvir Saída", OnPlayChannelsPreview, new Thickness(14, 9, 14, 9));
         playBtn.Margin = new Thickness(0, 0, 8, 0);
         var stopBtn = ToolWindowShared.CreateSecondaryButton("Parar", (_, _) => StopPlayback(), new Thickness(12, 9, 12, 9));
         playBtnStack.Children.Add(playBtn);
         playBtnStack.Children.Add(stopBtn);
-        actionGrid.Children.Add(playBtnStack);
+        actionRow.Children.Add(playBtnStack);
 
         var saveBtn = ToolWindowShared.CreatePrimaryButton("Aplicar Canais", OnSaveChannelsClicked);
         DockPanel.SetDock(saveBtn, Dock.Right);
-        actionGrid.Children.Add(saveBtn);
+        actionRow.Children.Add(saveBtn);
 
-        stack.Children.Add(actionGrid);
+        stack.Children.Add(actionRow);
 
         shell.Child = stack;
         return new TabItem { Header = "Canais (Mono / Estéreo)", Content = shell };

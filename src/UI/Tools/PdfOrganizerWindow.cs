@@ -119,18 +119,18 @@ public sealed class PdfOrganizerWindow : Window
         };
         toolbarRow.Children.Add(_countLabel);
 
-        var toolsWrap = new StackPanel
+        var toolsPanel = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        DockPanel.SetDock(toolsWrap, Dock.Right);
+        DockPanel.SetDock(toolsPanel, Dock.Right);
 
         void add(string label, RoutedEventHandler click)
         {
             var b = ToolWindowShared.CreateSecondaryButton(label, click, new Thickness(11, 7, 11, 7));
             b.Margin = new Thickness(6, 0, 0, 0);
-            toolsWrap.Children.Add(b);
+            toolsPanel.Children.Add(b);
         }
 
         add("+ Adicionar PDF/Img", OnAddFilesClicked);
@@ -139,7 +139,7 @@ public sealed class PdfOrganizerWindow : Window
         add("Girar 90°", OnRotateSelectedClicked);
         add("Remover", OnDeleteSelectedClicked);
 
-        toolbarRow.Children.Add(toolsWrap);
+        toolbarRow.Children.Add(toolsPanel);
         DockPanel.SetDock(toolbarRow, Dock.Top);
         root.Children.Add(toolbarRow);
 
@@ -173,15 +173,15 @@ public sealed class PdfOrganizerWindow : Window
             "Extrair Intervalo", OnExtractRangeClicked, new Thickness(12, 7, 12, 7)));
         splitRow.Children.Add(rangeSide);
 
-        var evenSide = new StackPanel
+        var everyNSide = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Center
         };
-        DockPanel.SetDock(evenSide, Dock.Right);
+        DockPanel.SetDock(everyNSide, Dock.Right);
 
-        evenSide.Children.Add(new TextBlock
+        everyNSide.Children.Add(new TextBlock
         {
             Text = "N =",
             Foreground = ToolWindowShared.TextSecondary,
@@ -192,11 +192,11 @@ public sealed class PdfOrganizerWindow : Window
         });
         _everyNBox = ToolWindowShared.CreateDarkTextBox("2", 46);
         _everyNBox.Margin = new Thickness(0, 0, 8, 0);
-        evenSide.Children.Add(_everyNBox);
-        evenSide.Children.Add(ToolWindowShared.CreateSecondaryButton(
+        everyNSide.Children.Add(_everyNBox);
+        everyNSide.Children.Add(ToolWindowShared.CreateSecondaryButton(
             "Dividir a cada N págs", OnSplitEveryNClicked, new Thickness(12, 7, 12, 7)));
 
-        splitRow.Children.Add(evenSide);
+        splitRow.Children.Add(everyNSide);
         splitPanel.Child = splitRow;
 
         // Barra inferior de Ações Rápidas
@@ -216,7 +216,7 @@ public sealed class PdfOrganizerWindow : Window
         DockPanel.SetDock(splitPanel, Dock.Bottom);
         root.Children.Add(splitPanel);
 
-        var canvasBorder = new Border
+        var pageListBorder = new Border
         {
             Background = ToolWindowShared.CardBg,
             BorderBrush = ToolWindowShared.BorderSubtle,
@@ -238,8 +238,8 @@ public sealed class PdfOrganizerWindow : Window
         _pageList.ItemsPanel = new ItemsPanelTemplate(panelFactory);
         _pageList.ItemTemplate = BuildCardTemplate();
 
-        canvasBorder.Child = _pageList;
-        root.Children.Add(canvasBorder);
+        pageListBorder.Child = _pageList;
+        root.Children.Add(pageListBorder);
 
         Content = root;
 

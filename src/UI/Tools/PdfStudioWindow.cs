@@ -311,12 +311,12 @@ namespace TaldeBex.UI.Tools
             Grid.SetColumn(colSize, 2);
             rowGrid.Children.Add(colSize);
 
-            var colCol = new StackPanel();
-            colCol.Children.Add(ToolWindowShared.CreateSectionLabel("Cor", null));
+            var colColor = new StackPanel();
+            colColor.Children.Add(ToolWindowShared.CreateSectionLabel("Cor", null));
             _pnColorCombo = CreateDarkComboBox(new[] { "Ardósia (#475569)", "Preto (#0F172A)", "Ciano (#0EA5E9)", "Vermelho (#DC2626)" }, 0);
-            colCol.Children.Add(_pnColorCombo);
-            Grid.SetColumn(colCol, 4);
-            rowGrid.Children.Add(colCol);
+            colColor.Children.Add(_pnColorCombo);
+            Grid.SetColumn(colColor, 4);
+            rowGrid.Children.Add(colColor);
 
             pageNumCard.Children.Add(rowGrid);
 
@@ -941,8 +941,8 @@ namespace TaldeBex.UI.Tools
             float sX = (float)(bmpW / padW);
             float sY = (float)(bmpH / padH);
 
-            using var surface = new SkiaSharp.SKBitmap(bmpW, bmpH, SkiaSharp.SKColorType.Rgba8888, SkiaSharp.SKAlphaType.Premul);
-            using (var canvas = new SkiaSharp.SKCanvas(surface))
+            using var signatureBitmap = new SkiaSharp.SKBitmap(bmpW, bmpH, SkiaSharp.SKColorType.Rgba8888, SkiaSharp.SKAlphaType.Premul);
+            using (var canvas = new SkiaSharp.SKCanvas(signatureBitmap))
             {
                 // The transparent background lets only the ink cover the page when the image is
                 // placed.
@@ -966,7 +966,7 @@ namespace TaldeBex.UI.Tools
                     }
                 }
             }
-            using var img = SkiaSharp.SKImage.FromBitmap(surface);
+            using var img = SkiaSharp.SKImage.FromBitmap(signatureBitmap);
             using var data = img.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
             return data.ToArray();
         }

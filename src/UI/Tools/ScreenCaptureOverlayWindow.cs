@@ -400,9 +400,9 @@ namespace TaldeBex.UI.Tools
             // The hint is centred on the primary monitor, with a fallback to the whole virtual
             // area. PointFromScreen turns those physical screen coordinates into canvas DIPs. A
             // width floor of 300 stops a negative or tiny span from pushing the pill off-screen.
-            var primaryDipBounds = System.Windows.Forms.Screen.PrimaryScreen?.Bounds ?? _virtualBounds;
-            var topLeft = _hudCanvas.PointFromScreen(new System.Windows.Point(primaryDipBounds.Left, primaryDipBounds.Top));
-            var bottomRight = _hudCanvas.PointFromScreen(new System.Windows.Point(primaryDipBounds.Right, primaryDipBounds.Bottom));
+            var primaryPhysBounds = System.Windows.Forms.Screen.PrimaryScreen?.Bounds ?? _virtualBounds;
+            var topLeft = _hudCanvas.PointFromScreen(new System.Windows.Point(primaryPhysBounds.Left, primaryPhysBounds.Top));
+            var bottomRight = _hudCanvas.PointFromScreen(new System.Windows.Point(primaryPhysBounds.Right, primaryPhysBounds.Bottom));
             double primaryDipWidth = Math.Max(300, bottomRight.X - topLeft.X);
 
             _hintPill.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
@@ -894,17 +894,17 @@ namespace TaldeBex.UI.Tools
             _magnifierCoordsText.Text = $"{physPt.X}, {physPt.Y}";
 
             _magnifierCard.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            double magDialogWidth = _magnifierCard.DesiredSize.Width;
-            double magDialogHeight = _magnifierCard.DesiredSize.Height;
+            double magCardWidth = _magnifierCard.DesiredSize.Width;
+            double magCardHeight = _magnifierCard.DesiredSize.Height;
 
             // The card is offset 24 DIPs down and right of the cursor. When it would overflow the
             // window edge it flips to the opposite side of the cursor.
-            var dialogDipPos = _hudCanvas.PointFromScreen(new System.Windows.Point(physPt.X, physPt.Y));
-            double magLeft = dialogDipPos.X + 24;
-            double magTop = dialogDipPos.Y + 24;
+            var cursorDipPos = _hudCanvas.PointFromScreen(new System.Windows.Point(physPt.X, physPt.Y));
+            double magLeft = cursorDipPos.X + 24;
+            double magTop = cursorDipPos.Y + 24;
 
-            if (magLeft + magDialogWidth > ActualWidth - 12) magLeft = dialogDipPos.X - magDialogWidth - 20;
-            if (magTop + magDialogHeight > ActualHeight - 12) magTop = dialogDipPos.Y - magDialogHeight - 20;
+            if (magLeft + magCardWidth > ActualWidth - 12) magLeft = cursorDipPos.X - magCardWidth - 20;
+            if (magTop + magCardHeight > ActualHeight - 12) magTop = cursorDipPos.Y - magCardHeight - 20;
 
             Canvas.SetLeft(_magnifierCard, Math.Max(8, magLeft));
             Canvas.SetTop(_magnifierCard, Math.Max(8, magTop));

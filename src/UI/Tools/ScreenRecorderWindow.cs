@@ -822,19 +822,19 @@ public sealed class ScreenRecorderWindow : Window
         var chromeStack = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(chromeStack, 1);
 
-        var chromeIconColor = CreateFrozenBrush(System.Windows.Media.Color.FromRgb(0x47, 0x55, 0x69));
+        var chromeIconBrush = CreateFrozenBrush(System.Windows.Media.Color.FromRgb(0x47, 0x55, 0x69));
         var minHoverBg = CreateFrozenBrush(System.Windows.Media.Color.FromRgb(0xE2, 0xE8, 0xF0));
         var closeHoverBg = CreateFrozenBrush(System.Windows.Media.Color.FromRgb(0xDC, 0x26, 0x26));
 
-        var minBtn = ToolWindowShared.CreateStyledButton("—", WpfBrushes.Transparent, chromeIconColor, (_, _) => WindowState = WindowState.Minimized, new Thickness(9, 4, 9, 4));
+        var minBtn = ToolWindowShared.CreateStyledButton("—", WpfBrushes.Transparent, chromeIconBrush, (_, _) => WindowState = WindowState.Minimized, new Thickness(9, 4, 9, 4));
         minBtn.FontSize = 11;
         minBtn.MouseEnter += (_, _) => { minBtn.Background = minHoverBg; minBtn.Foreground = ToolWindowShared.TextPrimary; };
-        minBtn.MouseLeave += (_, _) => { minBtn.Background = WpfBrushes.Transparent; minBtn.Foreground = chromeIconColor; };
+        minBtn.MouseLeave += (_, _) => { minBtn.Background = WpfBrushes.Transparent; minBtn.Foreground = chromeIconBrush; };
 
-        var closeBtn = ToolWindowShared.CreateStyledButton("✕", WpfBrushes.Transparent, chromeIconColor, (_, _) => Close(), new Thickness(9, 4, 9, 4));
+        var closeBtn = ToolWindowShared.CreateStyledButton("✕", WpfBrushes.Transparent, chromeIconBrush, (_, _) => Close(), new Thickness(9, 4, 9, 4));
         closeBtn.FontSize = 11.5;
         closeBtn.MouseEnter += (_, _) => { closeBtn.Background = closeHoverBg; closeBtn.Foreground = WpfBrushes.White; };
-        closeBtn.MouseLeave += (_, _) => { closeBtn.Background = WpfBrushes.Transparent; closeBtn.Foreground = chromeIconColor; };
+        closeBtn.MouseLeave += (_, _) => { closeBtn.Background = WpfBrushes.Transparent; closeBtn.Foreground = chromeIconBrush; };
 
         chromeStack.Children.Add(minBtn);
         chromeStack.Children.Add(closeBtn);

@@ -6,8 +6,8 @@ namespace TaldeBex.Tests.Settings;
 /// </summary>
 public sealed class TempUserFolders : IDisposable
 {
-    private readonly string? _config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-    private readonly string? _data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string? _previousConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
     public string Config { get; } = Directory.CreateTempSubdirectory("cfg").FullName;
     public string Data { get; } = Directory.CreateTempSubdirectory("data").FullName;
@@ -20,7 +20,7 @@ public sealed class TempUserFolders : IDisposable
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _data);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _previousConfigHome);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
     }
 }
