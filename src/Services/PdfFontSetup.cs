@@ -270,31 +270,31 @@ internal sealed class SystemFontResolver : IFontResolver
     private static byte[] ExtractFaceFromCollection(byte[] ttc, int faceIndex)
     {
         // "ttcf" @ +0, versión @ +4, num_faces (u32 BE) @ +8, offsets de cara a partir de +12.
-        var facesOffset = (int)BinaryPrimitives.ReadUInt32BigEndian(ttc.AsSpan(12 + 4 * faceIndex));
+        var faceOffset = (int)BinaryPrimitives.ReadUInt32BigEndian(ttc.AsSpan(12 + 4 * faceIndex));
         // numTables is the u16 at +4 of this face's offset table, the same layout that
         // ReadTableDirectory reads.
-        int numTables = BinaryPrimitives.ReadUInt16BigEndian(ttc.AsSpan(facesOffset + 4));
+        int numTables = BinaryPrimitives.ReadUInt16BigEndian(ttc.AsSpan(faceOffset + 4));
         var dirBytes = 12 + 16 * numTables;
 
         // Primera pasada: registro de cada tabla, desplazamiento/longitud original y tamaño total.
         var records = new List<(byte[] Record, int OriginalOffset, int Length)>();
-        var totalRecordBytes = dirBytes;
+        var totalFileBytes = dirBytes;
 
         for (int i = 0; i < numTables; i++)
         {
-            var loc = facesOffset + 12 + 16 * i;
+            var loc = faceOffset + 12 + 16 * i;
             var originalOffset = (int)BinaryPrimitives.ReadUInt32BigEndian(ttc.AsSpan(loc + 8));
             var length = (int)BinaryPrimitives.ReadUInt32BigEndian(ttc.AsSpan(loc + 12));
             records.Add((ttc.AsSpan(loc, 16).ToArray(), originalOffset, length));
             // Rounds each length up to a multiple of 4, e.g. 13 becomes 16 and 16 stays 16, so
             // every table starts 4-aligned in the new file.
-            totalRecordBytes += (length + 3) & ~3; // cada tabla alineada a 4 bytes.
+            totalFileBytes += (length + 3) & ~3; // cada tabla alineada a 4 bytes.
         }
 
-        var extractedFile = new byte[totalRecordBytes];
+        var extractedFile = new byte[totalFileBytes];
         // Copies the 12-byte offset table (sfnt version, numTables and search fields) unchanged;
         // only the table records after it are rewritten.
-        Array.Copy(ttc, facesOffset, extractedFile, 0, 12);
+        Array.Copy(ttc, faceOffset, extractedFile, 0, 12);
 
         // Segunda pasada: copia las tablas y recoloca el offset de cada registro.
         var currentOffset = dirBytes;

@@ -505,14 +505,14 @@ public static partial class PdfPowerTools
                 double cy = el.CoverNormY * ph - 1.5;
                 double cw = Math.Max(4, el.CoverNormW * pw + 3);
                 double ch = Math.Max(4, el.CoverNormH * ph + 3);
-var erBrush = new XSolidBrush(ParseXColor(el.CoverHexColor, 255));
-                gfx.DrawRectangle(erBrush, cx, cy, cw, ch);
+var coverBrush = new XSolidBrush(ParseXColor(el.CoverHexColor, 255));
+                gfx.DrawRectangle(coverBrush, cx, cy, cw, ch);
                 if (el.BorderStrokeWidthPt > 0)
                 {
-                    var cbpen = new XPen(ParseXColor(string.IsNullOrWhiteSpace(el.BorderHexColor) ? el.StrokeHexColor : el.BorderHexColor, el.Opacity), el.BorderStrokeWidthPt);
+                    var coverBorderPen = new XPen(ParseXColor(string.IsNullOrWhiteSpace(el.BorderHexColor) ? el.StrokeHexColor : el.BorderHexColor, el.Opacity), el.BorderStrokeWidthPt);
                     // The border uses the same padded box as plain text elements (-2/-1, +4/+2,
                     // minimum 16×14), so replaced and new text frames line up.
-                    gfx.DrawRectangle(cbpen, el.NormX * pw - 2, el.NormY * ph - 1, Math.Max(16, el.NormW * pw + 4), Math.Max(14, el.NormH * ph + 2));
+                    gfx.DrawRectangle(coverBorderPen, el.NormX * pw - 2, el.NormY * ph - 1, Math.Max(16, el.NormW * pw + 4), Math.Max(14, el.NormH * ph + 2));
                 }
                 if (!string.IsNullOrEmpty(el.Text)) DrawTextWithWrap(gfx, el, pw, ph);
                 break;
@@ -606,9 +606,9 @@ var erBrush = new XSolidBrush(ParseXColor(el.CoverHexColor, 255));
                                                    : new XPoint((el.NormX + el.NormW) * pw, (el.NormY + el.NormH) * ph);
 
                 var lineColor = ParseXColor(el.StrokeHexColor, el.Opacity);
-                double sw = Math.Max(0.8, el.StrokeWidthPt);
-                gfx.DrawLine(new XPen(lineColor, sw) { LineCap = PdfSharp.Drawing.XLineCap.Round }, p0, p1);
-                if (el.Kind == PdfEditElementKind.Arrow) DrawArrowHead(gfx, p0, p1, lineColor, null, sw, sw);
+                double strokeWidth = Math.Max(0.8, el.StrokeWidthPt);
+                gfx.DrawLine(new XPen(lineColor, strokeWidth) { LineCap = PdfSharp.Drawing.XLineCap.Round }, p0, p1);
+                if (el.Kind == PdfEditElementKind.Arrow) DrawArrowHead(gfx, p0, p1, lineColor, null, strokeWidth, strokeWidth);
                 break;
             }
 

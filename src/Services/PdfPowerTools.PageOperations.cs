@@ -374,12 +374,12 @@ public static partial class PdfPowerTools
                 string firstPath = string.Empty;
                 long totalBytes = 0L;
                 int partCount = 0;
-                for (int cs = 0; cs < pageCount; cs += step)
+                for (int chunkStart = 0; chunkStart < pageCount; chunkStart += step)
                 {
                     partCount++;
                     using var partDoc = new PdfSharp.Pdf.PdfDocument();
-                    int ce = Math.Min(pageCount, cs + step);
-                    for (int idx = cs; idx < ce; idx++)
+                    int chunkEnd = Math.Min(pageCount, chunkStart + step);
+                    for (int idx = chunkStart; idx < chunkEnd; idx++)
                         partDoc.AddPage(srcDoc.Pages[idx]);
 
                     partDoc.Options.CompressContentStreams = true;

@@ -53,7 +53,7 @@ namespace TaldeBex.Services
             double boxW = Math.Max(16, el.NormW * pw);
             // Multipliers of 0.5 or less are treated as unset and fall back to 1.22.
             double lineSpacingMul = el.LineHeightMultiplier > 0.5 ? el.LineHeightMultiplier : 1.22;
-            double lineHeightPx = fontPt * lineSpacingMul;
+            double lineHeightPt = fontPt * lineSpacingMul;
 
             var rawParas = el.Text.Replace("\r\n", "\n").Split('\n');
 
@@ -91,7 +91,7 @@ namespace TaldeBex.Services
 
                 // Lines advance by a fixed pitch from the box top; with 12 pt text and the default
                 // 1.22 multiplier, line 3 sits 43.92 pt below y.
-                double drawY = y + i * lineHeightPx;
+                double drawY = y + i * lineHeightPt;
                 gfx.DrawString(line, xFont, brush, new XPoint(drawX, drawY), XStringFormats.TopLeft);
 
                 if (el.Underline && !usesSyntheticUnderline)

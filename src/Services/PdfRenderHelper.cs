@@ -101,7 +101,7 @@ namespace TaldeBex.Services
                 // suffix.
                 string pageBaseName = pdfDoc.PageCount == 1 ? baseName : $"{baseName}_page_{i + 1}";
                 // Any extension other than .jpg or .jpeg is written as PNG.
-                string baseDestPath = GetUniquePath(outputDir, pageBaseName, targetExt.Equals(".jpg", StringComparison.OrdinalIgnoreCase) || targetExt.Equals(".jpeg", StringComparison.OrdinalIgnoreCase) ? ".jpg" : ".png", overwrite);
+                string destPath = GetUniquePath(outputDir, pageBaseName, targetExt.Equals(".jpg", StringComparison.OrdinalIgnoreCase) || targetExt.Equals(".jpeg", StringComparison.OrdinalIgnoreCase) ? ".jpg" : ".png", overwrite);
                 
                 // Use .NET stream from WinRT
                 using var readStream = stream.AsStreamForRead();
@@ -114,18 +114,18 @@ namespace TaldeBex.Services
                     using var bitmap = SkiaSharp.SKBitmap.Decode(readStream);
                     using var image = SkiaSharp.SKImage.FromBitmap(bitmap);
                     using var data = image.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, jpegQuality);
-                    using var fileStream = File.Create(baseDestPath);
+                    using var fileStream = File.Create(destPath);
                     data.SaveTo(fileStream);
                 }
                 else
                 {
                     // Save as PNG
-                    using var fileStream = File.Create(baseDestPath);
+                    using var fileStream = File.Create(destPath);
                     // The rendered stream is already PNG, so it is copied without re-encoding.
                     await readStream.CopyToAsync(fileStream);
                 }
 
-                paths.Add(baseDestPath);
+                paths.Add(destPath);
             }
             return paths;
         }
@@ -449,8 +449,8 @@ namespace TaldeBex.Services
                     {
                         // PointSize accounts for the text matrix; when it is 0 the raw font
                         // size is used instead.
-                        double s2 = ltr.PointSize > 0 ? ltr.PointSize : ltr.FontSize;
-                        if (s2 > 1.0 && s2 < 120.0) sizes.Add(s2);
+                        double pointSize = ltr.PointSize > 0 ? ltr.PointSize : ltr.FontSize;
+                        if (pointSize > 1.0 && pointSize < 120.0) sizes.Add(pointSize);
                     }
                 if (sizes.Count > 0)
                 {
@@ -587,11 +587,11 @@ namespace TaldeBex.Services
                     double renderHeight = img.Bounds.Height > 1d ? img.Bounds.Height : img.HeightInSamples * 0.75;
 
                     // PdfPig bounds are bottom-up in PDF points — convert to top-down for our pipeline.
-                    double topUpPt = Math.Max(0.0, page.Height - img.Bounds.Top);
+                    double topPt = Math.Max(0.0, page.Height - img.Bounds.Top);
 
                     list.Add(new RichPdfElement
                     {
-                        TopPt = topUpPt,
+                        TopPt = topPt,
                         LeftPt = img.Bounds.Left,
                         RightPt = img.Bounds.Right,
                         ImagePngBytes = pngBytes,
