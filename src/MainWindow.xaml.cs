@@ -70,7 +70,7 @@ public partial class MainWindow : Window
             CombinesMultipleFiles = CombinesMultipleFiles
         };
 
-        // ── Catálogo 1-Clique Monetizado (gancho v4.4) ───────────────────────
+        // ── Catálogo 1-Clique Monetizado ───────────────────────
         public string AccessText { get; set; } = "";
         public Brush AccessBackground { get; set; } = Brushes.Transparent;
         public Brush AccessForeground { get; set; } = Brushes.Transparent;
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
     }
 
     // ====================================================================
-    // MARKETING · REDESIGN v4.8 (6 ABAS)
+    // MARKETING (6 ABAS)
     // ====================================================================
 
     private void OnNavOrbitalClicked(object sender, RoutedEventArgs e) => SwitchMainView(MainViewTab.Orbital);
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
     }
 
     // ====================================================================
-    // SERVIÇOS DE FUNDO & INTEGRAÇÃO UNIVERSAL v4.2
+    // SERVIÇOS DE FUNDO & INTEGRAÇÃO UNIVERSAL
     // ====================================================================
 
     private void InitializeBackgroundServices()
@@ -515,7 +515,7 @@ public partial class MainWindow : Window
     }
 
     // ====================================================================
-    // CATÁLOGO OFICIAL INTERATIVO MARKETPLACE (v4.0)
+    // CATÁLOGO OFICIAL INTERATIVO MARKETPLACE
     // ====================================================================
 
     private void InitializeToolCatalog()

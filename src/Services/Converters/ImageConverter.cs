@@ -696,7 +696,7 @@ public class ImageConverter : IFileConverter
         return output;
     }
 
-    // ─── Smart Remove-Background v4.5.0 — Edge-connected flood-fill + soft alpha feather ────
+    // ─── Smart Remove-Background — Edge-connected flood-fill + soft alpha feather ────
     //
     // Algoritmo:
     //   1) Amostras do perímetro (linhas/colunas da borda) → mediana RGB = cor de fundo dominante.
@@ -1086,7 +1086,7 @@ public class ImageConverter : IFileConverter
         return MathF.Sqrt(dr * dr + dg * dg + db * db);
     }
 
-    // ─── Smart Compression v4.5.0 — Target-Size Dynamic ─────
+    // ─── Smart Compression — Target-Size Dynamic ─────
 
     /// <summary>
     /// Comprime imagem em WebP (se a origem for WebP) ou em JPEG com flatten sobre branco.

@@ -442,7 +442,7 @@ public class PresentationConverter : IFileConverter
                     string geometry = spPr?.GetFirstChild<A.PresetGeometry>()?.Preset?.InnerText ?? "rect";
                     if (fill is { } f) DrawGeometry(canvas, geometry, r, new SKPaint { Color = f, IsAntialias = true });
                     if (line is { } l)
-                        DrawGeometry(canvas, geometry, r, new SKPaint { Color = l, IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = Math.Max(0.5f, (outline?.Width?.Value ?? 12700) / EmuPerPt) });
+                        DrawGeometry(canvas, geometry, r, new SKPaint { Color = l, IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = Math.Max(0.5f, (outline?.Width?.Value ?? EmuPerPt) / EmuPerPt) });
                     if (shape.TextBody != null)
                     {
                         var (isTitle, bullets, size) = TextRole(shape);
@@ -467,7 +467,7 @@ public class PresentationConverter : IFileConverter
                     var outline = cxn.ShapeProperties.GetFirstChild<A.Outline>();
                     if ((FillColor(outline, slide) ?? StyleColor(cxn.ShapeStyle?.LineReference, slide)) is not { } color) break;
                     bool flipV = xfrm.VerticalFlip?.Value == true, flipH = xfrm.HorizontalFlip?.Value == true;
-                    using var paint = new SKPaint { Color = color, IsAntialias = true, StrokeWidth = Math.Max(0.5f, (outline?.Width?.Value ?? 12700) / EmuPerPt) };
+                    using var paint = new SKPaint { Color = color, IsAntialias = true, StrokeWidth = Math.Max(0.5f, (outline?.Width?.Value ?? EmuPerPt) / EmuPerPt) };
                     canvas.DrawLine(flipH ? r.Right : r.Left, flipV ? r.Bottom : r.Top, flipH ? r.Left : r.Right, flipV ? r.Top : r.Bottom, paint);
                     break;
                 }

@@ -675,7 +675,7 @@ public static class RichMarkupParser
                 {
                     var rp = new RichParagraph { IndentLevel = indentLevel, Align = align ?? RichAlign.Left, BgHexColor = bg };
                     CollectInlineNodes(child.Children, rp, childStyle, doc, baseDir);
-                    if (rp.Spans.Any(s => !string.IsNullOrWhiteSpace(rp.Spans.Count > 0 ? s.Text : "")))
+                    if (rp.Spans.Any(s => !string.IsNullOrWhiteSpace(s.Text)))
                         doc.Blocks.Add(rp);
                 }
                 continue;

@@ -129,13 +129,10 @@ public sealed class CompressWindow : Window
         });
         foreach (var preset in new[] { 100, 250, 500, 1024, 2048 })
         {
-            // The loop variable is copied so that each button's lambda captures its own preset
-            // value.
-            var kb = preset;
             // Presets of 1024 KB and above are labelled in MB by integer division, so 2048 shows
             // as "2 MB".
-            var btn = ToolWindowShared.CreateSecondaryButton(kb >= 1024 ? $"{kb / 1024} MB" : $"{kb} KB",
-                (_, _) => { _targetModeRadio.IsChecked = true; _targetKbBox.Text = kb.ToString(); UpdateEstimate(); },
+            var btn = ToolWindowShared.CreateSecondaryButton(preset >= 1024 ? $"{preset / 1024} MB" : $"{preset} KB",
+                (_, _) => { _targetModeRadio.IsChecked = true; _targetKbBox.Text = preset.ToString(); UpdateEstimate(); },
                 padding: new Thickness(8, 5, 8, 5));
             btn.FontSize = 11;
             btn.Margin = new Thickness(0, 0, 5, 0);
