@@ -936,7 +936,7 @@ namespace TaldeBex.Services.Converters
             var zebraBg = new XSolidBrush(XColor.FromArgb(248, 250, 252));
             var gridPen = new XPen(XColor.FromArgb(203, 213, 225), 0.55);
 
-            int pageIndexByTab = 0;
+            int renderedTabCount = 0;
             for (int sIdx = 0; sIdx < sheets.Count; sIdx++)
             {
                 var tab = sheets[sIdx];
@@ -945,8 +945,8 @@ namespace TaldeBex.Services.Converters
                 // Empty tabs are skipped only after the first page exists, so a workbook of only
                 // empty tabs still gets one "(Aba vazia)" page; a single empty tab is always
                 // shown.
-                if (rows.Count == 0 && sheets.Count > 1 && pageIndexByTab > 0) continue;
-                pageIndexByTab++;
+                if (rows.Count == 0 && sheets.Count > 1 && renderedTabCount > 0) continue;
+                renderedTabCount++;
 
                 // Drawing is capped at 14 columns, and columns past that are not rendered; 4 or
                 // more columns switch to landscape.
