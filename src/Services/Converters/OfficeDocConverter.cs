@@ -71,11 +71,15 @@ public class OfficeDocConverter : IFileConverter
                             var doc = RichMarkupParser.ParseHtml(File.ReadAllText(sourcePath, Encoding.UTF8), baseName, Path.GetDirectoryName(sourcePath));
                             RichMarkupParser.WriteRichPdf(doc, tempPdf);
                         }
+                        else if (ext is ".txt" or ".rtf")
+                        {
+                            // TXT and RTF are drawn as raw text. RTF control words are not
+                            // interpreted here.
+                            RenderTextToPdf(File.ReadAllText(sourcePath, Encoding.UTF8), tempPdf, baseName);
+                        }
                         else
                         {
-                            // TXT, RTF and any other extension are drawn as raw text. RTF control
-                            // words are not interpreted here.
-                            RenderTextToPdf(File.ReadAllText(sourcePath, Encoding.UTF8), tempPdf, baseName);
+                            throw new NotSupportedException($"Formato de origem {ext} ainda não possui conversor direto.");
                         }
                     });
 
