@@ -238,6 +238,27 @@ namespace TaldeBex.Services.Converters
                 return ReadJsonSheets(sourcePath);
             }
 
+            if (ext == ".xls")
+            {
+                // Legacy BIFF workbooks name their text code page; .NET needs the provider for those.
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                using var stream = File.OpenRead(sourcePath);
+                using var reader = ExcelDataReader.ExcelReaderFactory.CreateBinaryReader(stream);
+                do
+                {
+                    var tab = new SpreadsheetTab { Name = reader.Name };
+                    while (reader.Read())
+                    {
+                        var row = new List<string>(reader.FieldCount);
+                        for (int c = 0; c < reader.FieldCount; c++)
+                            row.Add(Convert.ToString(reader.GetValue(c), System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty);
+                        tab.Rows.Add(row);
+                    }
+                    tabs.Add(tab);
+                } while (reader.NextResult());
+                return tabs;
+            }
+
             throw new NotSupportedException($"Formato de planilha '{ext}' não suportado.");
         }
 
