@@ -560,7 +560,7 @@ namespace TaldeBex.Services.Converters
                         if (headerPart?.Header != null)
                         {
                             var textParts = headerPart.Header.Descendants<Paragraph>()
-                                .Select(p => p.InnerText.Trim())
+                                .Select(p => HeaderFooterText(p).Trim())
                                 .Where(s => s.Length > 0);
                             string txt = string.Join("  ·  ", textParts);
                             if (txt.Length > 0) setup.HeaderText = txt;
@@ -581,7 +581,7 @@ namespace TaldeBex.Services.Converters
                         if (footerPart?.Footer != null)
                         {
                             var textParts = footerPart.Footer.Descendants<Paragraph>()
-                                .Select(p => p.InnerText.Trim())
+                                .Select(p => HeaderFooterText(p).Trim())
                                 .Where(s => s.Length > 0);
                             string txt = string.Join("  ·  ", textParts);
                             if (txt.Length > 0) setup.FooterText = txt;
@@ -599,6 +599,42 @@ namespace TaldeBex.Services.Converters
             setup.MarginBottomPt = Math.Clamp(setup.MarginBottomPt, 18, setup.HeightPt * 0.30);
 
             return setup;
+        }
+
+        // Stands for a PAGE field in HeaderText/FooterText until a page is started.
+        private const char PageNumberMark = '\u0001';
+
+        /// <summary>
+        /// A header or footer paragraph's text without field instructions. A PAGE field becomes
+        /// PageNumberMark in place of the number Word cached when it last saved the file.
+        /// </summary>
+        private static string HeaderFooterText(Paragraph paragraph)
+        {
+            static bool IsPageField(string? instruction) =>
+                instruction?.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Equals("PAGE", StringComparison.OrdinalIgnoreCase) == true;
+
+            var sb = new System.Text.StringBuilder();
+            string? instruction = null;
+            bool inPageResult = false;
+            foreach (var element in paragraph.Descendants())
+            {
+                if (element is FieldChar fieldChar)
+                {
+                    if (fieldChar.FieldCharType?.Value == FieldCharValues.Begin) instruction = "";
+                    else if (fieldChar.FieldCharType?.Value == FieldCharValues.Separate) inPageResult = IsPageField(instruction);
+                    else if (fieldChar.FieldCharType?.Value == FieldCharValues.End)
+                    {
+                        if (IsPageField(instruction)) sb.Append(PageNumberMark);
+                        instruction = null;
+                        inPageResult = false;
+                    }
+                }
+                else if (element is FieldCode code) instruction += code.Text;
+                else if (element is SimpleField simple && IsPageField(simple.Instruction?.Value)) sb.Append(PageNumberMark);
+                else if (element is Text text && !inPageResult
+                         && !text.Ancestors<SimpleField>().Any(f => IsPageField(f.Instruction?.Value))) sb.Append(text.Text);
+            }
+            return sb.ToString();
         }
 
         private static StyleCache BuildStyleCache(MainDocumentPart mainPart)
@@ -1809,7 +1845,7 @@ namespace TaldeBex.Services.Converters
                     // The header baseline stays at least 14pt from the top edge and at least 8pt
                     // above the body margin, whatever header distance the document declares.
                     double headerY = Math.Max(14, Math.Min(setup.MarginTopPt - 8, setup.HeaderDistPt + 8));
-                    gfx.DrawString(setup.HeaderText, headerFont, headerBrush,
+                    gfx.DrawString(setup.HeaderText.Replace(PageNumberMark.ToString(), pdf.PageCount.ToString()), headerFont, headerBrush,
                         new XRect(setup.MarginLeftPt, headerY - 10, usableWidth, 14), XStringFormats.TopLeft);
                 }
 
@@ -1818,7 +1854,7 @@ namespace TaldeBex.Services.Converters
                     // The footer is kept at least 10pt below the content bottom and 14pt above the
                     // page edge.
                     double footerY = Math.Min(setup.HeightPt - 14, Math.Max(pageBottom + 10, setup.HeightPt - setup.FooterDistPt));
-                    gfx.DrawString(setup.FooterText, headerFont, headerBrush,
+                    gfx.DrawString(setup.FooterText.Replace(PageNumberMark.ToString(), pdf.PageCount.ToString()), headerFont, headerBrush,
                         new XRect(setup.MarginLeftPt, footerY - 8, usableWidth, 14), XStringFormats.TopCenter);
                 }
 
