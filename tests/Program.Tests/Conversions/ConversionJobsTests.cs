@@ -69,6 +69,26 @@ public class ConversionJobsTests
         }
         var result = await RunAsync(docx, "pdf");
         Assert.Contains("Carta de teste", PdfText(result.OutputPath));
+
+        // A footer's PAGE field shows each page's own number, not its instruction or Word's cached value.
+        var numbered = Path.Combine(_dir, "numbered.docx");
+        using (var doc = WordprocessingDocument.Create(numbered, WordprocessingDocumentType.Document))
+        {
+            var main = doc.AddMainDocumentPart();
+            var footer = main.AddNewPart<FooterPart>();
+            footer.Footer = new Footer(new Paragraph(new Run(new Text("Pagina ") { Space = SpaceProcessingModeValues.Preserve }),
+                new Run(new FieldChar { FieldCharType = FieldCharValues.Begin }), new Run(new FieldCode(" PAGE ")),
+                new Run(new FieldChar { FieldCharType = FieldCharValues.Separate }), new Run(new Text("1")),
+                new Run(new FieldChar { FieldCharType = FieldCharValues.End })));
+            main.Document = new Document(new Body(
+                new Paragraph(new Run(new Text("Um"))),
+                new Paragraph(new Run(new Break { Type = BreakValues.Page }, new Text("Dois"))),
+                new SectionProperties(new FooterReference { Type = HeaderFooterValues.Default, Id = main.GetIdOfPart(footer) })));
+        }
+        using var numberedPdf = PdfDocument.Open((await RunAsync(numbered, "pdf")).OutputPath);
+        Assert.Equal(2, numberedPdf.NumberOfPages);
+        Assert.Contains("Pagina 2", numberedPdf.GetPage(2).Text);
+        Assert.DoesNotContain("PAGE", numberedPdf.GetPage(2).Text);
     }
 
     [Fact]
@@ -99,6 +119,14 @@ public class ConversionJobsTests
         Assert.Equal("nome", ws.Cell(1, 1).GetString());
         Assert.Equal("Bruno", ws.Cell(3, 1).GetString());
         Assert.Equal("42", ws.Cell(3, 2).GetString());
+
+        // A legacy .xls workbook (written by another program) keeps its cells and both sheets.
+        var xls = Path.Combine(_dir, "sales.xls");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Conversions", "sales.xls"), xls);
+        using var fromXls = new XLWorkbook((await RunAsync(xls, "xlsx")).OutputPath);
+        Assert.Equal("Cadeira", fromXls.Worksheet("Vendas").Cell(2, 1).GetString());
+        Assert.Equal("150.5", fromXls.Worksheet("Vendas").Cell(2, 2).GetString());
+        Assert.Equal("ok", fromXls.Worksheet("Notas").Cell(1, 1).GetString());
     }
 
     [Fact]
@@ -236,5 +264,12 @@ public class ConversionJobsTests
         Assert.False(result.Success);
         Assert.Contains("não suportada", result.ErrorMessage);
         Assert.False(File.Exists(Path.Combine(_dir, "data.pdf")));
+
+        // A binary Word 97 file has no reader: turning it into images fails instead of drawing its bytes.
+        var doc = Path.Combine(_dir, "old.doc");
+        File.WriteAllBytes(doc, [0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1, 0, 0, 0xFF]);
+        var png = await ConversionManager.Instance.ConvertAsync(doc, FileClassifier.GetSlices(doc, false).Single(s => s.Id == "png"), Quiet);
+        Assert.False(png.Success);
+        Assert.Contains(".doc", png.ErrorMessage);
     }
 }
