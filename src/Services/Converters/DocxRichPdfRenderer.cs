@@ -620,9 +620,10 @@ namespace TaldeBex.Services.Converters
             {
                 if (element is FieldChar fieldChar)
                 {
-                    if (fieldChar.FieldCharType?.Value == FieldCharValues.Begin) instruction = "";
-                    else if (fieldChar.FieldCharType?.Value == FieldCharValues.Separate) inPageResult = IsPageField(instruction);
-                    else if (fieldChar.FieldCharType?.Value == FieldCharValues.End)
+                    var charType = fieldChar.FieldCharType?.Value;
+                    if (charType == FieldCharValues.Begin) instruction = "";
+                    else if (charType == FieldCharValues.Separate) inPageResult = IsPageField(instruction);
+                    else if (charType == FieldCharValues.End)
                     {
                         if (IsPageField(instruction)) sb.Append(PageNumberMark);
                         instruction = null;
